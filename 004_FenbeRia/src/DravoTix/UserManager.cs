@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Data.SQLite;
+
+namespace DravoTix {
+    /// <summary>
+    /// Keeps paired users in the CERT_USER table, one row per ID, holding the user type and PIN.
+    /// </summary>
+    class UserManager : IUserManager {
+        private struct CERT_USER_TABLE {
+            public const String COL_ID = "ID";
+            public const String COL_TYPE = "USER_TYPE";
+            public const String COL_PIN = "PIN";
+
+            /// <summary>
+            /// Column ordinals in the order CreateTableStr declares the columns; readers of SELECT
+            /// * would rely on this order.
+            /// </summary>
+            public const int N_COL_ID = 0;
+            public const int N_COL_TYPE = 1;
+            public const int N_COL_PIN = 2;
+        };
+
+        protected const string TABLE_NAME = "CERT_USER";
+
+        /// <summary>
+        /// host_id is not used. A failed create is only logged, and the object still works against
+        /// whatever table is there.
+        /// </summary>
+        public UserManager (String host_id) {
+            if(!UserDb.Instance.CreateTable(TABLE_NAME, this.CreateTableStr())) {
+                FenbeRia.Logger.Instance.Error("CERT_USER created failed");
+            }
+        }
+
+        protected String CreateTableStr() {
+            // ID is UNIQUE, so a second Insert with an existing ID fails even when the type
+            // differs.
+            String sql = "CREATE TABLE {0} ({1} TEXT NOT NULL UNIQUE,{2} INT,{3} TEXT)";
+            String create_table = string.Format(sql, TABLE_NAME,
+                                                 CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE, CERT_USER_TABLE.COL_PIN);
+            return create_table;
+        }
+
+        protected String InsertStr() {
+            String sql = "INSERT INTO {0} ({1},{2},{3}) VALUES(@{1},@{2},@{3})";
+            String create_table = string.Format(sql, TABLE_NAME,
+                                                 CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE, CERT_USER_TABLE.COL_PIN);
+            return create_table;
+        }
+
+        protected String QueryStr() {
+            String sql = "SELECT * FROM {0} WHERE {1} = @{1}";
+            String queryStr = string.Format(sql, TABLE_NAME,
+                                            CERT_USER_TABLE.COL_ID);
+            return queryStr;
+        }
+
+        protected String GetAllStr() {
+            String sql = "SELECT * FROM {0}";
+            String queryStr = string.Format(sql, TABLE_NAME);
+            return queryStr;
+        }
+
+        protected String UpdateStr() {
+            // Only the PIN changes; ID and type together pick the row, so a row stored under
+            // another type is not touched.
+            String sql = "UPDATE {0} SET {1} = @{1} WHERE {2} = @{2} and {3} = @{3}";
+            String updateStr = string.Format(sql, TABLE_NAME, CERT_USER_TABLE.COL_PIN, CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE);
+            return updateStr;
+        }
+
+        protected String QueryCountStrWithType() {
+            String sql = "SELECT COUNT(*) FROM {0} WHERE {1} = @{1} and {2} = @{2}";
+            String queryStr = string.Format(sql, TABLE_NAME,
+                                            CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE);
+            return queryStr;
+        }
+
+        protected String QueryCountStr() {
+            String sql = "SELECT COUNT(*) FROM {0} WHERE {1} = @{1}";
+            String queryStr = string.Format(sql, TABLE_NAME,
+                                            CERT_USER_TABLE.COL_ID);
+            return queryStr;
+        }
+
+        protected String DeleteStr() {
+            String sql = "DELETE FROM {0} WHERE {1} = @{1}";
+            String queryStr = string.Format(sql, TABLE_NAME, CERT_USER_TABLE.COL_ID);
+            return queryStr;
+        }
+
+        /// <summary>
+        /// True only when exactly one row was written. A duplicate ID yields false or the database
+        /// layer's failure, not a second row.
+        /// </summary>
+        public bool Insert(User r) {
+            String sql = this.InsertStr();
+            SQLiteParameter[] parameters = new SQLiteParameter[3];
+            int result = 0;
+
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, r.id);
+            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)r.type);
+            parameters[2] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_PIN, r.pin);
+
+            result = UserDb.Instance.ExecuteNonQuery(sql, parameters);
+
+            if(result == 1) {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Returns every row matching the ID; with the UNIQUE column this should hold zero or one.
+        /// </summary>
+        protected User[] GetUser(String id) {
+            String sql = this.QueryStr();
+
+            SQLiteParameter[] parameters = new SQLiteParameter[1];
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, id);
+
+            List<User> ccu = UserDb.Instance.QueryCertUser(sql, parameters);
+            return ccu.ToArray();
+        }
+
+        public User[] GetAll() {
+            String sql = this.GetAllStr();
+
+            List<User> ccu = UserDb.Instance.QueryCertUser(sql, null);
+            return ccu.ToArray();
+        }
+
+        /// <summary>
+        /// False when no row matches both ID and type, for example when only the type differs.
+        /// </summary>
+        public bool Update(User r) {
+            String sql = this.UpdateStr();
+            SQLiteParameter[] parameters = new SQLiteParameter[3];
+
+            int result = 0;
+
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_PIN, r.pin);
+            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, r.id);
+            parameters[2] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)r.type);
+            result = UserDb.Instance.ExecuteNonQuery(sql, parameters);
+
+            if(result == 1) {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Matches on ID and type together; IsExist(id) below ignores the type.
+        /// </summary>
+        public bool IsExist(string id, UserType type) {
+            int count = 0;
+            String sql = QueryCountStrWithType();
+            SQLiteParameter[] parameters = new SQLiteParameter[2];
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, id);
+            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)type);
+
+            count = UserDb.Instance.ExecuteScalarToInt(sql, parameters);
+            return count > 0? true: false;
+        }
+
+        public bool IsExist(string id) {
+            int count = 0;
+            String sql = QueryCountStr();
+            SQLiteParameter[] parameters = new SQLiteParameter[1];
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, id);
+
+            count = UserDb.Instance.ExecuteScalarToInt(sql, parameters);
+            return count > 0? true: false;
+        }
+
+        /// <summary>
+        /// True only when exactly one row was deleted; an unknown ID gives false.
+        /// </summary>
+        public bool Delete(string id) {
+            String sql = this.DeleteStr();
+            SQLiteParameter[] parameters = new SQLiteParameter[1];
+            int count = 0;
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, id);
+            count = UserDb.Instance.ExecuteNonQuery(sql, parameters);
+            if(count == 1) {
+                return true;
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// Upsert keyed on ID and type. If the ID is stored under another type, this goes to
+        /// Insert, which the UNIQUE ID column rejects, so the call returns false.
+        /// </summary>
+        public Boolean Add(string id, UserType type, string pin) {
+            User r = new User();
+            r.id = id;
+            r.pin = pin;
+            r.type = type;
+            // The result is discarded; the check is repeated on the next line.
+            this.IsExist(r.id, r.type);
+
+            if(this.IsExist(r.id, r.type)) {
+                return this.Update(r);
+            } else {
+                return this.Insert(r);
+            }
+        }
+
+        /// <summary>
+        /// Returns null both when no row matches and when several do; only the second case is
+        /// logged.
+        /// </summary>
+        public User Get(string id) {
+            User[] ur_arr = this.GetUser(id);
+
+            if(ur_arr.Length == 1) {
+                return ur_arr[0];
+            } else if(ur_arr.Length > 1) {
+                FenbeRia.Logger.Instance.Error("more than one record with one id: " + id);
+                return null;
+            } else {
+                return null;
+            }
+        }
+    }
+};

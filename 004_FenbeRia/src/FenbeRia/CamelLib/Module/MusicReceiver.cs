@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using FenbeRia.BackupManager;
+
+namespace FenbeRia.CamelLib.Module  {
+	class MusicReceiver : MediaReceiver {
+		public MusicReceiver(String dev, IReceiverCallback cb) : base(dev, cb) {
+			this.Type = "music";
+		}
+
+		/// <summary>
+		/// Builds Backup\&lt;dev&gt;\music. Returns an empty string when the directory cannot be
+		/// created.
+		/// </summary>
+		public override String GetSavedPath(String dev) {
+			String backupFolder = RalteroFolderManager.SubFolder["Backup"];
+			String savedFolder = backupFolder + "\\" + dev + "\\" + this.GetMediaType();
+			if (!Directory.Exists(savedFolder)) {
+				try {
+					Directory.CreateDirectory(savedFolder);
+				}
+				catch (Exception e) {
+					String reEx = e.Message;
+					Logger.Instance.Error(string.Format("Dir Create failed!! {0}", reEx));
+					return "";
+				}
+			}
+			return savedFolder;
+		}
+
+		public override String GetMediaType() {
+			return "music";
+		}
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.IO;
+using FenbeRia.BackupManager;
+
+namespace FenbeRia.CamelLib.Module {
+	class VideoReceiver : MediaReceiver {
+		public VideoReceiver(String dev, IReceiverCallback cb) : base(dev, cb) {
+			this.Type = "video";
+		}
+
+		/// <summary>
+		/// Same folder as MovieReceiver, Backup\&lt;dev&gt;\video. Returns an empty string on a
+		/// create failure.
+		/// </summary>
+		public override String GetSavedPath(String dev) {
+			String backupFolder = RalteroFolderManager.SubFolder["Backup"];
+			String savedFolder = backupFolder + "\\" + dev + "\\" + this.GetMediaType();
+			if (!Directory.Exists(savedFolder)) {
+				try {
+					Directory.CreateDirectory(savedFolder);
+				} catch (Exception e) {
+					String reEx = e.Message;
+					Logger.Instance.Error(string.Format("Dir Create failed!! {0}", reEx));
+					return "";
+				}
+			}
+			return savedFolder;
+		}
+
+		public override String GetMediaType() {
+			return "video";
+		}
+	}
+}

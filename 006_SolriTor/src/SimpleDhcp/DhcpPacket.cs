@@ -1,0 +1,225 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Runtime;
+
+namespace SolriTor.SimpleDhcp
+{
+    class DhcpPacket
+    {
+        public DhcpHeader header;
+        public byte[] magic;
+        public Dictionary<byte, DhcpOption> options;
+        /// <summary>
+        /// The fixed BOOTP/DHCP magic cookie that marks the start of the options area.
+        /// </summary>
+        public static byte[] MAGIC_COOKIE = { 99, 130, 83, 99 };
+
+        public DhcpPacket()
+        {
+            header = new DhcpHeader();
+            options = new Dictionary<byte, DhcpOption>();
+            magic = new byte[4];
+        }
+
+        public string HardwareAddress()
+        {
+            string s = "";
+            // Bounded by both hlen and the 16-byte field, so a bogus hlen cannot overrun; bytes
+            // print unpadded, so the key is only as unique as that format.
+            for (int i = 0; i < header.hlen && i < header.chaddr.Length; i++)
+            {
+                s += String.Format("{0:x}", header.chaddr[i]);
+            }
+            return s;
+        }
+
+        public byte[] RequestedIp()
+        {
+            // Option 50 is counted only when it is exactly 4 bytes; anything else reads as not
+            // requested.
+            if (true == options.ContainsKey(50))
+            {
+                if (null != options[50].value && 4 == options[50].value.Length)
+                {
+                    return options[50].value;
+                }
+            }
+            return null;
+        }
+
+        public byte[] ServerId()
+        {
+            if (true == options.ContainsKey(54))
+            {
+                if (null != options[54].value && 4 == options[54].value.Length)
+                {
+                    return options[54].value;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns 0 when option 53 is missing or empty, which no real DHCP message type uses.
+        /// </summary>
+        public byte MessageType()
+        {
+            if (true == options.ContainsKey(53))
+            {
+                if (null != options[53].value && 0 < options[53].value.Length)
+                {
+                    return options[53].value[0];
+                }
+            }
+            return 0;
+        }
+
+        public byte[] LeaseTime()
+        {
+            if (true == options.ContainsKey(51))
+            {
+                if (null != options[51].value && 4 == options[51].value.Length)
+                {
+                    return options[51].value;
+                }
+            }
+            return null;
+        }
+
+        private void AddOption(DhcpOption o)
+        {
+            if (null == options)
+            {
+                options = new Dictionary<byte, DhcpOption>();
+            }
+
+            // Dictionary.Add throws if that option code is already present, so each Add* may run
+            // only once per packet; a second AddDns replaces nothing and fails.
+            options.Add(o.code, o);
+        }
+
+        public void AddEndOption()
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 255;
+            AddOption(o);
+        }
+
+        public void AddMessageType(DhcpMessageType type)
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 53;
+            o.len = 1;
+            o.value = new byte[] { (byte)type };
+            AddOption(o);
+        }
+
+        /// <summary>
+        /// len is a byte cast, so arrays longer than 255 would have their length cut off.
+        /// </summary>
+        public void AddSubnetMask(byte[] ip)
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 1;
+            o.len = (byte)ip.Length;
+            o.value = ip;
+            AddOption(o);
+        }
+
+        public void AddDns(byte[] ip)
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 6;
+            o.len = (byte)ip.Length;
+            o.value = ip;
+            AddOption(o);
+        }
+
+        public void AddServerIdentifier(byte[] ip)
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 54;
+            o.len = (byte)ip.Length;
+            o.value = ip;
+            AddOption(o);
+        }
+
+        public void AddLeaseTime(byte[] octets)
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 51;
+            o.len = (byte)octets.Length;
+            o.value = octets;
+            AddOption(o);
+        }
+
+        public void AddRouter(byte[] octets)
+        {
+            DhcpOption o = new DhcpOption();
+            o.code = 3;
+            o.len = (byte)octets.Length;
+            o.value = octets;
+            AddOption(o);
+        }
+
+        /// <summary>
+        /// Any parse failure, including null input, comes back as null instead of an exception.
+        /// </summary>
+        public static DhcpPacket Parse(byte[] buf)
+        {
+            try
+            {
+                DhcpParser p = new DhcpParser(buf);
+                return p.Parse();
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public static byte[] Construct(DhcpPacket d)
+        {
+            try
+            {
+                DhcpConstructor cons = new DhcpConstructor(d);
+                return cons.Construct();
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        public override string ToString()
+        {
+            try
+            {
+                StringBuilder sb = new StringBuilder("Dhcp Packet:\r\n");
+                if (null != header)
+                {
+                    sb.Append(header.ToString());
+                }
+                sb.Append("DHCP magic\r\n");
+
+                if (null == options)
+                {
+                    return sb.ToString();
+                }
+
+                foreach (DhcpOption o in options.Values)
+                {
+                    sb.Append(o.ToString());
+                }
+                return sb.ToString();
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.Error("DhcpPacket ToString Error: " + e.Message);
+                return "";
+            }
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System;
+
+namespace SolriTor.SimpleDhcp
+{
+    class DhcpParser
+    {
+        private byte[] data;
+        private int idx;
+
+        public DhcpParser(byte[] d)
+        {
+            if (d == null)
+            { throw new NullReferenceException("input parmeter is null."); }
+            data = d;
+            idx = 0;
+        }
+
+        protected byte[] Forward(int count)
+        {
+            // A short read returns null, so the [0] in callers throws and Parse falls into its
+            // catch.
+            if ((idx + count) > data.Length)
+            {
+                return null;
+            }
+            byte[] ret = new byte[count];
+            Array.Copy(data, idx, ret, 0, count);
+            idx += count;
+            return ret;
+        }
+
+        protected DhcpHeader ParseHeader()
+        {
+            return new DhcpHeader
+            {
+                op = Forward(1)[0],
+                htype = Forward(1)[0],
+                hlen = Forward(1)[0],
+                hops = Forward(1)[0],
+                xid = Forward(4),
+                secs = Forward(2),
+                flags = Forward(2),
+                ciaddr = Forward(4),
+                yiaddr = Forward(4),
+                siaddr = Forward(4),
+                giaddr = Forward(4),
+                chaddr = Forward(16),
+                sname = Forward(64),
+                file = Forward(128),
+            };
+        }
+
+        protected bool IsEnd()
+        {
+            return idx >= data.Length;
+        }
+
+        protected Dictionary<byte, DhcpOption> ParseOptions()
+        {
+            // Only the first occurrence of each option code is kept; later duplicates are read
+            // past and dropped.
+            Dictionary<byte, DhcpOption> ret = new Dictionary<byte, DhcpOption>();
+            while (!IsEnd())
+            {
+                DhcpOption o = new DhcpOption();
+                o.code = Forward(1)[0];
+                if (0 == o.code)
+                {
+                    continue;
+                }
+
+                if (255 == o.code)
+                {
+                    break;
+                }
+
+                o.len = Forward(1)[0];
+                // A value that runs past the buffer end comes back as null; the option is still
+                // stored, with a null value.
+                o.value = Forward(o.len);
+                if (false == ret.ContainsKey(o.code))
+                {
+                    ret.Add(o.code, o);
+                }
+            }
+
+            return ret;
+        }
+
+        protected byte[] ParseMagic()
+        {
+            return Forward(4);
+        }
+
+        protected bool IsRightMagic(byte[] x)
+        {
+            if (null == x || x.Length != DhcpPacket.MAGIC_COOKIE.Length)
+            {
+                return false;
+            }
+
+            for (int i = 0; i < DhcpPacket.MAGIC_COOKIE.Length; i++)
+            {
+                if (x[i] != DhcpPacket.MAGIC_COOKIE[i])
+                {
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
+        public DhcpPacket Parse()
+        {
+            // Anything under 256 bytes is rejected up front: the 236-byte header plus the 4-byte
+            // cookie plus room for options.
+            if (data.Length < 256)
+            {
+                return null;
+            }
+
+            try
+            {
+                DhcpPacket packet = new DhcpPacket();
+                packet.header = ParseHeader();
+                packet.magic = ParseMagic();
+                if (false == IsRightMagic(packet.magic))
+                {
+                    return null;
+                }
+                packet.options = ParseOptions();
+                return packet;
+            }
+            catch (Exception e)
+            {
+                Console.Write("Parse dhcp packet error: " + e.Message);
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,122 @@
+using System;
+using System.Windows;
+
+namespace IcsOn {
+    /// <summary>
+    /// App.xaml 的交互逻辑
+    /// </summary>
+    public partial class App : Application {
+        private void Application_Startup(object sender, StartupEventArgs e) {
+            Logger.Instance.Info("ics switch start");
+            // Only an exact, case-sensitive "Off" as the first argument turns sharing off; any
+            // other argument, or none, turns it on.
+            if(e.Args.Length > 0 && e.Args[0].ToString().Equals("Off")) {
+                ICS_OFF();
+            } else {
+                ICS_ON();
+			}
+            Logger.Instance.Info("ics switch end");
+
+            Application.Current.Shutdown();
+		}
+
+        private void ICS_ON() {
+			try {
+				Logger.Instance.Info("run ics on");
+				NETCONLib.NetSharingManager netSharingManager = new NETCONLib.NetSharingManagerClass();
+
+				// 遍历所有连接
+				NETCONLib.INetSharingEveryConnectionCollection ser = netSharingManager.EnumEveryConnection;
+
+				// 本地连接及本地连接是否被共享标记
+				bool isProtectedSet = false, isInternetSet = false;
+
+				NETCONLib.INetConnectionProps device;
+				NETCONLib.INetSharingConfiguration isc;
+
+				// 遍历所有连接
+				foreach(NETCONLib.INetConnection nc in ser) {
+					// 获取属性
+					device = netSharingManager.get_NetConnectionProps(nc);
+					Logger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
+
+					// 获取共享配置文件
+					isc = netSharingManager.get_INetSharingConfigurationForINetConnection(nc);
+					// Both sides are set, so the loop stops here; when the last connection
+					// completes the pair, the loop simply ends.
+					if(isProtectedSet) {
+						if(isInternetSet) {
+							Logger.Instance.Info("all done!");
+							return;
+						}
+					}
+
+					// If reading SharingEnabled or Status fails for one connection, that
+					// connection is skipped and the loop goes on.
+					try {
+						// 如果本共享连接未启用，且名字标识为 微软虚拟Wifi 且本地连接未被共享
+						if(!isc.SharingEnabled && device.DeviceName == "Microsoft Hosted Network Virtual Adapter" && !isProtectedSet) {
+							try {
+								isc.EnableSharing(NETCONLib.tagSHARINGCONNECTIONTYPE.ICSSHARINGTYPE_PRIVATE);
+								isProtectedSet = true;
+								Logger.Instance.Info("private net card set success : " + device.Name + " " + device.DeviceName);
+							} catch(Exception ex) {
+								// The flag stays false, so a later adapter with the same device
+								// name can still be tried.
+								Logger.Instance.Error("private net card set failed reason : " + ex.Message);
+							}
+						}
+
+						// 如果本共享连接未启用，且本地连接未标记共享
+						else if(!isc.SharingEnabled && !isInternetSet && device.Status == NETCONLib.tagNETCON_STATUS.NCS_CONNECTED) {
+							try {
+								isc.EnableSharing(NETCONLib.tagSHARINGCONNECTIONTYPE.ICSSHARINGTYPE_PUBLIC);
+								isInternetSet = true;
+								Logger.Instance.Info("public net card set success : " + device.Name + " " + device.DeviceName);
+							} catch(Exception ex) {
+								Logger.Instance.Error("public net card set failed reason : " + ex.Message);
+							}
+						}
+						// 忽略该卡
+					} catch(Exception ex) {
+						Logger.Instance.Error("net card set failed reason : " + ex.Message);
+					}
+				}
+			} catch(Exception ex) {
+				Logger.Instance.Error("set failed reason : " + ex.Message);
+			}
+		}
+
+		private void ICS_OFF() {
+			try {
+				Logger.Instance.Info("run ics off");
+				NETCONLib.NetSharingManager netSharingManager = new NETCONLib.NetSharingManagerClass();
+
+				// 遍历所有连接
+				NETCONLib.INetSharingEveryConnectionCollection ser = netSharingManager.EnumEveryConnection;
+
+				NETCONLib.INetConnectionProps device;
+				NETCONLib.INetSharingConfiguration isc;
+				// 遍历所有连接
+				foreach(NETCONLib.INetConnection nc in ser) {
+					// 获取属性
+					device = netSharingManager.get_NetConnectionProps(nc);
+					Logger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
+
+					// 获取共享配置文件
+					isc = netSharingManager.get_INetSharingConfigurationForINetConnection(nc);
+					// Called on every connection, shared or not; a failure on one doesn't stop the
+					// rest.
+					try {
+						isc.DisableSharing();
+						Logger.Instance.Info("disable sharing net card success : " + device.Name);
+					} catch(Exception ex) {
+						Logger.Instance.Error("disable sharing net card failed， reason : " + ex.Message);
+					}
+				}
+			} catch(Exception ex) {
+				Logger.Instance.Error("disable failed reason : " + ex.Message);
+			}
+		}
+	}
+}

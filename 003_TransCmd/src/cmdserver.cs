@@ -8,9 +8,16 @@ using loggers;
 
 namespace TransCmd
 {
-    class CmdServer
+    public class CmdServer
     {
         private static CmdServer instance;
+
+        public delegate void CmdEvent(string msg);
+
+        /// <summary>
+        /// Raised on the worker thread with the received text of each command.
+        /// </summary>
+        public event CmdEvent OnCmdEvent;
 
         private CmdServer(int port)
         {
@@ -134,6 +141,7 @@ namespace TransCmd
                         // Handlers run on the worker thread, not the caller's thread, and a slow
                         // handler delays the next receive.
                         TransCmdManager.Instance.m_serverevent.OnCmdEvent(ea);
+                        OnCmdEvent?.Invoke(strbuffer);
 
                         loger.Instance.Debug(string.Format("cmd recv : {0}", strbuffer));
                     }
@@ -160,6 +168,11 @@ namespace TransCmd
             {
                 loger.Instance.Error(ex.Message);
             }
+        }
+
+        public void SendCmdToRemote(int port, TransCmdType type, string info)
+        {
+            TransCmdManager.Instance.SendCmdToRemote(port, type, info);
         }
 
         public void cmdsend(int remoteport, string strsendbuff)

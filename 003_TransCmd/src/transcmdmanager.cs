@@ -14,7 +14,14 @@ namespace TransCmd
         location,
         forceclose,
         sizechange,
-        topmost
+        topmost,
+
+        CMDTYPE_SET_LANGUAGE = changelang,
+        CMDTYPE_SET_POSITION = location,
+        CMDTYPE_EXIT = forceclose,
+        CMDTYPE_SET_VISIBLE = sizechange,
+        CMDTYPE_SET_TOPMOST = topmost,
+        Server = forceclose
     }
 
     public class TransCmdManager
@@ -27,6 +34,10 @@ namespace TransCmd
             CmdServer.CreateInstance(port);
         }
 
+        private TransCmdManager()
+        {
+        }
+
         public static TransCmdManager Instance
         {
             get
@@ -37,9 +48,9 @@ namespace TransCmd
                     {
                         if (instance == null)
                         {
-                            // Default port used when CreateInstance was not called first; the
-                            // constructor also creates the CmdServer singleton bound to that port.
-                            instance = new TransCmdManager(12345);
+                            // Without CreateInstance the manager uses the CmdServer singleton,
+                            // which binds the default port on first use.
+                            instance = new TransCmdManager();
                            
                         }
                     }

@@ -7,7 +7,7 @@ namespace IcsOn {
     /// </summary>
     public partial class App : Application {
         private void Application_Startup(object sender, StartupEventArgs e) {
-            Logger.Instance.Info("ics switch start");
+            loggers.loger.Instance.Info("ics switch start");
             // Only an exact, case-sensitive "Off" as the first argument turns sharing off; any
             // other argument, or none, turns it on.
             if(e.Args.Length > 0 && e.Args[0].ToString().Equals("Off")) {
@@ -15,14 +15,14 @@ namespace IcsOn {
             } else {
                 ICS_ON();
 			}
-            Logger.Instance.Info("ics switch end");
+            loggers.loger.Instance.Info("ics switch end");
 
             Application.Current.Shutdown();
 		}
 
         private void ICS_ON() {
 			try {
-				Logger.Instance.Info("run ics on");
+				loggers.loger.Instance.Info("run ics on");
 				NETCONLib.NetSharingManager netSharingManager = new NETCONLib.NetSharingManagerClass();
 
 				// 遍历所有连接
@@ -38,7 +38,7 @@ namespace IcsOn {
 				foreach(NETCONLib.INetConnection nc in ser) {
 					// 获取属性
 					device = netSharingManager.get_NetConnectionProps(nc);
-					Logger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
+					loggers.loger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
 
 					// 获取共享配置文件
 					isc = netSharingManager.get_INetSharingConfigurationForINetConnection(nc);
@@ -46,7 +46,7 @@ namespace IcsOn {
 					// completes the pair, the loop simply ends.
 					if(isProtectedSet) {
 						if(isInternetSet) {
-							Logger.Instance.Info("all done!");
+							loggers.loger.Instance.Info("all done!");
 							return;
 						}
 					}
@@ -59,11 +59,11 @@ namespace IcsOn {
 							try {
 								isc.EnableSharing(NETCONLib.tagSHARINGCONNECTIONTYPE.ICSSHARINGTYPE_PRIVATE);
 								isProtectedSet = true;
-								Logger.Instance.Info("private net card set success : " + device.Name + " " + device.DeviceName);
+								loggers.loger.Instance.Info("private net card set success : " + device.Name + " " + device.DeviceName);
 							} catch(Exception ex) {
 								// The flag stays false, so a later adapter with the same device
 								// name can still be tried.
-								Logger.Instance.Error("private net card set failed reason : " + ex.Message);
+								loggers.loger.Instance.Error("private net card set failed reason : " + ex.Message);
 							}
 						}
 
@@ -72,24 +72,24 @@ namespace IcsOn {
 							try {
 								isc.EnableSharing(NETCONLib.tagSHARINGCONNECTIONTYPE.ICSSHARINGTYPE_PUBLIC);
 								isInternetSet = true;
-								Logger.Instance.Info("public net card set success : " + device.Name + " " + device.DeviceName);
+								loggers.loger.Instance.Info("public net card set success : " + device.Name + " " + device.DeviceName);
 							} catch(Exception ex) {
-								Logger.Instance.Error("public net card set failed reason : " + ex.Message);
+								loggers.loger.Instance.Error("public net card set failed reason : " + ex.Message);
 							}
 						}
 						// 忽略该卡
 					} catch(Exception ex) {
-						Logger.Instance.Error("net card set failed reason : " + ex.Message);
+						loggers.loger.Instance.Error("net card set failed reason : " + ex.Message);
 					}
 				}
 			} catch(Exception ex) {
-				Logger.Instance.Error("set failed reason : " + ex.Message);
+				loggers.loger.Instance.Error("set failed reason : " + ex.Message);
 			}
 		}
 
 		private void ICS_OFF() {
 			try {
-				Logger.Instance.Info("run ics off");
+				loggers.loger.Instance.Info("run ics off");
 				NETCONLib.NetSharingManager netSharingManager = new NETCONLib.NetSharingManagerClass();
 
 				// 遍历所有连接
@@ -101,7 +101,7 @@ namespace IcsOn {
 				foreach(NETCONLib.INetConnection nc in ser) {
 					// 获取属性
 					device = netSharingManager.get_NetConnectionProps(nc);
-					Logger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
+					loggers.loger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
 
 					// 获取共享配置文件
 					isc = netSharingManager.get_INetSharingConfigurationForINetConnection(nc);
@@ -109,13 +109,13 @@ namespace IcsOn {
 					// rest.
 					try {
 						isc.DisableSharing();
-						Logger.Instance.Info("disable sharing net card success : " + device.Name);
+						loggers.loger.Instance.Info("disable sharing net card success : " + device.Name);
 					} catch(Exception ex) {
-						Logger.Instance.Error("disable sharing net card failed， reason : " + ex.Message);
+						loggers.loger.Instance.Error("disable sharing net card failed， reason : " + ex.Message);
 					}
 				}
 			} catch(Exception ex) {
-				Logger.Instance.Error("disable failed reason : " + ex.Message);
+				loggers.loger.Instance.Error("disable failed reason : " + ex.Message);
 			}
 		}
 	}

@@ -2,26 +2,26 @@ using System.Diagnostics;
 using System;
 using System.IO;
 
-namespace IcsOn {
+namespace loggers {
 	/// <summary>
 	/// Process-wide logger. Each message reopens the file in append mode, so the file is not held
 	/// open between writes.
 	/// </summary>
-	internal class Logger {
+	public class loger {
 		private static string m_newlogstart = "    ------------    New Log Start    ------------    ";
 
 		private static readonly object m_singltonHelper = new object();
-		private static Logger instance = null;
+		private static loger instance = null;
 		
 		public static void CreateInstance() {
-			instance = new Logger();
+			instance = new loger();
 		}
-		public static Logger Instance {
+		public static loger Instance {
 			get {
 				if(null == instance) {
 					lock(m_singltonHelper) {
 						if(null == instance) {
-							instance = new Logger();
+							instance = new loger();
 						}
 					}
 				}
@@ -45,7 +45,7 @@ namespace IcsOn {
 		public string m_logpath { get; private set; }
 		private StreamWriter m_StreamWriter;
 
-		private Logger() {
+		private loger() {
 			// Trimming the trailing separator avoids a doubled backslash before the subfolders.
 			m_standpath = string.Format(@"{0}\PelvaDor\Raltero\Logs\", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).TrimEnd('\\'));
 
@@ -55,7 +55,7 @@ namespace IcsOn {
 
 			int iBufferSize = 1024;
 
-			m_logpath = string.Format(@"{0}\IcsOn.log", m_standpath.TrimEnd('\\'));
+			m_logpath = string.Format(@"{0}\{1}.log", m_standpath.TrimEnd('\\'), Path.GetFileNameWithoutExtension(AppDomain.CurrentDomain.FriendlyName));
 			try {
 				try {
 					// Creating the file first is best-effort; opening a StreamWriter with append
@@ -103,10 +103,10 @@ namespace IcsOn {
 
 		/// <summary>
 		/// For example, "C:\src\App.xaml.cs" becomes "App.xaml.cs". A name without a separator is
-		/// returned whole.
+		/// returned whole, and a missing name (no debug symbols) gives "".
 		/// </summary>
 		private string TrimFileName(string filename) {
-			string str = filename.Replace("\\", "/");
+			string str = (filename ?? "").Replace("\\", "/");
 			int index = str.TrimEnd('/').LastIndexOf('/');
 			return str.Substring(index + 1);
 		}
@@ -141,7 +141,7 @@ namespace IcsOn {
 		public void Alert(string msg) {
 			try {
 				// Frame 1 is the method that called the logger. Without debug symbols, GetFileName
-				// returns null, TrimFileName throws, and the catch drops the message.
+				// returns null and the file name is left empty.
 				StackFrame sf = new StackFrame(1, true);
 				msg = string.Format("[file: {0}] | [func: {1}] | [line: {2}] | [col: {3}] | {4}", TrimFileName(sf.GetFileName()),
 						sf.GetMethod().Name,

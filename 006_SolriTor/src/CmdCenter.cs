@@ -139,11 +139,11 @@ namespace SolriTor
             if (ret == true)
             {
                 result.Add(CmdCenter.RESULT_KEY, CmdCenter.RESULT_OK);
-                result.Add(CmdCenter.MAC_KEY, ServiceUtil.hostNetworkInfo.Mac);
-                result.Add(CmdCenter.INTERFACE_NAME_KEY, ServiceUtil.hostNetworkInfo.Name);
+                result.Add(CmdCenter.MAC_KEY, ServiceUtil.HostedInfo.Mac);
+                result.Add(CmdCenter.INTERFACE_NAME_KEY, ServiceUtil.HostedInfo.Name);
                 result.Add(CmdCenter.MSG_KEY, "start hosted network ok");
-                result.Add(CmdCenter.IS_WFD_KEY, ServiceUtil.hostNetworkInfo.IsWifiDirectAp);
-                loggers.loger.Instance.Error("start hotspot success, IsWifiDirectAp-co:" + ServiceUtil.hostNetworkInfo.IsWifiDirectAp);
+                result.Add(CmdCenter.IS_WFD_KEY, ServiceUtil.HostedInfo.IsWifiDirectAp);
+                loggers.loger.Instance.Error("start hotspot success, IsWifiDirectAp-co:" + ServiceUtil.HostedInfo.IsWifiDirectAp);
             }
             else
             {

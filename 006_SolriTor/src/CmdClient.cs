@@ -40,6 +40,14 @@ namespace SolriTor
         public const int ICS_FAILED_NO_INTERNET = -2;
         public const int ICS_FAILED_NO_HOTSPOT = -3;
 
+        // States that IcsController keeps and QueryIcsStatus reports.
+        public const int ICS_OPENED = ICS_OPEN;
+        public const int ICS_CLOSED = ICS_CLOSE;
+        public const int ICS_OPEN_FAILED = ICS_FAILED_COMMON;
+        public const int ICS_NO_INTERNET = ICS_FAILED_NO_PUBLIC;
+        public const int ICS_NOT_SHARING = 9;
+        public const int ICS_OCCUPIED = 10;
+
         TcpClient client;
         IPEndPoint point;
 
@@ -273,9 +281,14 @@ namespace SolriTor
                 nstream.Flush();
 
                 bytes = new byte[CmdServer.PKT_LEN];
-                // A single Read may return fewer than PKT_LEN bytes. The rest of the buffer stays
-                // zero, and the count returned is not checked.
-                int read = nstream.Read(bytes, 0, CmdServer.PKT_LEN);
+                // The block may come in several reads; a short one would leave its rest to be
+                // taken for the next reply.
+                int read = 0;
+                int n;
+                while (read < CmdServer.PKT_LEN && (n = nstream.Read(bytes, read, CmdServer.PKT_LEN - read)) > 0)
+                {
+                    read += n;
+                }
 
                 var ret = CmdServer.BytesToJObject(bytes, out result);
                 if (ret == true)

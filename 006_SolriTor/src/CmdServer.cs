@@ -60,8 +60,8 @@ namespace SolriTor
         public void Start()
         {
             Logger.Instance.Info("CmdServer.Start()");
-            string s = Process.GetCurrentProcess().MainModule.FileName;
-            int index = s.LastIndexOf("\\");
+            string s = (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(CmdServer).Assembly).Location;
+            int index = s.LastIndexOf(Path.DirectorySeparatorChar);
             string dirPath = s.Substring(0, index);
             Directory.SetCurrentDirectory(dirPath);
             Logger.Instance.Info(Directory.GetCurrentDirectory());
@@ -427,7 +427,14 @@ namespace SolriTor
                 {
                     ServiceUtil.OpenDHCPPortsXP();
                 }
-                ServiceUtil.EnableShutdownPower();
+                try
+                {
+                    ServiceUtil.EnableShutdownPower();
+                }
+                catch (Exception e)
+                {
+                    Logger.Instance.Error(e.Message + e.StackTrace);
+                }
                 while (isRunning)
                 {
                     try

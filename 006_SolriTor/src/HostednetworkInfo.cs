@@ -118,6 +118,8 @@ namespace SolriTor
                 }
             }
 
+        public bool IsWifiDirectAp { get; set; }
+
         /// <summary>
         /// Clears only the name, shared connection, adapter name and hardware address; IpAddr and
         /// both id fields keep their values across a reset.

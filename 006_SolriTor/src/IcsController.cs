@@ -968,10 +968,8 @@ namespace SolriTor
                                 continue;
                             }
 
-                            // The client is gone, so a close is queued and the loop exits. The
-                            // close is still dequeued only by a worker that has stopped, so it
-                            // does not run here.
-                            CloseIcs();
+                            // The client is gone, so sharing is closed here and the loop exits.
+                            CloseIcsSync();
                             Logger.Instance.Error("client abnormal exit");
                             break;
                         }                        

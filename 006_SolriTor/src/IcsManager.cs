@@ -94,10 +94,9 @@ namespace SolriTor
         {
             foreach (NetworkInterface ni in nwInterfaces)
             {
-                // ni.Id is assumed to be a GUID string, and a format error would escape to the
-                // caller. On no match, null is returned and the adapter is kept with a null
-                // nwInterface.
-                Guid id = new Guid(ni.Id);
+                // An id that is no GUID string (as off Windows) matches nothing. On no match, null
+                // is returned and the adapter is kept with a null nwInterface.
+                Guid id = GuidWrapper.Parse(ni.Id);
                 if (tGuid.Equals(id))
                 {
                     return ni;

@@ -23,7 +23,7 @@ namespace SolriTor
         /// Starts as the running executable's full path; the constructor replaces it with the log
         /// file path.
         /// </summary>
-        private string path = Process.GetCurrentProcess().MainModule.FileName;
+        private string path = (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Logger).Assembly).Location;
 
         /// <summary>
         /// Created eagerly when the type is first touched, so the log file is opened and the header
@@ -47,8 +47,8 @@ namespace SolriTor
             // so they combine as a bit mask.
             level = LogLevel.Error | LogLevel.Warn | LogLevel.Info | LogLevel.Debug;
             string foldername = path;
-            // Cuts the path at the last backslash, e.g. C:\App\SolriTor.exe gives C:\App.
-            int i = foldername.LastIndexOf("\\");
+            // Cuts the path at the last directory separator, e.g. C:\App\SolriTor.exe gives C:\App.
+            int i = foldername.LastIndexOf(Path.DirectorySeparatorChar);
             foldername = foldername.Substring(0, i);
 
             if (!Directory.Exists(foldername))

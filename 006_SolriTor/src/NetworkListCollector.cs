@@ -24,7 +24,7 @@ namespace SolriTor
                 {
                     try
                     {
-                        _instance = new SolriTor.NetworkListCollector();
+                        _instance = new global::SolriTor.NetworkListCollector();
                     }
                     catch (Exception e)
                     {

@@ -79,6 +79,15 @@ namespace SolriTor
         public delegate int CloseICSDelegate([In, MarshalAs(UnmanagedType.LPWStr)] string publicNet, [In, MarshalAs(UnmanagedType.LPWStr)]string privateNet);
         public static CloseICSDelegate CloseICSNative;
 
+        /// <summary>
+        /// Return codes of OpenICSNative that report sharing as on.
+        /// </summary>
+        public enum IcsState
+        {
+            SHARING_SET_ON = 0,
+            SHARING_IS_ON = 1
+        }
+
         public delegate int EnableIcsWithAssistDelegate([In, MarshalAs(UnmanagedType.Bool)] bool bPrivate);
 
     }

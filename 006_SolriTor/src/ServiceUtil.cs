@@ -311,7 +311,7 @@ namespace SolriTor
 
         private static object lockIcs = new object();
         /// <summary>
-        /// Always returns false, whatever the outcome. It clears the adapter name, MAC and public
+        /// Returns true once the hotspot is torn down. It clears the adapter name, MAC and public
         /// network but keeps hot_spot_id.
         /// </summary>
         public static bool StopHostednetwork()
@@ -332,6 +332,7 @@ namespace SolriTor
                 HostedInfo.Name = "";
                 HostedInfo.Mac = "";
                 HostedInfo.PubNet = "";
+                suc = true;
             }
 
             return suc;
@@ -943,10 +944,9 @@ namespace SolriTor
                         deviceID = (string)objMO["DeviceID"];
 
                         RegistryKey key = null;
-                        // The driver class subkey is the device index prefixed with "00". Example:
-                        // DeviceID "7" becomes subkey "007", so only one-digit indexes form the
-                        // usual four-digit name.
-                        bool ret = OpenRegistryKeyForManagerNic("00" + deviceID, out key);
+                        // The driver class subkey is the device index padded to four digits. Example:
+                        // DeviceID "7" becomes subkey "0007".
+                        bool ret = OpenRegistryKeyForManagerNic(deviceID.PadLeft(4, '0'), out key);
                         if (ret == false)
                         {
                             Logger.Instance.Debug("OpenRegistryKeyForManagerNic failed or not exsist");

@@ -105,6 +105,21 @@ namespace NETCONLib
             get { return get_INetSharingConfigurationForINetConnection(pNetConnection); }
         }
 
+        // The interface id itself where it is a GUID (Windows), else a GUID made from it; the
+        // NETWORKLIST and NativeWifi stand-ins name adapters the same way.
+        internal static Guid AdapterGuid(string interfaceId)
+        {
+            Guid id;
+            if (!System.Guid.TryParse(interfaceId, out id))
+            {
+                using (MD5 md5 = MD5.Create())
+                {
+                    id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(interfaceId)));
+                }
+            }
+            return id;
+        }
+
         private class Connections : List<INetConnection>, INetSharingEveryConnectionCollection
         {
         }
@@ -127,18 +142,7 @@ namespace NETCONLib
             // it stays the same for one interface.
             public string Guid
             {
-                get
-                {
-                    Guid id;
-                    if (!System.Guid.TryParse(Interface.Id, out id))
-                    {
-                        using (MD5 md5 = MD5.Create())
-                        {
-                            id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(Interface.Id)));
-                        }
-                    }
-                    return id.ToString("B").ToUpperInvariant();
-                }
+                get { return AdapterGuid(Interface.Id).ToString("B").ToUpperInvariant(); }
             }
 
             public string Name

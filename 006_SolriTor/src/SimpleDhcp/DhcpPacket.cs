@@ -26,11 +26,11 @@ namespace SolriTor.SimpleDhcp
         public string HardwareAddress()
         {
             string s = "";
-            // Bounded by both hlen and the 16-byte field, so a bogus hlen cannot overrun; bytes
-            // print unpadded, so the key is only as unique as that format.
+            // Bounded by both hlen and the 16-byte field, so a bogus hlen cannot overrun; each
+            // byte prints as two hex digits, so different addresses give different keys.
             for (int i = 0; i < header.hlen && i < header.chaddr.Length; i++)
             {
-                s += String.Format("{0:x}", header.chaddr[i]);
+                s += String.Format("{0:x2}", header.chaddr[i]);
             }
             return s;
         }

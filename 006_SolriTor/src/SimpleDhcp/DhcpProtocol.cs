@@ -286,7 +286,7 @@ namespace SolriTor.SimpleDhcp
         {
             dest.htype = src.htype;
             dest.hlen = src.hlen;
-            dest.op = (byte)DhcpOperation.BOOTREPLY;
+            dest.op = (byte)BootOpType.REPLY;
             dest.xid = src.xid;
             dest.yiaddr = yiaddr;
             dest.chaddr = src.chaddr;
@@ -405,7 +405,7 @@ namespace SolriTor.SimpleDhcp
                 return null;
             }
 
-            if (packet.header.op != (byte)DhcpOperation.BOOTREQUEST)
+            if (packet.header.op != (byte)BootOpType.REQUEST)
             {
                 Logger.Instance.Error("wrong request type");
                 return null;

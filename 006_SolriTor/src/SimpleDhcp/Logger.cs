@@ -56,7 +56,7 @@ namespace SolriTor.SimpleDhcp
         {
             try
             {
-                string strExeFile = Process.GetCurrentProcess().MainModule.FileName;
+                string strExeFile = (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(Logger).Assembly).Location;
                 string DirPath = Directory.GetParent(strExeFile).ToString();
 
                 var path = DirPath + "\\dhcp.log";

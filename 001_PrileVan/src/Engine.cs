@@ -200,7 +200,7 @@ namespace PrileVan
             states[StateID.WlanReady] = new StateWlanReady(this);
             states[StateID.AllStarting] = new StateAllStarting(this);
             states[StateID.AllStarted] = new StateAllStarted(this);
-            states[StateID.StateFailed] = new StateFailed(this);
+            states[StateID.Failed] = new StateFailed(this);
             states[StateID.PreStarting] = new StatePreStarting(this);
             // The sentinel maps to null, so every lookup of the current state must check for null
             // before use.
@@ -215,7 +215,7 @@ namespace PrileVan
             NetworkManager.Instance.UserProtocolMsgReceived += new UserProtocolMsgReceivedEventHandler(HandleUserProtocolMsgReceived);
             NetworkManager.Instance.FspMessageReceived += new FspMessageReceivedEventHandler(HandleFspMessageReceived);
             NetworkManager.Instance.FwdMessageReceived += new FwdMessageReceivedEventHandler(HandleFwdMessageReceived);
-            WlanManager.Instance.AcceptWlanInvite+=new AcceptWlanInviteEventHandler(HandleAcceptWlanInvite);
+            WlanManager.Instance.AcceptWlanInvite+=new WlanManager.AcceptWlanInviteEventHandler(HandleAcceptWlanInvite);
 
             // Chat message
             NetworkManager.Instance.ChatMessageReceived += new ChatMessageReceivedEventHandler(HandleChatMessageReceived);

@@ -375,10 +375,9 @@ namespace PrileVan
                 DmUserHandle senderUser = new DmUserHandle(jsonobj);
                 senderUser.Type = DmUserHandle.MEMBER_TYPE.CONNECTED;
                 Logger.Instance.Info("Login granted. username: " + senderUser.DecodedName + ", " + granted);
-                // On refusal, SendLoginResponseToClient already removes any pending entry for this
-                // IP, yet the packet is still added below.
                 SendLoginResponseToClient(packet, granted);
-                incomingRequests.Add(packet);
+                if (granted)
+                    incomingRequests.Add(packet);
             }
             catch (Exception ex)
             {

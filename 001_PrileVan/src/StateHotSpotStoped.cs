@@ -18,9 +18,9 @@ namespace PrileVan
             Context.Update("HotSpot stopped...");
         }
 
-        public override void PreExecute(TransCmd.UICmd cmd) { }
+        public override void PreExecute(UICmd cmd) { }
 
-        public override void PostExecute(TransCmd.UICmd cmd) { }
+        public override void PostExecute(UICmd cmd) { }
 
         public override void Exit(StateTransitionCause cause, object var = null)
         {

@@ -1,5 +1,6 @@
 using System.Windows.Threading;
 using FenbeRia;
+using ApiClient = FenbeRia.ApiClient;
 
 namespace PrileVan
 {

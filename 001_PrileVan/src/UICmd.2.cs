@@ -11,7 +11,7 @@ namespace PrileVan
     public class UICmdGroupResponse : UICmd
     {
         /// <summary>
-        /// The user and ack flag are stored, but the command runs SendDir, which ignores them.
+        /// The user and ack flag are stored for GroupResponse.
         /// </summary>
         public UICmdGroupResponse(object user, bool isAck) : base(UICmdType.GroupResponse)
         {
@@ -20,7 +20,7 @@ namespace PrileVan
             curParameters[UICmdParametersKey.GroupResponseIsAck] = isAck;
 
             Parameters = curParameters;
-            ExecutionDelegate = new UICmdExecutionDelegate(UICmdDelegates.SendDir); ;
+            ExecutionDelegate = new UICmdExecutionDelegate(UICmdDelegates.GroupResponse); ;
         }
     }
 

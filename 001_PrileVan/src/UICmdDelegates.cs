@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FenbeRia;
+using ApiClient = FenbeRia.ApiClient;
 
 namespace PrileVan
 {

@@ -18,6 +18,8 @@ using NETCONLib;
 
 using TransCmd;
 
+using FenbeRia;
+
 namespace AltaZa
 {
     /// <summary>
@@ -348,9 +350,8 @@ namespace AltaZa
                 }));
         }
         /// <summary>
-        /// The UI is always switched to the "on" state (sp_switch_off shown), even when
-        /// IcsOpenDoWork logged an exception and sharing was not enabled, because DoWork catches
-        /// every error itself.
+        /// The UI is switched to the "on" state (sp_switch_off shown), or back to "off" when
+        /// IcsOpenDoWork failed and sharing was not enabled.
         /// </summary>
         void IcsOpenDone(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -360,7 +361,7 @@ namespace AltaZa
                     bd_waiting.Visibility = Visibility.Collapsed;
                     sp_switch_waiting.Visibility = Visibility.Collapsed;
                     btn_ball.Visibility = Visibility.Visible;
-                    sp_switch_off.Visibility = Visibility.Visible;
+                    (e.Error == null ? sp_switch_off : sp_switch_on).Visibility = Visibility.Visible;
                 }));
         }
         //detect
@@ -415,6 +416,7 @@ namespace AltaZa
             catch (Exception ex)
             {
                 loggers.loger.Instance.Error(ex.Message);
+                throw;
             }
         }
 

@@ -2,15 +2,10 @@ using System;
 using System.Linq;
 using System.Net;
 using System.ComponentModel;
-using HttpServer.MVC;
-using HttpServer.MVC.Rendering;
-using HttpServer.MVC.Controllers;
 using HttpServer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using HttpServer.MVC.Rendering.Haml;
 using HttpServer.HttpModules;
-using HttpServer.Sample.Controllers;
 
 
 
@@ -41,8 +36,6 @@ namespace FenbeRia
         private readonly BackgroundWorker httpDownloadWorker = new BackgroundWorker();
         
         private HttpServer.HttpServer server;
-        private TemplateManager mgr;
-        private ControllerModule mod;
         private FileModule fh;
         private HttpCamelModule ch;
         
@@ -69,8 +62,6 @@ namespace FenbeRia
         private void HttpDownloadWorkerDoWork(object sender, DoWorkEventArgs e)
         {   
         	
-        	mgr = new TemplateManager();
-			mgr.Add("haml", new HamlGenerator());
 	
 			// Handling HTTP requests
 			server = new HttpServer.HttpServer();
@@ -78,10 +69,6 @@ namespace FenbeRia
 
 
 			
-			// Add MVC support
-			mod = new ControllerModule();
-			mod.Add(new UserController(mgr));
-			server.Add(mod);
 			
 			
 			fh = new HttpFileModule("/","Raltero-Download/web");
@@ -90,6 +77,7 @@ namespace FenbeRia
         	
         	
         	
+        	Camel.CreateCamel();
         	ch = new HttpCamelModule();
         	server.Add(ch);
         	

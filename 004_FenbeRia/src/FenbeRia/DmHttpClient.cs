@@ -209,6 +209,10 @@ namespace FenbeRia
                             {
                                 break;
                             }
+                            if (readBytes <= 0)
+                            {
+                                throw new EndOfStreamException("connection closed before the whole file");
+                            }
                         }
 
                         if (cancel)
@@ -313,6 +317,7 @@ namespace FenbeRia
 
                 // 删除任务记录
                 DmTransferManager.Instance.DeleteTask(transfer, true);
+                transfer.TransferEnd(transfer);
             }
             else
             {
@@ -792,14 +797,14 @@ namespace FenbeRia
         private static bool IsInsideFolder(string folder, string relativePath)
         {
             string baseFull = Path.GetFullPath(folder + "\\");
-            if (!baseFull.EndsWith("\\"))
+            if (!baseFull.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                baseFull += "\\";
+                baseFull += Path.DirectorySeparatorChar;
             }
             string full = Path.GetFullPath(folder + "\\" + relativePath);
-            if (!full.EndsWith("\\"))
+            if (!full.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                full += "\\";
+                full += Path.DirectorySeparatorChar;
             }
             return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
         }

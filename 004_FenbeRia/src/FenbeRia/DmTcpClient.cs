@@ -380,7 +380,7 @@ namespace FenbeRia
                 string localUserJson = localUser.ConvertToJsonString(false);
                 byte[] json = System.Text.Encoding.UTF8.GetBytes(localUserJson);
                 DmPacketHeader header = new DmPacketHeader();
-                header.CmdType = (int)TcpCommandType.TCP_CMD_LOGIN_REQUEST;
+                header.CmdType = (int)DmTcpCmdType.TCP_CMD_LOGIN_REQUEST;
                 header.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                 header.DataLen = json.Length;
                 header.IpAddr = Utilities.IPGen(ServerIp);

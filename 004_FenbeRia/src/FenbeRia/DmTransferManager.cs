@@ -87,7 +87,7 @@ namespace FenbeRia
                         {
                             // Only unfinished receives lower TotalTransferNum. Successful ones
                             // were already accounted for when TaskEnd ran.
-                            OnRunningTaskCountChanged(-1);
+                            OnRunningTaskCountChanged?.Invoke(-1);
                             TotalTransferNum--;
                         }
                         // Deleting a running receive frees the device slot, so the next waiting
@@ -102,7 +102,7 @@ namespace FenbeRia
                         item.Status = TransferStatus.Delete;
                         if (item.Tag == 0)
                         {
-                            OnRunningTaskCountChanged(-1);
+                            OnRunningTaskCountChanged?.Invoke(-1);
                         }
                     }
                 }
@@ -111,7 +111,7 @@ namespace FenbeRia
                     StopDownloadTask(item);
                     if (item.Tag == 0)
                     {
-                        OnRunningTaskCountChanged(-1);
+                        OnRunningTaskCountChanged?.Invoke(-1);
                     }
                 }
             }
@@ -202,7 +202,7 @@ namespace FenbeRia
                 SQLiteDBHelper.Instance.CreatHistoryTable();
 
                 // Zero signals a reset of the running count rather than a delta.
-                OnRunningTaskCountChanged(0);
+                OnRunningTaskCountChanged?.Invoke(0);
                 NotifyPropertyChanged("DelAllRecordComplete");
             }
         }
@@ -350,7 +350,7 @@ namespace FenbeRia
                     // total.
                     if (item.Tag == 0)
                     {
-                        OnRunningTaskCountChanged(1);
+                        OnRunningTaskCountChanged?.Invoke(1);
                     }
 
                     // Internet downloads start at once, outside the one-per-device schedule. Other
@@ -586,11 +586,9 @@ namespace FenbeRia
 
                         BackgroundWorker worker = null;
 
-                        // This returns from the whole method, so running entries after the first
-                        // one without a registered worker are neither examined nor paused.
                         if (!workers.TryGetValue(item.Id, out worker))
                         {
-                            return;
+                            continue;
                         }
 
                         if (worker.IsBusy)
@@ -705,7 +703,7 @@ namespace FenbeRia
                     history.Status = TransferStatus.Wait;
                     if (history.Tag == 0)
                     {
-                        OnRunningTaskCountChanged(1);
+                        OnRunningTaskCountChanged?.Invoke(1);
                     }
                 }
                 else

@@ -1,7 +1,4 @@
 using HttpServer;
-using HttpServer.MVC.Rendering;
-using HttpServer.MVC.Rendering.Haml;
-using HttpServer.Sample.Controllers;
 using Newtonsoft.Json.Linq;
 using System;
 using System.ComponentModel;
@@ -11,7 +8,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
 using HttpServer.HttpModules;
-using HttpServer.MVC;
 
 namespace FenbeRia
 {
@@ -24,8 +20,6 @@ namespace FenbeRia
         private readonly BackgroundWorker httpDownloadWorker = new BackgroundWorker();
         //Http Stuff
         HttpServer.HttpServer httpServer;
-        TemplateManager mgr;
-        ControllerModule mod;
         FileModule fh;
 
         //singleton instance of the class
@@ -52,12 +46,7 @@ namespace FenbeRia
 
         private void HttpDownloadWorkerDoWork(object sender, DoWorkEventArgs e)
         {
-            mgr = new TemplateManager();
-            mgr.Add("haml", new HamlGenerator());
             httpServer = new HttpServer.HttpServer();
-            mod = new ControllerModule();
-            mod.Add(new UserController(mgr));
-            httpServer.Add(mod);
             fh = new HttpFileModule("/", "");
             fh.AddDefaultMimeTypes();
             httpServer.Add(fh);

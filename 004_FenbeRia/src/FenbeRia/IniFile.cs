@@ -714,5 +714,18 @@ namespace FenbeRia
             this.WriteValue("Info", "AutoStartICS", name);
         }
 
+        /// <summary>
+        /// The device names of the adapters registered as ICS targets, as one ';'-separated string.
+        /// </summary>
+        public string GetVirtualHost()
+        {
+            return this.GetString("Info", "VirtualHost", "");
+        }
+
+        public void AddVirtualHost(string deviceName)
+        {
+            this.WriteValue("Info", "VirtualHost", this.GetVirtualHost() + deviceName + ";");
+        }
+
     }
 }

@@ -82,7 +82,7 @@ namespace FenbeRia
                 // These calls go through Flush, which locks on this; the constructor has not
                 // returned, so no other thread can hold that lock yet.
                 Info("OS: " + Environment.OSVersion.ToString());
-                Info("Arch: " + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE").ToString());
+                Info("Arch: " + Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE")?.ToString());
                 Info("Version: " + VersionUtil.DevVerName);
             }
             catch (Exception ex)

@@ -61,6 +61,14 @@ namespace FenbeRia
         static char[] encodes = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+-".ToCharArray();
         static byte[] decodes = new byte[128];
 
+        static NetworkManager()
+        {
+            for (int i = 0; i < encodes.Length; i++)
+            {
+                decodes[encodes[i]] = (byte)i;
+            }
+        }
+
         #endregion
 
 
@@ -972,10 +980,11 @@ namespace FenbeRia
             this.icsSwitch = false;
         }
 
-        public void StopHotspotSync()
+        public int StopHotspotSync()
         {
-            VirtualWifi.StopHostednetwork();
+            int result = VirtualWifi.StopHostednetwork();
             this.icsSwitch = false;
+            return result;
         }
 
 		public bool StartMonitor()
@@ -1099,7 +1108,7 @@ namespace FenbeRia
             Logger.Instance.Info(string.Format("join wlan group [{0}:{1}]", hostIp.ToString(), port));
             if (port <= 0) port = TCP_PORT;
             this.TcpServerIp = hostIp;
-            this.tcpClient = new DmTcpClient(hostIp, TCP_PORT);
+            this.tcpClient = new DmTcpClient(hostIp, port);
             this.tcpClient.CommandReceived += this.CommandReceived;
             this.tcpClient.ConnectToServer();
         }
@@ -1529,7 +1538,7 @@ namespace FenbeRia
                 node.Add("nick_name", target.DecodedName);
                 node.Add("lKey", Utilities.CurrentTimeMillis().ToString());
                 string cat = (string)node["category"];
-                string path = Utils.RalteroSecureManager.AESDecrypt((string)node["path"]);
+                string path = (string)node["path"];
 
                 if (cat == DmTransferConsts.LocalFileCategoryFolder)
                 {

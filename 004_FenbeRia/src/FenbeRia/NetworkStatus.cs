@@ -3,7 +3,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
-using ManagedWifi;
+using NativeWifi;
 
 namespace FenbeRia
 {

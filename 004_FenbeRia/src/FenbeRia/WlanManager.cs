@@ -92,7 +92,7 @@ namespace FenbeRia
                 Socket soc = listenClient.Client;
                 int SIO_UDP_CONNRESET = -1744830452;
                 byte[] inpOption = new byte[4] { 0, 0, 0, 0 };
-                soc.IOControl(SIO_UDP_CONNRESET, inpOption, null);
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) soc.IOControl(SIO_UDP_CONNRESET, inpOption, null);
 
                 listenClient.EnableBroadcast = true;
 

@@ -56,6 +56,7 @@ namespace FenbeRia.BackupManager
             }
             path += "\\backup.db3";
             connectionString = "Data Source=" + path;
+            CreatBackupHistoryTable();
         }
 
         public void CreatBackupHistoryTable()
@@ -67,7 +68,10 @@ namespace FenbeRia.BackupManager
             }
             else
             {
-                needCreateTable = !SQLiteDBHelper.Instance.isTableExist("history");
+                using (SQLiteDataReader reader = ExecuteReader("select name from sqlite_master where type='table' and name=@name", new SQLiteParameter[] { new SQLiteParameter("@name", "history") }))
+                {
+                    needCreateTable = !reader.Read();
+                }
             }
 
             if (needCreateTable)//数据库文件不存在，不管存不存在表，都创建一遍

@@ -14,5 +14,18 @@ namespace FenbeRia.CamelLib
         public DravoTix.AuthEventHandleDelegate onAuthEventHandler { get; set; }
 
         public IAuth certifyCenter = AuthServiceProvider.Create(Utilities.GetImei());
+
+        // the server-side pairing events (NEED_PIN, SUCCESSED, FAILED, LOCKED, ...) go to onAuthEventHandler;
+        // on NEED_PIN the app answers with certifyCenter.BindFrom(e.id, pin)
+        private BackupAuth()
+        {
+            certifyCenter.RegServerEventHandler((sender, e) =>
+            {
+                if (onAuthEventHandler != null)
+                {
+                    onAuthEventHandler(sender, e);
+                }
+            });
+        }
     }
 }

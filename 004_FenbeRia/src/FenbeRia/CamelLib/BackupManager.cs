@@ -28,7 +28,7 @@ namespace FenbeRia.CamelLib
             }
         }
 
-        public DravoTix.IAuth certifyCenter = AuthServiceProvider.Create(Utilities.GetImei());
+        public DravoTix.IAuth certifyCenter = BackupAuth.Instance.certifyCenter;
         ReceiverSession receivers = null;
         List<ICamelCallback> callback = new List<ICamelCallback>();
         private ICamelCallback[] getCallback()

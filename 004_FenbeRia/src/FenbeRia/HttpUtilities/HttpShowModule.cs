@@ -1,9 +1,6 @@
 using HttpServer;
-using HttpServer.Authentication;
 using HttpServer.HttpModules;
 using HttpServer.Sessions;
-using HttpServer.Tracing;
-using HttpServer.Tracing.ConsoleTracing;
 using System;
 using System.Collections.Generic;
 using System.Runtime.Remoting;
@@ -852,10 +849,10 @@ namespace FenbeRia.HttpUtilities
             {
                 try
                 {
-                    String root = Path.GetFullPath(String.IsNullOrEmpty(baseFolder) ? "\\" : baseFolder).TrimEnd('\\');
-                    String full = Path.GetFullPath(path).TrimEnd('\\');
+                    String root = Path.GetFullPath(String.IsNullOrEmpty(baseFolder) ? "\\" : baseFolder).TrimEnd(Path.DirectorySeparatorChar);
+                    String full = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar);
                     return full.Equals(root, StringComparison.OrdinalIgnoreCase)
-                        || full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase);
+                        || full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                 }
                 catch (Exception ex)
                 {

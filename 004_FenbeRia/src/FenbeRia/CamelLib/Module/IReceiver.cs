@@ -191,6 +191,21 @@ namespace FenbeRia.CamelLib.Module
 		public abstract String GetSavedPath(String dev);
 		public abstract String GetMediaType();
 
+		// the label from the WPF resources; where WPF is absent (Mono) there is none
+		private static String BackupLabel(String key)
+		{
+			try {
+				return FindResourceString(key);
+			} catch (FileNotFoundException) {
+				return null;
+			}
+		}
+
+		private static String FindResourceString(String key)
+		{
+			return System.Windows.Application.Current.TryFindResource(key) as String;
+		}
+
 		/// <summary>
 		/// Compares full paths, ignoring case, so a name containing ".." cannot write outside the
 		/// folder. The added trailing "\" stops "photo2" from matching "photo". An empty folder
@@ -198,7 +213,7 @@ namespace FenbeRia.CamelLib.Module
 		/// </summary>
 		private static bool IsInsideFolder(String folder, String path)
 		{
-			String baseFull = Path.GetFullPath(String.IsNullOrEmpty(folder) ? "\\" : folder).TrimEnd('\\') + "\\";
+			String baseFull = Path.GetFullPath((String.IsNullOrEmpty(folder) ? "\\" : folder).TrimEnd('\\') + "\\");
 			String full = Path.GetFullPath(path);
 			return full.StartsWith(baseFull, StringComparison.OrdinalIgnoreCase);
 		}
@@ -228,22 +243,22 @@ namespace FenbeRia.CamelLib.Module
 			// A media type outside this list leaves FileName and Key unset.
 			switch (media) {
 				case "photo":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("photoBackup") as String;
+					this.History.FileName = BackupLabel("photoBackup");
 					break;
 				case "music":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("audioBackup") as String;
+					this.History.FileName = BackupLabel("audioBackup");
 					break;
 				case "video":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("videoBackup") as String;
+					this.History.FileName = BackupLabel("videoBackup");
 					break;
 				case "app":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("appBackup") as String;
+					this.History.FileName = BackupLabel("appBackup");
 					break;
 				case "contacts":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("contactBackup") as String;
+					this.History.FileName = BackupLabel("contactBackup");
 					break;
 				case "sms":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("smsBackup") as String;
+					this.History.FileName = BackupLabel("smsBackup");
 					break;
 			}
 			this.History.Key = this.History.FileName;
@@ -283,22 +298,22 @@ namespace FenbeRia.CamelLib.Module
 			String media = this.GetMediaType();
 			switch (media) {
 				case "photo":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("photoBackup") as String;
+					this.History.FileName = BackupLabel("photoBackup");
 					break;
 				case "music":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("audioBackup") as String;
+					this.History.FileName = BackupLabel("audioBackup");
 					break;
 				case "video":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("videoBackup") as String;
+					this.History.FileName = BackupLabel("videoBackup");
 					break;
 				case "app":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("appBackup") as String;
+					this.History.FileName = BackupLabel("appBackup");
 					break;
 				case "contacts":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("contactBackup") as String;
+					this.History.FileName = BackupLabel("contactBackup");
 					break;
 				case "sms":
-					this.History.FileName = System.Windows.Application.Current.TryFindResource("smsBackup") as String;
+					this.History.FileName = BackupLabel("smsBackup");
 					break;
 			}
 			this.History.Key = this.History.FileName;

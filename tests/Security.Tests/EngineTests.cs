@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using FenbeRia;
 using Newtonsoft.Json.Linq;
 using PrileVan;
@@ -138,13 +137,17 @@ namespace Security.Tests
             return j => (string)j["command"] == command;
         }
 
-        private void Execute(UICmd cmd)
+        /// <summary>Runs the command through the current state; gives what its delegate returned.</summary>
+        private bool Execute(UICmd cmd)
         {
             ManualResetEvent done = new ManualResetEvent(false);
             UICmdExecutionDelegate run = cmd.ExecutionDelegate;
-            cmd.ExecutionDelegate = p => { try { return run(p); } finally { done.Set(); } };
+            bool result = false;
+            // cmd.Result is set only after the delegate returns, so it is taken here.
+            cmd.ExecutionDelegate = p => { try { return result = run(p); } finally { done.Set(); } };
             Engine.Instance.Execute(cmd);
             Assert.True(done.WaitOne(10000));
+            return result;
         }
 
         private void Transition(StateID id, StateTransitionCause cause, object var = null)
@@ -274,16 +277,12 @@ namespace Security.Tests
                 var parameters = new Dictionary<string, object>();
                 parameters[UICmdParametersKey.SendFilePath] = new string[0];
                 parameters[UICmdParametersKey.SendFileTarget] = member;
-                UICmd empty = new UICmd(UICmdType.SendFile, parameters, UICmdDelegates.SendFiles);
-                Execute(empty);
-                Assert.False(empty.Result);
+                Assert.False(Execute(new UICmd(UICmdType.SendFile, parameters, UICmdDelegates.SendFiles)));
 
                 parameters = new Dictionary<string, object>();
                 parameters[UICmdParametersKey.SendFilePath] = new[] { file };
                 parameters[UICmdParametersKey.SendFileTarget] = member;
-                UICmd send = new UICmd(UICmdType.SendFile, parameters, UICmdDelegates.SendFiles);
-                Execute(send);
-                Assert.True(send.Result);
+                Assert.True(Execute(new UICmd(UICmdType.SendFile, parameters, UICmdDelegates.SendFiles)));
                 DmFspMsg invite = new DmFspMsg(Next(c, 7).MetaData);
                 Assert.Equal("INVITE", (string)invite.MsgHdr["Method"]);
                 JObject offer = (JObject)invite.MsgHdr["Contents"][0];
@@ -361,9 +360,12 @@ namespace Security.Tests
             finally
             {
                 listener.Stop();
-                // Off the test's synchronization context, which would wait for the listener's
-                // BackgroundWorker to end.
-                Task.Run(() => NetworkManager.Instance.StartTcpListening()).Wait();
+                // On a thread of its own: the listener's BackgroundWorker takes the caller's
+                // synchronization context, and xunit's would wait for the worker to end. Task.Run
+                // is not enough, as Wait may run the task inline on the test's thread.
+                Thread start = new Thread(NetworkManager.Instance.StartTcpListening);
+                start.Start();
+                start.Join();
             }
         }
 

@@ -27,7 +27,14 @@ namespace FenbeRia
         {
             socket = clientSocket;
             remoteEp = (IPEndPoint)socket.RemoteEndPoint;
+        }
 
+        /// <summary>
+        /// Starts reading and sending; called once the owner has subscribed to the events, so that
+        /// a packet the client sends at once is not raised to nobody.
+        /// </summary>
+        public void Start()
+        {
             bwReceiver = new BackgroundWorker();
             bwReceiver.DoWork += new DoWorkEventHandler(bwReceiver_DoWork);
             bwReceiver.RunWorkerAsync();

@@ -1196,6 +1196,7 @@ namespace FenbeRia
             /* Check whether the client is re-connected from unexpected disconnection */
             this.CheckForAbnormalDC(clientManager);
             this.clients.Add(clientManager);
+            clientManager.Start();
             
             this.UpdateConsole("Connected.", clientManager.RemoteClientIP, clientManager.RemoteClientPort);
         }
@@ -1426,16 +1427,21 @@ namespace FenbeRia
         /// </summary>
         public void DisconnectClients()
         {
-            if (clients.Count != 0)
+            // Under the lock RemoveClientManager takes, as each closed connection's receiver
+            // removes itself from the list while this loop runs.
+            lock (this)
             {
-                for (int i = 0; i < clients.Count; i++)
+                if (clients.Count != 0)
                 {
-                    DmTcpServerClientManager client = clients.ElementAt(i);
-                    client.Disconnect();
-                    Logger.Instance.Debug("pcm+debug+disconnect");
+                    for (int i = 0; i < clients.Count; i++)
+                    {
+                        DmTcpServerClientManager client = clients.ElementAt(i);
+                        client.Disconnect();
+                        Logger.Instance.Debug("pcm+debug+disconnect");
+                    }
+                    this.clients.Clear();
+                    GC.Collect();
                 }
-                this.clients.Clear();
-                GC.Collect();
             }
         }
 

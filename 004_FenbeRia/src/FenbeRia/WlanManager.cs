@@ -116,8 +116,11 @@ namespace FenbeRia
 
 			if (listenClient != null) 
 			{
-				listenClient.Client.Close();
+				// Cleared before the close, which completes the pending receive at once: its
+				// callback must not begin another one on the closed socket.
+				UdpClient closing = listenClient;
 				listenClient = null;
+				closing.Client.Close();
 			}
 		}
 

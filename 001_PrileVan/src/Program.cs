@@ -38,6 +38,13 @@ namespace PrileVan
                     Console.WriteLine("status: " + engine.ConnectionStatus);
             };
             BackupAuth.Instance.onAuthEventHandler = OnPairing;
+            Microsoft.Win32.SystemEvents.PowerModeChanged += (s, e) =>
+            {
+                if (e.Mode == Microsoft.Win32.PowerModes.Suspend)
+                    engine.Suspend();
+                else if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+                    engine.Resume();
+            };
             // The window showed the transfer history from the start; reading it creates its table.
             DmTransferHistoryManager.Instance.GetAllTransferHistory();
 

@@ -392,6 +392,14 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void AHotspotStartWithNoServiceInstalledEndsInFailed()
+        {
+            Engine.Instance.Transition(StateID.HotSpotStarting, StateTransitionCause.EngineStart);
+            WaitFor(StateID.Failed);
+            Assert.Equal(5, Engine.Instance.StartHotspotResult);
+        }
+
+        [Fact]
         public void AJoinTheHostRefusesEndsInFailed()
         {
             Join(false, User("127.0.0.6", "0000000000E6"));

@@ -123,6 +123,38 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void The_running_service_recycles_an_expired_lease_and_offers_its_address_again()
+        {
+            DhcpService.StopService();
+            WaitDhcpIdle();
+            DhcpConfig config = new DhcpConfig();
+            config.listenon = "127.0.0.1";
+            SimpleDhcpService service = (SimpleDhcpService)typeof(DhcpService)
+                .GetField("_service", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            DhcpProtocol protocol = (DhcpProtocol)typeof(SimpleDhcpService)
+                .GetField("_protocol", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            Assert.True(DhcpService.StartService(config));
+            try
+            {
+                Assert.True(protocol.RecycleTimer.Enabled);
+                Assert.Equal(DhcpConfigure.DEFAULT_RECYCLE_INTERVAL, protocol.RecycleTimer.Interval);
+                byte[] a = protocol.Process(Packet(1, MacA, Type(DhcpMessageType.DISCOVER))).header.yiaddr;
+                byte[] macB = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x0b };
+                Assert.NotEqual(a, protocol.Process(Packet(1, macB, Type(DhcpMessageType.DISCOVER))).header.yiaddr);
+
+                protocol.Recycle(DateTime.Now.AddSeconds(DhcpConfigure.DEFAULT_RECYCLE_INTERVAL / 1000));
+                byte[] macC = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x0c };
+                Assert.Equal(a, protocol.Process(Packet(1, macC, Type(DhcpMessageType.DISCOVER))).header.yiaddr);
+            }
+            finally
+            {
+                DhcpService.StopService();
+                WaitDhcpIdle();
+            }
+            Assert.False(protocol.RecycleTimer.Enabled);
+        }
+
+        [Fact]
         public void Requests_it_cannot_grant_get_a_nak_or_no_reply()
         {
             DhcpProtocol protocol = Protocol();

@@ -125,11 +125,22 @@ namespace FenbeRia
             return false;
         }
 
+        /// <summary>
+        /// False also when the status cannot be read, as when the service is not installed.
+        /// </summary>
         public static bool IsServiceRunning(string name)
         {
-            using (System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(name))
+            try
             {
-                return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                using (System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController(name))
+                {
+                    return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Instance.Error("query service " + name + " failed, " + ex.Message);
+                return false;
             }
         }
 

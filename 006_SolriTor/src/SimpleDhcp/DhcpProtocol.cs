@@ -18,6 +18,7 @@ namespace SolriTor.SimpleDhcp
 
         private AddressCache _cache = new AddressCache();
         private System.Timers.Timer _recycleTimer = new System.Timers.Timer();
+        public System.Timers.Timer RecycleTimer { get { return _recycleTimer; } }
 
         public DhcpProtocol()
         {

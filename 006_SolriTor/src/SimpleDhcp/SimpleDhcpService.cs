@@ -27,6 +27,8 @@ namespace SolriTor.SimpleDhcp
         {
             _service.DoWork += new DoWorkEventHandler(Listener);
             _service.WorkerSupportsCancellation = true;
+            _protocol.RecycleTimer.Interval = DhcpConfigure.DEFAULT_RECYCLE_INTERVAL;
+            _protocol.RecycleTimer.Elapsed += ElapsedEventHandler;
         }
 
         /// <summary>
@@ -45,6 +47,7 @@ namespace SolriTor.SimpleDhcp
                 if (!_service.IsBusy)
                 {
                     _service.RunWorkerAsync();
+                    _protocol.RecycleTimer.Start();
                 }
             }
             catch (Exception e)
@@ -61,6 +64,7 @@ namespace SolriTor.SimpleDhcp
         {
             try
             {
+                _protocol.RecycleTimer.Stop();
                 if (_service.IsBusy)
                 {
                     _service.CancelAsync();

@@ -4,7 +4,7 @@ using FenbeRia;
 namespace PrileVan
 {
     /// <summary>
-    /// FSP function 13001. The code gives no command set for it, so the command is logged.
+    /// FSP function 13001: the command is logged.
     /// </summary>
     public static class PcControl
     {

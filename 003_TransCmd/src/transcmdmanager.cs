@@ -62,8 +62,8 @@ namespace TransCmd
 
         public static void CreateInstance(int port)
         {
-            // Call before the first Instance access, otherwise the default-port server is already
-            // bound and this creates a second one.
+            // Call before the first CmdServer.Instance use, otherwise the default-port server is
+            // already bound and this binds a second one on the given port.
             instance = new TransCmdManager(port);
         }
 

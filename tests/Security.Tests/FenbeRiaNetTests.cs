@@ -359,14 +359,18 @@ namespace Security.Tests
         [Fact]
         public void AProbeFromOurOwnAddressIsNeitherAnsweredNorListed()
         {
-            byte[] probe = Probe("127.0.0.1");
-            using (UdpClient self = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            // Sent from 127.0.0.1 on the listening port: an answer would go back to this socket.
+            byte[] probe = Probe("127.0.0.9");
+            using (UdpClient self = new UdpClient())
             {
-                self.Send(probe, probe.Length, new IPEndPoint(IPAddress.Loopback, WlanManager.UDP_LISTEN_PORT));
+                self.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                self.Client.Bind(new IPEndPoint(IPAddress.Loopback, WlanManager.UDP_LISTEN_PORT));
+                self.Client.ReceiveTimeout = 3000;
+                self.Send(probe, probe.Length, new IPEndPoint(IPAddress.Parse("127.0.0.3"), WlanManager.UDP_LISTEN_PORT));
+                IPEndPoint from = null;
+                Assert.Throws<SocketException>(() => self.Receive(ref from));
             }
-            IPEndPoint from = null;
-            Assert.Throws<SocketException>(() => peer.Receive(ref from));
-            Assert.DoesNotContain(DmWlanUserManager.Instance.GetUsers(), u => u.Ip == "127.0.0.1");
+            Assert.DoesNotContain(DmWlanUserManager.Instance.GetUsers(), u => u.Ip == "127.0.0.9");
         }
     }
 
@@ -460,6 +464,17 @@ namespace Security.Tests
         [Fact]
         public void LoggerCreateLogsWithoutProcessorArchitecture()
         {
+            string arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", null);
+            try
+            {
+                Logger.Destroy();
+                Logger.Create();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", arch);
+            }
             string marker = "F1 marker " + Guid.NewGuid();
             Logger.Instance.Error(marker);
             string log = Logger.Instance.GetLatestLog();

@@ -1,5 +1,5 @@
-// The code names System.Data.SQLite; the build uses Mono.Data.Sqlite (see DESIGN.md), joined here
-// by alias for the whole assembly.
+// The code names System.Data.SQLite; the build uses Mono.Data.Sqlite, joined here by alias for
+// the whole assembly.
 global using SQLiteConnection = Mono.Data.Sqlite.SqliteConnection;
 global using SQLiteCommand = Mono.Data.Sqlite.SqliteCommand;
 global using SQLiteParameter = Mono.Data.Sqlite.SqliteParameter;

@@ -107,8 +107,8 @@ namespace FenbeRia
 
         /// <summary>
         /// Process names of hotspot sharing programs that hold the hosted network while they
-        /// run; the engine neither starts nor stops the hotspot then. The code names none, so
-        /// the list is empty.
+        /// run; the engine neither starts nor stops the hotspot then. None is listed, so
+        /// IsOpponentRunning answers false.
         /// </summary>
         private static readonly string[] OpponentProcesses = { };
 

@@ -1,14 +1,14 @@
-namespace FenbeRia.CamelLib.Module
-{
-    /// <summary>
-    /// What a receiver reports to its owner (Camel or BackupManager) and asks it to fetch.
-    /// </summary>
-    public interface IReceiverCallback
-    {
-        void OnRecvError(IReceiver m, string id, string msg);
-        void OnRecvProgress(IReceiver m, string id, int percent, string msg);
-        void OnRecvComplete(IReceiver m, string[] errFiles);
-        void FetchData(IReceiver m, string id);
-        void FetchData(IReceiver m, BackupConts.PushArrayItem item);
-    }
+using System;
+
+namespace FenbeRia.CamelLib.Module  {
+	/// <summary>
+	/// What a receiver reports to its owner (Camel or BackupManager) and asks it to fetch.
+	/// </summary>
+	public interface IReceiverCallback {
+		void OnRecvError(IReceiver m, String id, String msg);
+		void OnRecvProgress(IReceiver m, String id, int percent, String msg);
+		void OnRecvComplete(IReceiver m, String[] errFiles);
+		void FetchData(IReceiver m, String id);
+		void FetchData(IReceiver m, BackupConts.PushArrayItem item);
+	}
 }

@@ -22,7 +22,7 @@ namespace AltaZa
         {
             loggers.loger.Instance.Info("ics window start");
             IniFile.CreateInstance();
-            // The engine sends its "close window" command to this port when the hotspot stops.
+            // 8878 is the port that StateHotSpotStoping sends its "close window" command to.
             CmdServer.CreateInstance(8878);
             CmdServer.Instance.start();
         }

@@ -603,8 +603,8 @@ namespace SolriTor
 
 
         /// <summary>
-        /// Returns true as soon as the file exists. The background thread only polls every 500 ms
-        /// until no Raltero process with Raltero.exe in its start file name remains.
+        /// Returns true as soon as the file exists. The background thread polls every 500 ms
+        /// until no Raltero process with Raltero.exe in its file name remains, then starts the package.
         /// </summary>
         public static bool InstallUpdate(string path)
         {
@@ -625,10 +625,7 @@ namespace SolriTor
                         Process[] pproc = Process.GetProcessesByName("Raltero");
                         foreach(Process p in pproc)
                         {
-                            // StartInfo on a process this code did not start may not hold that
-                            // process's launch command, so the match rests on what the framework
-                            // returns here.
-                            if (p.StartInfo.FileName.Contains("Raltero.exe"))
+                            if (p.MainModule.FileName.Contains("Raltero.exe"))
                             {
                                 result = true;
                                 break;
@@ -640,6 +637,7 @@ namespace SolriTor
 
                     } while (result);
 
+                    Process.Start(path);
                 }
                 catch (Exception e)
                 {

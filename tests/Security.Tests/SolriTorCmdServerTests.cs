@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -164,20 +165,38 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Install_update_through_the_client_needs_an_existing_package()
+        public void Install_update_runs_the_package_once_no_Raltero_process_remains()
         {
-            string package = Path.GetTempFileName();
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string raltero = Path.Combine(dir, "Raltero.exe");
+            string package = Path.Combine(dir, "update.sh");
+            string ran = Path.Combine(dir, "ran");
+            File.Copy("/bin/sleep", raltero);
+            File.WriteAllText(package, "#!/bin/sh\ntouch '" + ran + "'\n");
+            Process.Start("chmod", "+x '" + raltero + "' '" + package + "'").WaitForExit();
             try
             {
-                CmdClient client = new CmdClient();
-                client.CreateConnection();
-                Assert.False(client.InstallUpdate(package + ".missing"));
-                Assert.True(client.InstallUpdate(package));
-                client.CloseConnection();
+                using (Process running = Process.Start(raltero, "3"))
+                {
+                    CmdClient client = new CmdClient();
+                    client.CreateConnection();
+                    Assert.False(client.InstallUpdate(package + ".missing"));
+                    Assert.True(client.InstallUpdate(package));
+                    client.CloseConnection();
+
+                    Thread.Sleep(1500);
+                    Assert.False(running.HasExited);
+                    Assert.False(File.Exists(ran));
+                    running.WaitForExit();
+                }
+                for (int i = 0; i < 50 && !File.Exists(ran); i++)
+                    Thread.Sleep(100);
+                Assert.True(File.Exists(ran));
             }
             finally
             {
-                File.Delete(package);
+                Directory.Delete(dir, true);
             }
         }
 

@@ -63,6 +63,11 @@ namespace TransCmd
         {
             try
             {
+                // After stop (or a failed bind) the socket is null: bind it again first.
+                if (m_cmdserver == null)
+                {
+                    Init();
+                }
                 // Throws if the worker is already running; a second start is logged as an error
                 // rather than starting another loop.
                 m_serverwoker.RunWorkerAsync();
@@ -114,8 +119,8 @@ namespace TransCmd
             }
             catch (Exception ex)
             {
-                // If the port is taken this only logs, leaving m_cmdserver null so later start,
-                // send and receive fail inside their own catch blocks.
+                // If the port is taken this only logs, leaving m_cmdserver null: a later start
+                // tries to bind again, and send fails inside its own catch block.
                 loger.Instance.Error(ex.Message);
             }
         }
@@ -126,7 +131,8 @@ namespace TransCmd
             {
                 IPEndPoint anyIP = m_serveripport;
 
-                while (!m_serverwoker.CancellationPending)
+                // Ends when cancelled, or at once when no socket is bound.
+                while (!m_serverwoker.CancellationPending && m_cmdserver != null)
                 {
                     try
                     {

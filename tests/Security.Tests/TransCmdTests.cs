@@ -11,7 +11,7 @@ namespace Security.Tests
     public class TransCmdTests
     {
         [Fact]
-        public void SentCommandArrivesThroughOnCmdEventAndStopEndsThatServer()
+        public void SentCommandArrivesThroughOnCmdEventStopEndsThatServerAndStartBindsAgain()
         {
             int port = TestPorts.FreeUdp();
             CmdServer.CreateInstance(port);
@@ -31,6 +31,12 @@ namespace Security.Tests
                 other.Send(late, late.Length, new IPEndPoint(IPAddress.Loopback, port));
             }
             Assert.Null(received.Take(1000));
+
+            // A start after stop binds the port again and receives.
+            CmdServer.Instance.start();
+            CmdServer.Instance.SendCmdToRemote(port, TransCmdType.CMDTYPE_SET_TOPMOST, "true");
+            Assert.Equal("true", (string)JObject.Parse(received.Take(5000))["data"]);
+            CmdServer.Instance.stop();
         }
     }
 }

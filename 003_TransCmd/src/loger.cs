@@ -87,7 +87,7 @@ namespace loggers {
 			// Requires an existing instance.
 			lock(instance) {
 				if(null != instance.m_StreamWriter) {
-					instance.m_StreamWriter.Flush();
+					// Each write flushed and disposed the writer; only the marker is cleared here.
 					instance.m_StreamWriter.Close();
 					instance.m_StreamWriter = null;
 				}

@@ -117,7 +117,7 @@ namespace RalteroAdaptor
             {
                 if (instance.m_StreamWriter != null)
                 {
-                    instance.m_StreamWriter.Flush();
+                    // Each write flushed and disposed the writer; only the marker is cleared here.
                     instance.m_StreamWriter.Close();
                     instance.m_StreamWriter = null;
                 }

@@ -55,8 +55,15 @@ namespace SolriTor
                 String readStr = Encoding.Unicode.GetString(buf, 8, str_len);
                 if (!string.IsNullOrEmpty(readStr))
                 {
-                    JObject obj = JObject.Parse(readStr);
-                    return obj;
+                    try
+                    {
+                        JObject obj = JObject.Parse(readStr);
+                        return obj;
+                    }
+                    catch (Exception)
+                    {
+                        return null;
+                    }
                 }
             }
             return null;

@@ -152,7 +152,10 @@ namespace SolriTor
 
             ThreadPool.QueueUserWorkItem((obj) =>
             {
-                SendCmdNoResult(cmd);
+                lock (this)
+                {
+                    SendCmdNoResult(cmd);
+                }
                 timeouted = false;
                 ev.Set();
             });
@@ -200,7 +203,13 @@ namespace SolriTor
 
             ThreadPool.QueueUserWorkItem((obj) =>
             {
-                var ret = SendCmd(cmd, out output);
+                // One exchange at a time on the shared stream, so a late reply to a timed-out
+                // command is read by that command's worker, not by the next one.
+                bool ret;
+                lock (this)
+                {
+                    ret = SendCmd(cmd, out output);
+                }
                 cmdResult = ret;
                 timeouted = false;
                 ev.Set();

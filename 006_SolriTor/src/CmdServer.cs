@@ -134,7 +134,15 @@ namespace SolriTor
 		    }
 		    int len = BitConverter.ToInt32(buf, 4);		    
             string jstr = Encoding.Unicode.GetString(buf, 8, len);        
-		    json = JObject.Parse(jstr);           
+            try
+            {
+                json = JObject.Parse(jstr);
+            }
+            catch (Exception)
+            {
+                json = null;
+                return false;
+            }
             return true;
         }
 

@@ -162,8 +162,9 @@ namespace SolriTor
             foreach (NetConnectionProperty connProp_Nrf in _connsList)
             {
                 // Interface ids are compared case-insensitively because they are GUID strings
-                // whose case may differ.
-                if (connProp.adapter.nwInterface.Id.Equals(connProp_Nrf.
+                // whose case may differ. An adapter with no network interface matches nothing.
+                if (connProp.adapter.nwInterface != null && connProp_Nrf.adapter.nwInterface != null &&
+                    connProp.adapter.nwInterface.Id.Equals(connProp_Nrf.
                     adapter.nwInterface.Id, StringComparison.OrdinalIgnoreCase))
                 {
                     connProp = connProp_Nrf;

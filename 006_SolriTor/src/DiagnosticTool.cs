@@ -71,9 +71,9 @@ namespace SolriTor
 
             try
             {
-                // Keeps only the text after the last dash, which drops the header above the
-                // separator line so header words cannot match.
-                int pos = output.LastIndexOf('-');
+                // Keeps only the text from the first line that starts with a dash, the separator
+                // line, which drops the header above it so header words cannot match.
+                int pos = output.IndexOf("\n-");
                 char[] delimiterChars = {'\r', '\n'};
                 if(pos > 0)
                 {

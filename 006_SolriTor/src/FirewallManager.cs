@@ -18,9 +18,8 @@ namespace SolriTor
             //Link Firewall 
             try
             {
-                // The field initializer has already created the policy; this assignment repeats
-                // the creation and sets null on failure so OpenPorts and ClosePorts can skip their
-                // work.
+                // The policy is created here, inside the try, and left null on failure so
+                // OpenPorts and ClosePorts can skip their work.
                 firewallPolicy = (INetFwPolicy2)Activator.CreateInstance(
                                 Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
                 
@@ -46,8 +45,7 @@ namespace SolriTor
         }
 
         //INetFwPolicy2 
-        INetFwPolicy2 firewallPolicy = 
-                        (INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+        INetFwPolicy2 firewallPolicy = null;
        
         // added for bug 80
         public bool OpenApp()

@@ -132,9 +132,9 @@ namespace SolriTor
         public void NetworkPropertyChanged(Guid nwId, NETWORKLIST.NLM_NETWORK_PROPERTY_CHANGE flag)
         {
             Logger.Instance.Info(nwId + " property changed : " + flag);
-            // Only connection property changes are forwarded. Other property flags are just
-            // logged.
-            if (flag == NETWORKLIST.NLM_NETWORK_PROPERTY_CHANGE.NLM_NETWORK_PROPERTY_CHANGE_CONNECTION)
+            // Only changes that include the connection flag are forwarded. Other property flags
+            // are just logged.
+            if ((flag & NETWORKLIST.NLM_NETWORK_PROPERTY_CHANGE.NLM_NETWORK_PROPERTY_CHANGE_CONNECTION) != 0)
             {
                 NewEvent(new NetworkEventArgs(nwId, NetworkEvent.PROPERTY_CHANGE_CONNECTION));
             }

@@ -312,9 +312,10 @@ namespace SolriTor
             {
                 Logger.Instance.Warn("TRY REPAIR PUBLIC");
                 // Public repair also passes a null public id, so the public side is chosen again
-                // from current connections on every event.
+                // from current connections on every event. With both sides found and nothing to
+                // repair, the setup already works.
                 RefreshMonitorParameters(null, ServiceUtil.HostedInfo.hot_spot_id);
-                return (IsNeedRepair() == true ? Repair() : false);
+                return (IsNeedRepair() == true ? Repair() : (m_ncpPublic != null && m_ncpPrivate != null));
             }
         }
 
@@ -405,8 +406,8 @@ namespace SolriTor
                 Logger.Instance.Info("TRY OPEN ICS");
 
                 {
-                    // RepairPublic returns false when nothing needed repair, so an already working
-                    // setup makes OpenIcs return false.
+                    // RepairPublic returns true for an already working setup as well as for a
+                    // successful repair.
                     if (RepairPublic())
                     {
                         // A second repair is tried once when the public side is connected but the

@@ -287,7 +287,7 @@ namespace SolriTor
                     }
 
                     if (suc)
-                        SetStaticIP(CmdServer.HOTSPOT_IP, HostedInfo.Name, true);
+                        suc = SetStaticIP(CmdServer.HOTSPOT_IP, HostedInfo.Name, true);
                 }
                 catch (Exception e)
                 {

@@ -206,8 +206,9 @@ namespace SolriTor
                     // output.
                     Process.WaitForExit((int)TimeSpan.FromSeconds(WAIT_FOR_EXIT).TotalMilliseconds);
                     output = srOutput.ReadToEnd();
-                    // Reading ExitCode throws if the process has not exited yet, which lands in
-                    // the catch and yields CRASH_EXIT_CODE.
+                    // The child may close its output before it exits, so its exit is awaited
+                    // before ExitCode is read.
+                    Process.WaitForExit();
                     nExitCode = Process.ExitCode;
 
                     srOutput.Close();

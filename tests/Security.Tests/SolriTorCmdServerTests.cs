@@ -241,5 +241,50 @@ namespace Security.Tests
                 Assert.Equal("ResetEnvironment() end", (string)repaired["MSG"]);
             }
         }
+
+        [Fact]
+        public void Connection_changes_are_forwarded_and_refreshed()
+        {
+            int events = 0;
+            NetworkDispatcher dispatcher = new NetworkDispatcher((s, e) =>
+            {
+                Assert.Equal(NetworkEvent.PROPERTY_CHANGE_CONNECTION, e.code);
+                events++;
+            });
+            // Connection together with another property flag (0x10, category).
+            dispatcher.NetworkPropertyChanged(Guid.NewGuid(), (NETWORKLIST.NLM_NETWORK_PROPERTY_CHANGE)0x11);
+            Assert.Equal(1, events);
+
+            // A connection whose adapter has no network interface refreshes without throwing.
+            NetConnectionProperty unmatched = new NetConnectionProperty(new NetworkAdapter());
+            ConnectionManager.Refresh(ref unmatched);
+            Assert.Null(unmatched.iNetConn);
+        }
+
+        [Fact]
+        public void Administrators_are_read_from_the_net_localgroup_list()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            // As Windows prints it; the command closes its output a moment before it exits.
+            File.WriteAllText(Path.Combine(dir, "net"), "#!/bin/sh\nprintf '" +
+                "Alias name     administrators\\r\\nComment        Administrators\\r\\n\\r\\nMembers\\r\\n\\r\\n" +
+                "-------------------------------------------------------------------------------\\r\\n" +
+                "Administrator\\r\\njohn-doe\\r\\nThe command completed successfully.\\r\\n\\r\\n'\nexec >&-\nsleep 0.5\n");
+            Process.Start("chmod", "+x '" + Path.Combine(dir, "net") + "'").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                Assert.True(DiagnosticTool.IsAdministratorGroup("Administrator"));
+                Assert.True(DiagnosticTool.IsAdministratorGroup("john-doe"));
+                Assert.False(DiagnosticTool.IsAdministratorGroup("Members"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

@@ -190,5 +190,17 @@ namespace Security.Tests
             byte[] b = protocol.Process(Packet(1, new byte[] { 0x12, 0x34, 0x56, 0x78, 0x9a, 0x0b }, Type(DhcpMessageType.DISCOVER))).header.yiaddr;
             Assert.NotEqual(a[3], b[3]);
         }
+
+        [Fact]
+        public void A_client_offered_another_address_frees_the_first()
+        {
+            DhcpProtocol protocol = Protocol();
+            byte[] first = protocol.Process(Packet(1, MacA, Type(DhcpMessageType.DISCOVER))).header.yiaddr;
+            byte[] wanted = { 127, 0, 0, (byte)(first[3] + 2) };
+            Assert.Equal(wanted, protocol.Process(Packet(1, MacA, Type(DhcpMessageType.DISCOVER), Option(50, wanted))).header.yiaddr);
+
+            byte[] macB = { 0x02, 0x00, 0x00, 0x00, 0x00, 0x0b };
+            Assert.Equal(first, protocol.Process(Packet(1, macB, Type(DhcpMessageType.DISCOVER))).header.yiaddr);
+        }
     }
 }

@@ -14,14 +14,24 @@ namespace SolriTor.SimpleDhcp
 
         public void Offer(string key, int idx)
         {
-            // Overwrites any earlier index for this key without freeing it; that slot is only
-            // reclaimed later by Recycle.
+            // An earlier, different index for this key is freed, since no entry points at it
+            // afterwards.
+            int old;
+            if (_cache.TryGetValue(key, out old) && old != idx)
+            {
+                _pool.Release(old);
+            }
             _cache[key] = idx;
             _pool.Offer(idx, key);
         }
 
         public void Allocate(string key, int idx)
         {          
+            int old;
+            if (_cache.TryGetValue(key, out old) && old != idx)
+            {
+                _pool.Release(old);
+            }
             _cache[key] = idx;
             _pool.Allocate(idx, key);
         }

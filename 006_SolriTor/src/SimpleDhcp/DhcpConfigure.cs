@@ -24,9 +24,8 @@ namespace SolriTor.SimpleDhcp
         public List<byte[]> DnsCollection()
         {
             List<byte[]> ret;
-            // Locks on the list, whereas AddDns and CleanDns lock on this, so the two do not
-            // exclude each other.
-            lock (_dnsSet)
+            // Locks on this, as AddDns and CleanDns do, so the copy never sees a change half done.
+            lock (this)
             {
                 ret = new List<byte[]>(_dnsSet);
             }

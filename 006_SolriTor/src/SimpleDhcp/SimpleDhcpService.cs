@@ -194,7 +194,7 @@ namespace SolriTor.SimpleDhcp
                 catch (Exception ee)
                 {
                     Logger.Instance.Error("SimpleDhcp main loop unknown error: " + ee.Message);
-                    break;
+                    continue;
                 }
             }
 

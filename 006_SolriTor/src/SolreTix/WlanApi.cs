@@ -5,7 +5,7 @@ namespace SolreTix
 {
     /// <summary>
     /// The wlanapi.dll hosted network functions that WlanController calls. Each returns a Win32
-    /// error code, 0 on success.
+    /// error code, 0 on success; WlanFreeMemory frees what the query functions return.
     /// </summary>
     public static class WlanApi
     {
@@ -50,6 +50,9 @@ namespace SolreTix
         public static extern UInt32 WlanHostedNetworkQueryProperty(IntPtr hClientHandle,
             WLAN_HOSTED_NETWORK_OPCODE OpCode, out UInt32 pdwDataSize, out IntPtr ppvData,
             out WLAN_OPCODE_VALUE_TYPE pWlanOpcodeValueType, IntPtr pvReserved);
+
+        [DllImport("wlanapi.dll")]
+        public static extern void WlanFreeMemory(IntPtr pMemory);
     }
 
     /// <summary>

@@ -276,6 +276,7 @@ namespace SolreTix{
                 // result.
                 status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(
                     statusRef, typeof(WLAN_HOSTED_NETWORK_STATUS));
+                WlanApi.WlanFreeMemory(statusRef);
 
                 if (r != 0)
                 {
@@ -313,6 +314,7 @@ namespace SolreTix{
                 // checked.
                 status = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(
                     statusRef, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
+                WlanApi.WlanFreeMemory(statusRef);
 
                 if (r != 0)
                 {

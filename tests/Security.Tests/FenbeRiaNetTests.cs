@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -227,6 +228,28 @@ namespace Security.Tests
             }
         }
 
+        [Fact]
+        public void ATransferMessageCarriesItsContentOnce()
+        {
+            fixture.Joined();
+            BlockingCollection<DmTcpPacket> got = new BlockingCollection<DmTcpPacket>();
+            FspMessageReceivedEventHandler handler = (s, e) => got.Add(e.TcpPacket);
+            NetworkManager.Instance.FspMessageReceived += handler;
+            try
+            {
+                JObject content = new JObject();
+                content.Add("mKey", "t1");
+                NetworkManager.Instance.SendTransferMessage(content, true, DmUserHandleManager.Instance.GetLocalUserByRemote("127.0.0.1"));
+                DmTcpPacket packet = FenbeRiaNet.Take(got);
+                Assert.NotNull(packet);
+                Assert.Single(new DmFspMsg(packet.MetaData).GetContents());
+            }
+            finally
+            {
+                NetworkManager.Instance.FspMessageReceived -= handler;
+            }
+        }
+
         /// <summary>Sends a login request as a client at the given address would.</summary>
         private DmTcpPacket Login(TcpClient client, string json)
         {
@@ -288,6 +311,89 @@ namespace Security.Tests
                 stream.Write(bad.ConvertToBytes(), 0, DmPacketHeader.HEADER_SIZE);
                 stream.ReadTimeout = 10000;
                 Assert.Equal(0, stream.Read(new byte[16], 0, 16));
+            }
+        }
+    }
+
+    /// <summary>The joining side's DmTcpClient against a plain listener on a free port.</summary>
+    [Collection("LAN ports")]
+    public class FenbeRiaNetClientTests
+    {
+        public FenbeRiaNetClientTests()
+        {
+            FenbeRiaNet.Init();
+        }
+
+        private static TcpClient Accept(TcpListener host)
+        {
+            IAsyncResult pending = host.BeginAcceptTcpClient(null, null);
+            Assert.True(pending.AsyncWaitHandle.WaitOne(10000), "no connection on the given port");
+            return host.EndAcceptTcpClient(pending);
+        }
+
+        [Fact]
+        public void JoiningUsesTheGivenPortAndAHeaderInPiecesIsReadWhole()
+        {
+            TcpListener host = new TcpListener(IPAddress.Loopback, 0);
+            host.Start();
+            BlockingCollection<LoginResponseEventArgs> responses = new BlockingCollection<LoginResponseEventArgs>();
+            LoginResponseEventHandler handler = (s, e) => responses.Add(e);
+            NetworkManager.Instance.LoginResponseReceived += handler;
+            try
+            {
+                NetworkManager.Instance.JoinWlanGroup(IPAddress.Loopback, ((IPEndPoint)host.LocalEndpoint).Port);
+                using (TcpClient client = Accept(host))
+                {
+                    string json = "{\"isGranted\":true}";
+                    byte[] header = FenbeRiaNet.Header(2, 5, json, IPAddress.Loopback).ConvertToBytes();
+                    byte[] data = Encoding.UTF8.GetBytes(json);
+                    NetworkStream stream = client.GetStream();
+                    stream.Write(header, 0, 3);
+                    Thread.Sleep(200);
+                    stream.Write(header, 3, header.Length - 3);
+                    stream.Write(data, 0, data.Length);
+
+                    LoginResponseEventArgs response = FenbeRiaNet.Take(responses);
+                    Assert.NotNull(response);
+                    Assert.True(response.Accepted);
+                    Assert.Equal(json, response.TcpPacket.MetaData);
+                }
+            }
+            finally
+            {
+                NetworkManager.Instance.LoginResponseReceived -= handler;
+                NetworkManager.Instance.StopClient();
+                host.Stop();
+            }
+        }
+
+        [Fact]
+        public void AFailingHandlerEndsTheConnectionAndReportsIt()
+        {
+            TcpListener host = new TcpListener(IPAddress.Loopback, 0);
+            host.Start();
+            DmTcpClient joined = new DmTcpClient(IPAddress.Loopback, ((IPEndPoint)host.LocalEndpoint).Port);
+            BlockingCollection<string> gone = new BlockingCollection<string>();
+            joined.CommandReceived += (s, e) => { throw new InvalidOperationException("handler failed"); };
+            joined.ServerDisconnected += (s, e) => gone.Add("disconnected");
+            try
+            {
+                joined.ConnectToServer();
+                using (TcpClient client = Accept(host))
+                {
+                    string json = "{\"command\":\"HostHeartBeat\"}";
+                    byte[] header = FenbeRiaNet.Header(10, 0, json, IPAddress.Loopback).ConvertToBytes();
+                    byte[] data = Encoding.UTF8.GetBytes(json);
+                    client.GetStream().Write(header, 0, header.Length);
+                    client.GetStream().Write(data, 0, data.Length);
+
+                    Assert.Equal("disconnected", FenbeRiaNet.Take(gone));
+                }
+            }
+            finally
+            {
+                joined.Disconnect();
+                host.Stop();
             }
         }
     }
@@ -372,6 +478,13 @@ namespace Security.Tests
             }
             Assert.DoesNotContain(DmWlanUserManager.Instance.GetUsers(), u => u.Ip == "127.0.0.9");
         }
+
+        [Fact]
+        public void TheListenerStoppedAndStartedAtOnceRunsAgain()
+        {
+            WlanManager.Instance.StopWlanListener();
+            Assert.True(WlanManager.Instance.StartWlanListener());
+        }
     }
 
     public class FenbeRiaNetTests
@@ -414,6 +527,42 @@ namespace Security.Tests
             ssid = SSIDTranslator.GenerateSsid(wide, false, true);
             Assert.True(ssid.Length <= 32);
             Assert.StartsWith(NetworkManager.GenerateSsidInfo(ssid).displayName, wide);
+        }
+
+        [Fact]
+        public void AppendedFileContentGetsAFetchableThumbnailUrl()
+        {
+            JObject content = new JObject();
+            content.Add("category", "image");
+            content.Add("title", "a.jpg");
+            content.Add("owner", "imei1");
+            content.Add("url", "pics");
+            content.Add("thumb_url", "thumbs");
+            DmFspMsg msg = new DmFspMsg("INVITE", "B", "A", 1);
+            msg.AppendBody(new List<JObject> { content });
+            JObject sent = (JObject)msg.GetContents()[0];
+            Assert.Equal("http://imei1:9876/media/db/thumb/image/thumbs/a.jpg", (string)sent["thumb_url"]);
+        }
+
+        [Fact]
+        public void AThreadAddedBeforeItStartsCanBeKilledAndAFinishedOnesNameTakenAgain()
+        {
+            DmThreadManager manager = new DmThreadManager();
+            Thread waiting = new Thread(() => Thread.Sleep(Timeout.Infinite));
+            waiting.IsBackground = true;
+            manager.AddToManager("waiting", waiting);
+
+            ManualResetEvent gate = new ManualResetEvent(false);
+            Thread finished = new Thread(() => gate.WaitOne());
+            finished.Start();
+            manager.AddToManager("finished", finished);
+            gate.Set();
+            finished.Join();
+            manager.AddToManager("finished", new Thread(() => { }));
+
+            waiting.Start();
+            manager.KillThread("waiting");
+            Assert.True(waiting.Join(10000));
         }
 
         [Fact]

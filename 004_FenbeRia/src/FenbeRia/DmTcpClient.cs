@@ -128,6 +128,16 @@ namespace FenbeRia
                 if (bytesRecv > 0)
                 {
                     byte[] buff = (byte[])ar.AsyncState;
+                    if (bytesRecv < DmPacketHeader.HEADER_SIZE)
+                    {
+                        // The header came in pieces: read the rest of it.
+                        byte[] rest = ReceiveData(DmPacketHeader.HEADER_SIZE - bytesRecv);
+                        if (rest == null)
+                        {
+                            throw new SocketException((int)SocketError.ConnectionReset);
+                        }
+                        Array.Copy(rest, 0, buff, bytesRecv, rest.Length);
+                    }
                     DmPacketHeader header = new DmPacketHeader(buff);
                     if (header.DataLen < 0)
                     {
@@ -152,6 +162,7 @@ namespace FenbeRia
 			}
 			catch (Exception ex)
 			{
+                bytesRecv = 0;
                 Logger.Instance.Error(ex.Message);
                 Logger.Instance.Info("Disconnect from server: " + RemoteIp);
 			}

@@ -24,18 +24,18 @@ namespace FenbeRia
                 count++;
 
             }
-            threadMap.Add(name, t);
             List<string> deadThreads = new List<string>();
             Thread xt;
             foreach (string key in threadMap.Keys) //clean dictionary of dead thread
             {
                 xt = threadMap[key];
-                if(xt.IsAlive==false)
+                if(xt.IsAlive==false && (xt.ThreadState & ThreadState.Unstarted) == 0)
                     deadThreads.Add(key);
             }
 
             foreach (string key in deadThreads)
                 threadMap.Remove(key);
+            threadMap.Add(name, t);
         }
 
         public void AddToManager(System.Threading.Thread t)

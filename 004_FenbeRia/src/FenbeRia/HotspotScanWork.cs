@@ -111,9 +111,10 @@ namespace FenbeRia
                             hotSpots[key] = tmpNetworks[key];
                         }
                     }
-                    if (OnHotspotScanComplete != null)
+                    HotspotScanCompleteDelegate cb = OnHotspotScanComplete;
+                    if (cb != null)
                     {
-                        OnHotspotScanComplete();
+                        cb();
                     }
 
                 });

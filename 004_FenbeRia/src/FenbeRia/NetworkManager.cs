@@ -1606,7 +1606,6 @@ namespace FenbeRia
 			string iptemp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
             System.Net.IPAddress ip = System.Net.IPAddress.Parse(iptemp);
             DmFspMsg msgBody = new DmFspMsg("MESSAGE", target.IpAddr, ip.ToString(), ++seqNo);
-            msgBody.AppendBody(content);
             msgBody.AddSubject("oneway-object");
             msgBody.AppendBody(content);            
             this.SendFspMessage(msgBody, target);

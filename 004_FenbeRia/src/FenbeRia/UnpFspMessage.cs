@@ -405,6 +405,7 @@ namespace FenbeRia
 
         public const string CONTENT_PROTOCOL = "http";
         public const string MEDIA_FILE_URL_PREFIX = "/media/db/fetch/";
+        public const string MEDIA_THUMB_URL_PREFIX = "/media/db/thumb/";
         /**
          * FSP header definition. It is file spec within UNP, i.e. a header + content body.
          *
@@ -538,6 +539,17 @@ namespace FenbeRia
                     // http://phone_ip:9876/media/db/fetch/catName/file_path/fileName.ext
                     string targetUrl = MEDIA_FILE_URL_PREFIX + category + "/" + originalRawUrl + "/" + title;
                     content[LOCAL_FILES_COLUMN_URL] = CONTENT_PROTOCOL + "://" + owner + ":" + DM_FHS_LISTENING_PORT + targetUrl;
+                }
+                catch { }
+            }
+
+            // thumbnail
+            if (!isThumbUrlModified)
+            {
+                try
+                {
+                    string targetUrl = MEDIA_THUMB_URL_PREFIX + category + "/" + originalRawThumbnailUrl + "/" + title;
+                    content[LOCAL_FILES_COLUMN_THUMB_URL] = CONTENT_PROTOCOL + "://" + owner + ":" + DM_FHS_LISTENING_PORT + targetUrl;
                 }
                 catch { }
             }

@@ -328,17 +328,18 @@ namespace FenbeRia
                 // The template's placeholders get {0}=ssid, {1}=key, {2}=authentication,
                 // {3}=encryption, {4}=keyMaterial type. A template using other indexes would throw
                 // FormatException.
-                profile = String.Format(sr.ReadToEnd(), ssid, key, authentication, encryption, keymatType);
+                string xmlKey = System.Security.SecurityElement.Escape(key);
+                profile = String.Format(sr.ReadToEnd(), System.Security.SecurityElement.Escape(ssid), xmlKey, authentication, encryption, keymatType);
                 // The key is masked before the profile is logged. Masking is skipped for an empty
                 // key because Replace with an empty old value would throw.
-                Logger.Instance.Debug(string.IsNullOrEmpty(key) ? profile : profile.Replace(key, "******"));
+                Logger.Instance.Debug(string.IsNullOrEmpty(key) ? profile : profile.Replace(xmlKey, "******"));
             }
             else
             {
                 Logger.Instance.Info("using open.xml");
                 sr = new StreamReader(dllPath + @"\" + @"profile_template_open.xml");
                 // The open template takes only {0}=ssid.
-                profile = String.Format(sr.ReadToEnd(), ssid);
+                profile = String.Format(sr.ReadToEnd(), System.Security.SecurityElement.Escape(ssid));
             }
 
 

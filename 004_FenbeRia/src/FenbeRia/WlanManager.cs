@@ -105,7 +105,11 @@ namespace FenbeRia
 				return false;
 			}
 
-			wlanBeaconTimerWorker.RunWorkerAsync(DIE_TIME);
+			// Still busy after a stop and a quick restart: the worker then goes on.
+			if (!wlanBeaconTimerWorker.IsBusy)
+			{
+				wlanBeaconTimerWorker.RunWorkerAsync(DIE_TIME);
+			}
 
 			return true;
 		}
@@ -119,7 +123,10 @@ namespace FenbeRia
 				// Cleared before the close, which completes the pending receive at once: its
 				// callback must not begin another one on the closed socket.
 				UdpClient closing = listenClient;
-				listenClient = null;
+				lock (this)
+				{
+					listenClient = null;
+				}
 				closing.Client.Close();
 			}
 		}
@@ -161,9 +168,10 @@ namespace FenbeRia
             if (currentTime - lastReportTime > 3000)
             {
                 lastReportTime = currentTime;
-                if (OnWlanScanComplete != null)
+                WlanScanCompleteDelegate cb = OnWlanScanComplete;
+                if (cb != null)
                 {
-                    OnWlanScanComplete(result);
+                    cb(result);
                 }
             }
 		}
@@ -327,9 +335,14 @@ namespace FenbeRia
 			} 
 			finally 
 			{
-				if (listenClient != null) 
+				// Under the lock StopWlanListener clears the listener in, so that it is not closed
+				// between the check and the call.
+				lock (this)
 				{
-					listenClient.BeginReceive(new AsyncCallback(UdpReceiveCallback), null);
+					if (listenClient != null) 
+					{
+						listenClient.BeginReceive(new AsyncCallback(UdpReceiveCallback), null);
+					}
 				}
 			}
 		}
@@ -354,7 +367,7 @@ namespace FenbeRia
 
 				for (int i = 0; i < 10; i++) 
 				{
-					if (worker.CancellationPending) 
+					if (worker.CancellationPending && listenClient == null) 
 					{
 						e.Cancel = true;
 						return;

@@ -3,8 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using FenbeRia;
+using FenbeRia.ApiClient;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -91,8 +93,9 @@ namespace Security.Tests
             return node.ToString();
         }
 
-        /// <summary>Takes an offer as the engine does on an FSP INVITE (StateGroupConnected).</summary>
-        public bool Receive(string offer, long partialBytes)
+        /// <summary>Takes an offer as the engine does on an FSP INVITE (StateGroupConnected); with a
+        /// backup type, as a phone's backup of that type.</summary>
+        public bool Receive(string offer, long partialBytes, string backupType = null)
         {
             JObject content = JObject.Parse(offer);
             current = DmTransferHistory.FromReceivedMsg(content);
@@ -103,6 +106,14 @@ namespace Security.Tests
             if (partialBytes > 0)
             {
                 current.TransferBytes = partialBytes;
+            }
+            if (backupType != null)
+            {
+                // As the engine's start points it under the save folder.
+                RalteroFolderManager.SubFolder["Backup"] = Path.Combine(IniFile.Instance.GetDefaultfold(), "Backup");
+                current.TransFileType = 1;
+                current.BackupFileType = backupType;
+                current.RemotePlatform = "Android";
             }
             return DmTransferManager.Instance.AddDownloadTask(current, true);
         }
@@ -304,6 +315,49 @@ namespace Security.Tests
             Assert.True(f.Receiver.Receive(f.Sender.Send(part), 120000));
             Assert.Equal("Success", f.Receiver.WaitEnd(20000));
             Assert.Equal(File.ReadAllBytes(part), File.ReadAllBytes(f.Receiver.TargetPath));
+
+            // Past 2 GB too (sparse files: data only in the last 100000 bytes, half of it here).
+            long twoGB = 1L << 31;
+            byte[] tail = new byte[100000];
+            new Random(3).NextBytes(tail);
+            string big = Path.Combine(f.Dir, "send", "big.bin");
+            using (FileStream fs = new FileStream(big, FileMode.Create))
+            {
+                fs.Seek(twoGB, SeekOrigin.Begin);
+                fs.Write(tail, 0, tail.Length);
+            }
+            using (FileStream fs = new FileStream(Path.Combine(f.Dir, "recv", "big.bin.dm"), FileMode.Create))
+            {
+                fs.Seek(twoGB, SeekOrigin.Begin);
+                fs.Write(tail, 0, 50000);
+            }
+            Assert.True(f.Receiver.Receive(f.Sender.Send(big), twoGB + 50000));
+            Assert.Equal("Success", f.Receiver.WaitEnd(20000));
+            byte[] got = new byte[tail.Length + 1];
+            using (FileStream fs = new FileStream(f.Receiver.TargetPath, FileMode.Open))
+            {
+                fs.Seek(twoGB, SeekOrigin.Begin);
+                Assert.Equal(tail.Length, fs.Read(got, 0, got.Length));
+            }
+            Assert.Equal(tail, got.Take(tail.Length).ToArray());
+
+            // A backup of an (empty) file the phone no longer has fails: it is neither taken as
+            // received nor dropped from the list.
+            string gone = NewFile("gone.txt", 0);
+            string offer = f.Sender.Send(gone);
+            File.Delete(gone);
+            string flag = IniFile.Instance.GetDefaultfoldFlag();
+            IniFile.Instance.SetDefaultfoldFlag("Y");
+            try
+            {
+                Assert.True(f.Receiver.Receive(offer, 0, "app"));
+                Assert.Equal("Failed", f.Receiver.WaitEnd(20000));
+                Assert.True(f.Receiver.Listed);
+            }
+            finally
+            {
+                IniFile.Instance.SetDefaultfoldFlag(flag);
+            }
         }
 
         [Fact]
@@ -326,6 +380,14 @@ namespace Security.Tests
                 }
                 Assert.True(Directory.Exists(Path.Combine(got, "empty")));
                 Assert.Equal(4, Directory.GetFiles(got, "*", SearchOption.AllDirectories).Length + Directory.GetDirectories(got).Length - 1);
+
+                // Once its file is gone, the list is made anew from the folder, each entry once.
+                DmDirCacheFile recorded = new DmDirCacheFile();
+                recorded.ReadFile(Utilities.GetImei(), album.Replace(Path.DirectorySeparatorChar, '/'));
+                recorded.DeleteFile();
+                DmDirCacheFile anew = new DmDirCacheFile();
+                anew.ReadFile(Utilities.GetImei(), album.Replace(Path.DirectorySeparatorChar, '/'));
+                Assert.Equal(recorded.GetCount(), anew.GetCount());
             }
             finally
             {
@@ -354,11 +416,15 @@ namespace Security.Tests
         public void SharePage_ListsAndServesTheScanFolder_AndNothingOutsideIt()
         {
             string doc = NewFile(Path.Combine("share", "shared-doc.txt"), 10);
+            NewFile(Path.Combine("share", "setup.cab"), 10);
             IniFile.Instance.SetScanfold(Path.GetDirectoryName(doc));
             using (WebClient client = new WebClient())
             {
                 string page = client.DownloadString("http://127.0.0.1:9876/download/");
                 Assert.Contains("shared-doc.txt", page);
+                Assert.Contains("setup.cab", page);
+                // Only the text file gets a preview link.
+                Assert.Single(Regex.Matches(page, ":p<end>").Cast<Match>());
                 Assert.StartsWith("/*! jQuery v1.11.1", client.DownloadString("http://127.0.0.1:9876/download/src/jquery-1.11.1.min.js"));
 
                 string link = System.Text.RegularExpressions.Regex.Match(page, "href=\"(<start>[^\"]*:f<end>)\"").Groups[1].Value;
@@ -396,7 +462,13 @@ namespace Security.Tests
         [Fact]
         public void TransferRecords_AreReadBackByTheNextStart()
         {
+            int before = DmTransferManager.Instance.GetRunningTaskCount();
             string offer = f.Sender.Send(NewFile("pending.bin", 10));
+            // The new record is one more that has not succeeded.
+            Assert.Equal(before + 1, DmTransferManager.Instance.GetRunningTaskCount());
+            // (ExecuteScalar by reflection: this project does not reference the SQLite assembly.)
+            object scalar = typeof(SQLiteDBHelper).GetMethod("ExecuteScalar").Invoke(SQLiteDBHelper.Instance, new object[] { "select count(*) from history where int_field1<>" + (int)TransferStatus.Success, null });
+            Assert.Equal(before + 1, Convert.ToInt32(scalar));
             AppDomain domain;
             FenbeRiaPeer restarted = FenbeRiaPeer.InNewDomain(out domain);
             try
@@ -407,6 +479,110 @@ namespace Security.Tests
             finally
             {
                 AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void InternetDownloadWithoutLength_ArrivesWhole_AndItsDeleteLowersTheCountOnce()
+        {
+            byte[] data = new byte[300000];
+            new Random(5).NextBytes(data);
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + TestPorts.FreeTcp() + "/");
+            server.Start();
+            server.BeginGetContext(ar =>
+            {
+                HttpListenerResponse response = server.EndGetContext(ar).Response;
+                response.SendChunked = true;
+                response.OutputStream.Write(data, 0, data.Length);
+                response.Close();
+            }, null);
+            DmTransferHistory h = new DmTransferHistory();
+            h.TransType = TransferType.DownloadFromInternet;
+            h.RemoteDeviceId = "internet";
+            h.FileName = "web.bin";
+            h.FileURL = server.Prefixes.First() + "web.bin";
+            h.TargetPath = Path.Combine(f.Dir, "recv", "web.bin");
+            int count = 0;
+            ManualResetEvent ended = new ManualResetEvent(false);
+            // TaskEnd lowers the count when the download succeeds.
+            DmTransferManager.Instance.OnRunningTaskCountChanged = delta =>
+            {
+                count += delta;
+                if (delta < 0)
+                {
+                    ended.Set();
+                }
+            };
+            try
+            {
+                Assert.True(DmTransferManager.Instance.AddDownloadTask(h, false));
+                Assert.True(ended.WaitOne(20000));
+                Assert.Equal(data, File.ReadAllBytes(h.TargetPath));
+                DmTransferManager.Instance.DeleteTask(h, false);
+                Assert.Equal(0, count);
+            }
+            finally
+            {
+                DmTransferManager.Instance.OnRunningTaskCountChanged = null;
+                server.Close();
+            }
+        }
+
+        [Fact]
+        public void CommonFiles_ListsTheFilesInItsFolder()
+        {
+            string old = IniFile.Instance.GetString("Info", "FileSavePath", "");
+            IniFile.Instance.SetFileSavePath(Path.Combine(f.Dir, "resources"));
+            try
+            {
+                string file = Path.Combine(ResourcesManager.ResourceBase, "Common", "notes.txt");
+                File.WriteAllText(file, "notes");
+                Assert.Contains("notes.txt", ResourcesManager.Instance.CommonFiles.Select(r => r.Name));
+                File.Delete(file);
+            }
+            finally
+            {
+                if (old == "")
+                {
+                    IniFile.Instance.DeleteKey("Info", "FileSavePath");
+                }
+                else
+                {
+                    IniFile.Instance.SetFileSavePath(old);
+                }
+            }
+        }
+
+        [Fact]
+        public void UpdateUserVersion_PutsToTheUsersOwnPath()
+        {
+            HttpListener server = new HttpListener();
+            int port = TestPorts.FreeTcp();
+            server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            server.Start();
+            string old = IniFile.Instance.GetString("ApiConfig", "UserServer", "");
+            try
+            {
+                IniFile.Instance.WriteValue("ApiConfig", "UserServer", "127.0.0.1:" + port);
+                Thread put = new Thread(() => UserApi.UpdateUserVersion("u42"));
+                put.Start();
+                HttpListenerContext context = server.GetContext();
+                context.Response.Close();
+                put.Join();
+                Assert.Equal("/v3/users/u42", context.Request.Url.AbsolutePath);
+            }
+            finally
+            {
+                if (old == "")
+                {
+                    IniFile.Instance.DeleteKey("ApiConfig", "UserServer");
+                }
+                else
+                {
+                    IniFile.Instance.WriteValue("ApiConfig", "UserServer", old);
+                }
+                server.Close();
             }
         }
 

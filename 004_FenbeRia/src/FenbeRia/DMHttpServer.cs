@@ -63,6 +63,13 @@ namespace FenbeRia
         {   
         	
 	
+			// A server left listening by an earlier start is stopped first, so that the new one can
+			// bind and StopServer reaches the one that listens.
+			if (server != null)
+			{
+				server.Stop();
+			}
+
 			// Handling HTTP requests
 			server = new HttpServer.HttpServer();
 			server.LogWriter = new HttpLogWriter();

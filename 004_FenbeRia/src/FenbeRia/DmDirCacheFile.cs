@@ -85,6 +85,7 @@ namespace FenbeRia
             if (!File.Exists(cache))
             {
                 WriteFile(imei, path);
+                files.Clear();
             }
             try{
                 FileStream fs = new FileStream(cache, System.IO.FileMode.Open, System.IO.FileAccess.Read);

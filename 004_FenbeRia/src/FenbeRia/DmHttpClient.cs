@@ -152,7 +152,7 @@ namespace FenbeRia
 
                         if (transfer.TransferBytes > 0)
                         {
-                            request.AddRange((int)transfer.TransferBytes);
+                            request.AddRange(transfer.TransferBytes);
                         }
 
                         transfer.Status = TransferStatus.Running;
@@ -205,13 +205,19 @@ namespace FenbeRia
                                 transfer.Progress = currentProgress;
                             }
 
-                            if (transfer.TransferBytes >= transfer.TotalBytes)
+                            if (transfer.TotalBytes >= 0 && transfer.TransferBytes >= transfer.TotalBytes)
                             {
                                 break;
                             }
                             if (readBytes <= 0)
                             {
-                                throw new EndOfStreamException("connection closed before the whole file");
+                                if (transfer.TotalBytes >= 0)
+                                {
+                                    throw new EndOfStreamException("connection closed before the whole file");
+                                }
+                                // No content length: the file ends where the body ends.
+                                transfer.TotalBytes = transfer.TransferBytes;
+                                break;
                             }
                         }
 
@@ -259,7 +265,7 @@ namespace FenbeRia
                 Logger.Instance.Debug("parse url error");
             }
 
-            if (transfer.TransferBytes >= transfer.TotalBytes)
+            if (transfer.Status == TransferStatus.Running && transfer.TransferBytes >= transfer.TotalBytes)
             {
                 string uniqstring = "";
                 int i = 1;
@@ -303,7 +309,7 @@ namespace FenbeRia
                 ApiClient.TransferLogManager.Instance.AddTransferItem(temp);
             }
 
-            if (transfer.TransFileType == 1)
+            if (transfer.TransFileType == 1 && transfer.Status == TransferStatus.Success)
             {
                 BackupManager.DmBackupItem mDmBackupItem = new BackupManager.DmBackupItem();
                 mDmBackupItem.RemoteDeviceId = transfer.RemoteDeviceId;
@@ -468,7 +474,7 @@ namespace FenbeRia
                         {
                             if (transfer.FileBytesInDir > 0)
                             {
-                                request.AddRange((int)transfer.FileBytesInDir);
+                                request.AddRange(transfer.FileBytesInDir);
                             }
                         }
 

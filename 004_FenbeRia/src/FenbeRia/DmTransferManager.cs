@@ -109,7 +109,8 @@ namespace FenbeRia
                 else if (item.TransType == TransferType.DownloadFromInternet)
                 {
                     StopDownloadTask(item);
-                    if (item.Tag == 0)
+                    // A successful download was already taken off the count by TaskEnd.
+                    if (item.Tag == 0 && item.Status != TransferStatus.Success)
                     {
                         OnRunningTaskCountChanged?.Invoke(-1);
                     }

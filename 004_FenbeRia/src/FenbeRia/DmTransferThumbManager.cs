@@ -130,8 +130,11 @@ namespace FenbeRia
             }
             Logger.Instance.Info("Download thumb real url: " + urlString);
 
-            Uri url = new Uri(urlString);
-            DmHttpClient.LeaveDotsAndSlashesEscaped(url);
+            Uri url;
+            if (Uri.TryCreate(urlString, UriKind.Absolute, out url))
+            {
+                DmHttpClient.LeaveDotsAndSlashesEscaped(url);
+            }
             if (url == null)
             {
                 return;
@@ -140,12 +143,13 @@ namespace FenbeRia
             int robustTimes = 3;
             while (robustTimes > 0)
             {
+                HttpWebResponse response = null;
                 try
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                     request.Timeout = 5000;
                     request.ReadWriteTimeout = 5000;
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                    response = (HttpWebResponse)request.GetResponse();
                     Stream stream = response.GetResponseStream();
                     MemoryStream mem = new MemoryStream();
                     byte[] buffer = new byte[10240];
@@ -156,6 +160,7 @@ namespace FenbeRia
                         mem.Write(buffer, 0, read);
                     }
 
+                    mem.Seek(0, SeekOrigin.Begin);
                     Bitmap bitmap = new Bitmap(mem);
                     string imgPath = CreateThumbPath(task);
                     bitmap.Save(imgPath, ImageFormat.Png);
@@ -171,6 +176,13 @@ namespace FenbeRia
                     Logger.Instance.Debug(e.Message + e.StackTrace);
                     robustTimes--;
                     continue;
+                }
+                finally
+                {
+                    if (response != null)
+                    {
+                        response.Close();
+                    }
                 }
 
                 break;

@@ -126,7 +126,7 @@ namespace FenbeRia
             {
                 if (filepath.ToLower().Contains(".txt") || filepath.ToLower().Contains(".js") ||
                     filepath.ToLower().Contains(".ini") || filepath.ToLower().Contains(".xml") ||
-                    filepath.ToLower().Contains(".html") || filepath.ToLower().Contains(".c"))
+                    filepath.ToLower().Contains(".html") || filepath.ToLower().EndsWith(".c"))
                 {
                     return true;
                 }

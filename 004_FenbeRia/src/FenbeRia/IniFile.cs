@@ -170,7 +170,7 @@ namespace FenbeRia
             if (sectionName == null)
                 throw new System.ArgumentNullException("sectionName");
 
-            IntPtr pReturnedString = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr pReturnedString = Marshal.AllocCoTaskMem(MaxSectionSize * sizeof(char));
 
             string[] lines;
 
@@ -228,7 +228,7 @@ namespace FenbeRia
             if (sectionName == null)
                 throw new System.ArgumentNullException("sectionName");
 
-            IntPtr pReturnedString = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr pReturnedString = Marshal.AllocCoTaskMem(MaxSectionSize * sizeof(char));
 
             int bytesReturned;
             string[] keys;
@@ -252,7 +252,7 @@ namespace FenbeRia
         {
             string[] names;
 
-            IntPtr pSectionNames = Marshal.AllocCoTaskMem(MaxSectionSize);
+            IntPtr pSectionNames = Marshal.AllocCoTaskMem(MaxSectionSize * sizeof(char));
 
             int bytesReturned;
 

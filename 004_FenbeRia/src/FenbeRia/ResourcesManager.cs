@@ -160,7 +160,7 @@ namespace FenbeRia
 					// filter
                     foreach (FileInfo filer in d.GetFiles("*", SearchOption.AllDirectories))
 					{
-						if (filters[(int)type] != "" && filters[(int)type].Contains(filer.Extension.ToLower())) 
+						if (filters[(int)type] == "" || Array.IndexOf(filters[(int)type].Split(','), filer.Extension.ToLower()) >= 0) 
 						{
 							ResourceItem item = new ResourceItem();
 							item.FullPath = filer.FullName;

@@ -348,11 +348,11 @@ namespace FenbeRia
 
         /// <summary>
         /// Counts by walking every row that matches the status parameter instead of using COUNT(*).
-        /// The result is the number of rows whose int_field1 equals Success.
+        /// The result is the number of rows whose int_field1 is not Success.
         /// </summary>
         public Int32 GetNoSuccessTaskCount()
         {
-            string selectsql = "select * from history where int_field1=@int_field1";
+            string selectsql = "select * from history where int_field1<>@int_field1";
             SQLiteParameter[] parmeters = { new SQLiteParameter("@int_field1", (Int32)TransferStatus.Success) };
 
             Int32 count = 0;
@@ -603,11 +603,8 @@ namespace FenbeRia
                         command.Parameters.AddRange(parameters);
                     }
 
-                    SQLiteDataAdapter adapter = new SQLiteDataAdapter(command);
-                    DataTable data = new DataTable();
-                    adapter.Fill(data);
-
-                    return data;
+                    connection.Open();
+                    return command.ExecuteScalar();
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Windows.Media.Imaging;
 using System.IO;
@@ -63,7 +64,7 @@ namespace FenbeRia
         DmTransferThumbManager transferThumb;
         ShellThumbnail defaultThumb = new ShellThumbnail();
 
-        Dictionary<string, byte[]> thumbs = new Dictionary<string, byte[]>();
+        ConcurrentDictionary<string, byte[]> thumbs = new ConcurrentDictionary<string, byte[]>();
 
         private ThumbManager()
         {

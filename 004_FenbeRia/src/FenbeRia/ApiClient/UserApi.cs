@@ -50,7 +50,7 @@ namespace FenbeRia.ApiClient
             JObject json = new JObject();
             json.Add("vc", VersionUtil.VersionCode);
             json.Add("vn", VersionUtil.OsType + VersionUtil.VersionName);
-            ApiRequest req = new ApiRequest(ApiConfig.PUT, ApiConfig.SCHEME, ApiConfig.USER_SERVER, USER_URL + uid);
+            ApiRequest req = new ApiRequest(ApiConfig.PUT, ApiConfig.SCHEME, ApiConfig.USER_SERVER, USER_URL + "/" + uid);
             req.SetBody(json);
             ApiResponse res = new ApiResponse();
             bool handled = ApiBase.DoRequest(req, ref res);

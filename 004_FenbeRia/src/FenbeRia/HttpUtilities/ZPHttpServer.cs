@@ -5,6 +5,7 @@ using System.Threading;
 using System.Net.Sockets;
 using System.Net;
 using System.IO;
+using System.Runtime.CompilerServices;
 using Newtonsoft.Json.Linq;
 using FenbeRia.ApiClient;
 
@@ -40,7 +41,7 @@ namespace FenbeRia.HttpUtilities
 
     public class MyZPHttpServer:ZPHttpServer
     {
-        public string m_hosturl = string.Format(@"http:\{0}:8989", localip[0]);//当前开启服务器的IP
+        public string m_hosturl = string.Format(@"http://{0}:8989", localip[0]);//当前开启服务器的IP
         public string m_backpath = IniFile.Instance.GetScanfold();//上上个路径
         public string m_rootpath = IniFile.Instance.GetScanfold();//根目录
         public string m_localpath="";//上个路径
@@ -102,6 +103,8 @@ namespace FenbeRia.HttpUtilities
             }
         }
 
+        // Each request runs on its own thread and sets the shared path fields; one at a time.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override void handleGETRequest(ZPHttpProcessor p)
         {
             m_rootpath = IniFile.Instance.GetScanfold();

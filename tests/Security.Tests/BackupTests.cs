@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -105,6 +107,8 @@ namespace Security.Tests
                 JObject reply = NextMessage()[1];
                 Assert.Equal("13007", (string)reply["function"]);
                 Assert.Equal(phone.Id, (string)reply["to"]);
+                Assert.Equal(phone.PcId, (string)reply["from"]);
+                Assert.Equal(phone.Id, (string)reply["device"]);
                 JObject images = (JObject)reply["array"][0];
                 Assert.Equal("image", (string)images["type"]);
                 Assert.Equal("[{\"name\":\"b.jpg\",\"id\":\"2\"}]", images["ids"].ToString(Newtonsoft.Json.Formatting.None));
@@ -177,60 +181,62 @@ namespace Security.Tests
             Assert.Null(NextMessage(1500));
         }
 
+        /// <summary>Asks the PC over HTTP to back up these items, each {type, ids}, from the phone's server on this port.</summary>
+        private void PostBackup(string sid, int port, params JObject[] items)
+        {
+            JObject request = new JObject(new JProperty("device", phone.Id), new JProperty("imei", phone.Id),
+                new JProperty("sid", sid), new JProperty("port", port), new JProperty("array", new JArray(items)));
+            using (WebClient web = new WebClient())
+            {
+                web.UploadString("http://127.0.0.1:9876/camel/post/backup", request.ToString());
+            }
+        }
+
+        private static JObject Item(string type, string id)
+        {
+            return new JObject(new JProperty("type", type), new JProperty("ids", new JArray(id)));
+        }
+
+        /// <summary>The path the PC asks the phone for an item by.</summary>
+        private static string ItemPath(string type, string id)
+        {
+            return "/camel/" + type + "/" + Convert.ToBase64String(Encoding.UTF8.GetBytes(id));
+        }
+
+        /// <summary>Pairs the phone over HTTP with the PC's HTTP server running; gives the sid.</summary>
+        private string StartHttpBackup()
+        {
+            DmHttpServer.Instance.StartServer();
+            FenbeRiaHttpFixture.WaitForPort(9876);
+            phone.AuthOverHttp = true;
+            return phone.Bind("2718").sid;
+        }
+
         [Fact]
         public void AnHttpBackupPullsThePhotosFromThePhoneAndPostsComplete()
         {
-            int port = TestPorts.FreeTcp();
             byte[] photo = Encoding.UTF8.GetBytes("jpeg bytes of a photo");
-            string asked = null, posted = null;
-            HttpListener phoneServer = new HttpListener();
-            phoneServer.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            phoneServer.Start();
-            Thread serving = new Thread(() =>
-            {
-                try
-                {
-                    for (int i = 0; i < 2; i++)
-                    {
-                        HttpListenerContext c = phoneServer.GetContext();
-                        if (c.Request.HttpMethod == "POST")
-                        {
-                            posted = c.Request.Url.AbsolutePath + " " + new StreamReader(c.Request.InputStream).ReadToEnd();
-                            c.Response.Close();
-                        }
-                        else
-                        {
-                            asked = c.Request.Url.AbsolutePath;
-                            c.Response.ContentLength64 = photo.Length;
-                            c.Response.OutputStream.Write(photo, 0, photo.Length);
-                            c.Response.Close();
-                        }
-                    }
-                }
-                catch (HttpListenerException)
-                {
-                }
-            });
-            serving.Start();
-            DmHttpServer.Instance.StartServer();
-            FenbeRiaHttpFixture.WaitForPort(9876);
+            string photos = Path.Combine(backup, "TestPhone_" + phone.Id.Substring(0, 4), "photo");
+            string saved = Path.Combine(photos, "x1.jpg");
+            // an older, longer file of the same name is replaced
+            Directory.CreateDirectory(photos);
+            File.WriteAllText(saved, "an older and longer copy of another photo");
+            DmBackupItem app = new DmBackupItem();
+            app.RemoteDeviceId = phone.Id;
+            app.FileName = "apps/old.apk";
+            DmBackupData.Instance.InsertBackupItem(app);
+            PhoneServer server = new PhoneServer(path => path == ItemPath("photo", "DCIM/x1.jpg") ? photo : null);
             try
             {
-                phone.AuthOverHttp = true;
-                string sid = phone.Bind("2718").sid;
-                JObject request = new JObject(new JProperty("device", phone.Id), new JProperty("imei", phone.Id),
-                    new JProperty("sid", sid), new JProperty("port", port),
-                    new JProperty("array", new JArray(new JObject(new JProperty("type", "image"), new JProperty("ids", new JArray("DCIM/x1.jpg"))))));
-                using (WebClient web = new WebClient())
-                {
-                    web.UploadString("http://127.0.0.1:9876/camel/post/backup", request.ToString());
-                }
+                string sid = StartHttpBackup();
+                // the app is backed up already, the video is gone from the phone
+                PostBackup(sid, server.Port, Item("app", "apps/old.apk"), Item("movie", "DCIM/gone.mp4"), Item("image", "DCIM/x1.jpg"));
 
-                Assert.True(serving.Join(10000), "the PC did not finish the backup");
-                Assert.Equal("/camel/photo/" + Convert.ToBase64String(Encoding.UTF8.GetBytes("DCIM/x1.jpg")), asked);
-                Assert.Equal("/camel/post/backup complete", posted);
+                string[] got = { server.Next(), server.Next(), server.Next() };
+                Assert.Equal(new[] { "GET " + ItemPath("photo", "DCIM/x1.jpg"), "GET " + ItemPath("video", "DCIM/gone.mp4") }, new[] { got[0], got[1] }.OrderBy(x => x));
+                Assert.Equal("POST /camel/post/backup complete", got[2]);
+                Assert.Null(server.Next(1500));
                 // "complete" goes out before the file is closed and its record written
-                string saved = Path.Combine(backup, "TestPhone_" + phone.Id.Substring(0, 4), "photo", "x1.jpg");
                 for (int i = 0; i < 50 && !DmBackupData.Instance.IsBackupItemExist(phone.Id, "DCIM/x1.jpg"); i++)
                 {
                     Thread.Sleep(100);
@@ -241,9 +247,109 @@ namespace Security.Tests
             finally
             {
                 DmHttpServer.Instance.StopServer();
-                phoneServer.Close();
+                server.Dispose();
                 DmBackupData.Instance.DeleteBackupItem(phone.Id, "DCIM/x1.jpg");
+                DmBackupData.Instance.DeleteBackupItem(phone.Id, app.FileName);
             }
+        }
+
+        [Fact]
+        public void TwoHttpBackupsAtOnceEachPostCompleteToTheirOwnServer()
+        {
+            byte[] photo = Encoding.UTF8.GetBytes("jpeg bytes");
+            PhoneServer first = new PhoneServer(path => photo);
+            PhoneServer second = new PhoneServer(path => photo);
+            try
+            {
+                string sid = StartHttpBackup();
+                first.Gate.Reset();
+                PostBackup(sid, first.Port, Item("image", "DCIM/a.jpg"));
+                Assert.Equal("GET " + ItemPath("photo", "DCIM/a.jpg"), first.Next());
+                // the second request comes while the first photo is still being fetched
+                PostBackup(sid, second.Port, Item("image", "DCIM/b.jpg"));
+                Assert.Equal("GET " + ItemPath("photo", "DCIM/b.jpg"), second.Next());
+                Assert.Equal("POST /camel/post/backup complete", second.Next());
+                first.Gate.Set();
+                Assert.Equal("POST /camel/post/backup complete", first.Next());
+                Assert.Null(second.Next(1000));
+            }
+            finally
+            {
+                DmHttpServer.Instance.StopServer();
+                first.Dispose();
+                second.Dispose();
+                DmBackupData.Instance.DeleteBackupItem(phone.Id, "DCIM/a.jpg");
+                DmBackupData.Instance.DeleteBackupItem(phone.Id, "DCIM/b.jpg");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The phone's HTTP server in a backup over HTTP: answers each GET, once Gate is set, with the
+    /// bytes Files gives for its path (404 for null), one request at a time, and lists each request.
+    /// </summary>
+    sealed class PhoneServer : IDisposable
+    {
+        public readonly int Port = TestPorts.FreeTcp();
+        public readonly ManualResetEventSlim Gate = new ManualResetEventSlim(true);
+        private readonly BlockingCollection<string> requests = new BlockingCollection<string>();
+        private readonly HttpListener listener = new HttpListener();
+        private readonly Func<string, byte[]> files;
+
+        public PhoneServer(Func<string, byte[]> files)
+        {
+            this.files = files;
+            listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        /// <summary>The next request, "GET path" or "POST path body"; null when none comes in time.</summary>
+        public string Next(int timeoutMs = 10000)
+        {
+            string request;
+            return requests.TryTake(out request, timeoutMs) ? request : null;
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext c = listener.GetContext();
+                    string path = c.Request.Url.AbsolutePath;
+                    if (c.Request.HttpMethod == "POST")
+                    {
+                        requests.Add("POST " + path + " " + new StreamReader(c.Request.InputStream).ReadToEnd());
+                        c.Response.Close();
+                        continue;
+                    }
+                    requests.Add("GET " + path);
+                    Gate.Wait();
+                    byte[] data = files(path);
+                    if (data == null)
+                    {
+                        c.Response.StatusCode = 404;
+                    }
+                    else
+                    {
+                        c.Response.ContentLength64 = data.Length;
+                        c.Response.OutputStream.Write(data, 0, data.Length);
+                    }
+                    c.Response.Close();
+                }
+            }
+            catch (Exception)
+            {
+                // the listener was closed
+            }
+        }
+
+        public void Dispose()
+        {
+            Gate.Set();
+            listener.Close();
         }
     }
 }

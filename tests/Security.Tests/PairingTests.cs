@@ -144,6 +144,25 @@ namespace Security.Tests
         [Fact]
         public void BindWithThePinThenVerifyAuthorizesThePhone()
         {
+            // with debug logging on, as in develop mode
+            int develop = IniFile.Instance.GetInt32("Info", "IsDevelopMode", 0);
+            IniFile.Instance.WriteValue("Info", "IsDevelopMode", 1);
+            Logger.Destroy();
+            Logger.Create();
+            try
+            {
+                BindAndVerify();
+            }
+            finally
+            {
+                IniFile.Instance.WriteValue("Info", "IsDevelopMode", develop);
+                Logger.Destroy();
+                Logger.Create();
+            }
+        }
+
+        private static void BindAndVerify()
+        {
             using (LoopbackPhone phone = new LoopbackPhone("pair1-" + Guid.NewGuid().ToString("N")))
             {
                 AuthEventArgs bound = phone.Bind("4821");
@@ -159,6 +178,33 @@ namespace Security.Tests
                 Assert.False(CamelLib.BackupManager.Instance.certifyCenter.IsAuthorized(phone.Id, bound.sid));
                 LoopbackPhone.Next(phone.PhoneEvents, AuthErrorCode.SUCCESSED);
                 Assert.True(phone.Auth.IsAuthorized(phone.PcId, verified.sid));
+
+                // the debug log shows the exchange, but not HA1, which is enough to sign
+                string log = Logger.Instance.GetLatestLog();
+                Assert.Contains("GenSignature: ", log);
+                Assert.Contains("Verify remote: ", log);
+                Assert.DoesNotContain("ha1: ", log);
+                Assert.DoesNotContain("rawSignature: ", log);
+            }
+        }
+
+        [Fact]
+        public void AServerThatAnswersHelloWithoutItsProofIsNotBound()
+        {
+            using (LoopbackPhone phone = new LoopbackPhone("pair5-" + Guid.NewGuid().ToString("N")))
+            {
+                // the PC binds to the phone; the phone answers SUCCESSED but sends no signature
+                BackupAuth.Instance.certifyCenter.BindTo(new Address(LoopbackPhone.Ip, NetworkManager.TCP_PORT), phone.Id, "6061");
+                AuthEventArgs needPin = LoopbackPhone.Next(phone.PcEvents, AuthErrorCode.NEED_PIN);
+                JObject success = new JObject(new JProperty("function", 13002), new JProperty("VERSION", 1),
+                    new JProperty("TO", phone.PcId), new JProperty("FROM", phone.Id), new JProperty("REQUEST", (int)RequestType.HELLO),
+                    new JProperty("SID", needPin.sid), new JProperty("CODE", (int)AuthErrorCode.SUCCESSED),
+                    new JProperty("RAND", ""), new JProperty("SIGNATURE", ""));
+                CamelLib.BackupManager.Instance.HandleXAuthMsg(LoopbackPhone.Ip, success);
+
+                AuthEventArgs refused = LoopbackPhone.Next(phone.PhoneEvents, AuthErrorCode.PIN_INCORRECT);
+                Assert.Equal(phone.Id, refused.id);
+                Assert.False(BackupAuth.Instance.certifyCenter.IsBindedServer(phone.Id));
             }
         }
 

@@ -29,14 +29,12 @@ namespace DravoTix
 			string signature = Encrypt (remote_raw);
 
 	        FenbeRia.Logger.Instance.Debug("Verify remote: ");
-	        FenbeRia.Logger.Instance.Debug("ha1: " + remote_ha1);
 	        FenbeRia.Logger.Instance.Debug("ha2: " + remote_ha2);
-	        FenbeRia.Logger.Instance.Debug("rawSignature: " + remote_raw);
 	        FenbeRia.Logger.Instance.Debug("remote rand: " + profile.remote.rand);
 	        FenbeRia.Logger.Instance.Debug("local rand: " + profile.local.rand);
 	        FenbeRia.Logger.Instance.Debug("signature: " + signature);
 
-			return signature.Equals (data.signature);
+			return signature != null && signature.Equals (data.signature);
 		}
 		
 		public static AuthEngine Instance {
@@ -123,9 +121,7 @@ namespace DravoTix
 			string raw = LocalRawSingature(ha1, ha2, profile);
 
             FenbeRia.Logger.Instance.Debug("GenSignature: ");
-            FenbeRia.Logger.Instance.Debug("ha1: " + ha1);
             FenbeRia.Logger.Instance.Debug("ha2: " + ha2);
-            FenbeRia.Logger.Instance.Debug("rawSignature: " + raw);
             FenbeRia.Logger.Instance.Debug("remote rand: " + profile.remote.rand);
             FenbeRia.Logger.Instance.Debug("local rand: " + profile.local.rand);
 			
@@ -206,9 +202,10 @@ namespace DravoTix
 			return rawSignature;
 		}
 		
+		// null, not a digest, when hashing fails
 		private string Encrypt(string s)
 		{
-			string raw_md5="";
+			string raw_md5=null;
 			try {
 				MD5 check = new MD5CryptoServiceProvider(); 
 				byte[] Message = Encoding.UTF8.GetBytes(s);  

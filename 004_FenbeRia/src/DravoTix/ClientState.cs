@@ -104,11 +104,12 @@ namespace DravoTix
 					return;
 				}
 				// Below the lock limit, the client answers again with new rands and reports the
-				// server's code, so the user can retry.
+				// failure (the server's code, or PIN_INCORRECT for a server proof that failed), so
+				// the user can retry.
 				entity.SetRemoteRand(message.data.rand);
 				entity.SetLocalRand(AuthEngine.Instance.GenerateRand());
 				AuthProtocolTool.ResponseToServer(entity.Profile, message);
-				entity.HandleEvent(message, (AuthErrorCode)message.control.code);
+				entity.HandleEvent(message, (AuthErrorCode)errCode);
 			}
 			else{
 				// Any failure on VERIFY ends the session immediately without a retry.

@@ -52,7 +52,7 @@ namespace DravoTix
 		
 		/// <summary>
 		/// This timer belongs to the state instance, so each session's LOCKED state keeps its own
-		/// unlock timer.
+		/// unlock timer; each Entry takes a new one, as Exit closes it.
 		/// </summary>
 		private System.Timers.Timer _timer = new System.Timers.Timer();
 		/// <summary>
@@ -66,9 +66,10 @@ namespace DravoTix
 		}
 		public void Entry(Session entity)
 		{
+			_timer = new System.Timers.Timer();
 			_timer.Interval = LOCKED_PERIOD;
 			_timer.AutoReset = false;
-			// A handler is added on every Entry; after Exit the timer is closed.
+			// One handler on this Entry's timer; after Exit the timer is closed.
 			_timer.Elapsed += new ElapsedEventHandler(stateTimeoutHandler);
 			_timer.Start();
 			_entity = entity;

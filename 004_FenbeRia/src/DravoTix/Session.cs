@@ -160,10 +160,13 @@ namespace DravoTix
 		public void Dispose()
 		{
 			FenbeRia.Logger.Instance.Info(HostId() + "[" + this.GetHashCode() + "]: Dispose()");
-			if (_stateTimer != null)
+			lock (this)
 			{
-				_stateTimer.Close();
-				_stateTimer = null;
+				if (_stateTimer != null)
+				{
+					_stateTimer.Close();
+					_stateTimer = null;
+				}
 			}
 		}
 	}

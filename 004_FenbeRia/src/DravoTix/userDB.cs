@@ -38,6 +38,7 @@ namespace DravoTix
 			// The database file is kept under the user's local application data folder.
 			dbPath += "\\PelvaDor\\Raltero\\raltero.db3";
 			connectionString = "Data Source=" + dbPath;
+			InitEnvironment();
 		}
 		protected static bool CreateDir(string fullFilePath)
 		{

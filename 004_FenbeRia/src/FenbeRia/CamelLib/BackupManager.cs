@@ -100,7 +100,9 @@ namespace FenbeRia.CamelLib
                 {
                     peerPort = (int)9876;
                 }
-                receivers = new ReceiverSession(ip, peerPort, peerName, sid, this);
+                // each request has its own callback object, so its receivers' callbacks use its session
+                BackupManager handler = new BackupManager();
+                handler.receivers = new ReceiverSession(ip, peerPort, peerName, sid, handler);
 
                 ICamelCallback[] cbs = getCallback();
                 foreach (ICamelCallback cb in cbs)
@@ -127,7 +129,7 @@ namespace FenbeRia.CamelLib
                     arrays.Add(type, list);
                 }
 
-                receivers.HandleBackupRequest(arrays, ip, data);
+                handler.receivers.HandleBackupRequest(arrays, ip, data);
 
                 return true;
             }
@@ -210,7 +212,7 @@ namespace FenbeRia.CamelLib
             if (flag.ToLower().Equals("y"))
             {
                 //每台手机都创建一个文件夹，否则区别多手机备份的文件
-                var name = toSend.DecodedName + "_" + ((string)task.body["device"]).Substring(0, 4);
+                var name = toSend.DecodedName + "_" + string.Concat(((string)task.body["device"]).Take(4));
 
                 string backupdir = RalteroFolderManager.SubFolder["Backup"];
                 string localFolder = IniFile.Instance.GetCustomfold();
@@ -288,6 +290,11 @@ namespace FenbeRia.CamelLib
             try
             {
                 DmUserHandle peer_device = DmUserHandleManager.Instance.FindUserByIpAddress(ip);
+                if (peer_device == null)
+                {
+                    Logger.Instance.Error("Backup complete to a empty user,do not send it");
+                    return result;
+                }
                 string peerName = (string)data["from"];
                 string sid = (string)data["sid"];
                 RestoreManagers restoreManager = new RestoreManagers();
@@ -313,11 +320,6 @@ namespace FenbeRia.CamelLib
                 jarr.Remove(map);
 
                 newJson.Add("array", jarr);
-                if (peer_device == null)
-                {
-                    Logger.Instance.Error("Backup complete to a empty user,do not send it");
-                    return result;
-                }
                 NetworkManager.Instance.SendBackupMessage(newJson, peer_device, 0);
                 result = true;
             }

@@ -75,8 +75,10 @@ namespace FenbeRia.CamelLib
                     return false;
                 }
 
-                ReceiverSession session = new ReceiverSession(ip, port, device, strImei, this);
-                this.receiver = session;
+                // each request has its own callback object, so its receivers' callbacks use its session
+                Camel handler = new Camel();
+                ReceiverSession session = new ReceiverSession(ip, port, device, strImei, handler);
+                handler.receiver = session;
                 ICamelCallback[] callbacks = getCallback();
                 foreach(ICamelCallback c in callbacks){
                     c.BackupRequestReceived(ip, device, null);

@@ -107,21 +107,29 @@ namespace FenbeRia.CamelLib
 
         /// <summary>
         /// Each overload clears the pending list first, so a new request discards anything left
-        /// from an earlier one. The Clear and Add calls here do not take listLock.
+        /// from an earlier one, and lists every receiver of the request, under listLock, before
+        /// any of them runs.
         /// </summary>
         public void HandleBackupRequest(Dictionary<string, string[]> ids)
         {
-            leftReceiver.Clear();
+            lock (listLock)
+            {
+                leftReceiver.Clear();
+                foreach (var kv in ids)
+                {
+                    IReceiver r = null;
+                    if (dataReceivers.TryGetValue(kv.Key, out r))
+                    {
+                        leftReceiver.Add(r);
+                    }
+                }
+            }
 
             foreach (var kv in ids)
             {
                 IReceiver r = null;
                 if (dataReceivers.TryGetValue(kv.Key, out r))
                 {
-                    // The receiver is added to the pending list before its handler runs, so if it
-                    // finishes synchronously and calls RemoveLeft, the count still drops back
-                    // correctly.
-                    leftReceiver.Add(r);
                     Logger.Instance.Info(String.Format("{0}.HandleBackupRequest({1})", kv.Key, kv.Value));
                     r.HandleBackupRequest(kv.Value);
                 }
@@ -134,14 +142,24 @@ namespace FenbeRia.CamelLib
 
         public void HandleBackupRequest(Dictionary<string, BackupConts.PushArrayItem[]> ids)
         {
-            leftReceiver.Clear();
+            lock (listLock)
+            {
+                leftReceiver.Clear();
+                foreach (var kv in ids)
+                {
+                    IReceiver r = null;
+                    if (dataReceivers.TryGetValue(kv.Key, out r))
+                    {
+                        leftReceiver.Add(r);
+                    }
+                }
+            }
 
             foreach (var kv in ids)
             {
                 IReceiver r = null;
                 if (dataReceivers.TryGetValue(kv.Key, out r))
                 {
-                    leftReceiver.Add(r);
                     Logger.Instance.Info(String.Format("{0}.HandleBackupRequest({1})", kv.Key, kv.Value));
                     r.HandleBackupRequest(kv.Value);
                 }
@@ -154,14 +172,24 @@ namespace FenbeRia.CamelLib
 
         public void HandleBackupRequest(Dictionary<string, BackupConts.PushArrayItem[]> ids, string ip, JObject data)
         {
-            leftReceiver.Clear();
+            lock (listLock)
+            {
+                leftReceiver.Clear();
+                foreach (var kv in ids)
+                {
+                    IReceiver r = null;
+                    if (dataReceivers.TryGetValue(kv.Key, out r))
+                    {
+                        leftReceiver.Add(r);
+                    }
+                }
+            }
 
             foreach (var kv in ids)
             {
                 IReceiver r = null;
                 if (dataReceivers.TryGetValue(kv.Key, out r))
                 {
-                    leftReceiver.Add(r);
                     Logger.Instance.Info(String.Format("{0}.HandleBackupRequest({1})", kv.Key, kv.Value));
                     r.HandleBackupRequest(kv.Value, ip, data);
                 }

@@ -59,8 +59,8 @@ namespace FenbeRia.CamelLib.Module
 		}
 
 		/// <summary>
-		/// Moves the file from pending to failed. It does not check whether that was the last
-		/// pending file, so completion is reported only by a later OnProgress call.
+		/// Moves the file from pending to failed; if that was the last pending file, OnProgress
+		/// then reports the batch complete.
 		/// </summary>
 		protected void OnError(String id, String msg)
 		{
@@ -70,6 +70,7 @@ namespace FenbeRia.CamelLib.Module
 			}
 			//done
 			callback.OnRecvError(this, id, msg);
+			this.OnProgress(id, 0, msg);
 		}
 
 		/// <summary>
@@ -333,9 +334,7 @@ namespace FenbeRia.CamelLib.Module
 					exsitOldPath = this.oldmediaSavedPath.TrimEnd('\\') + "\\"  + existName.TrimStart('\\').TrimEnd('\\');
 				} else {
 					String customFolder = IniFile.Instance.GetCustomfold();
-					// customFolder is dereferenced before the null test, so a null value throws
-					// here.
-					if (customFolder.Equals("") || customFolder.Equals("N/A") || customFolder == null) {
+					if (customFolder == null || customFolder.Equals("") || customFolder.Equals("N/A")) {
 						IniFile.Instance.SetCustomfold(RalteroFolderManager.SubFolder["Backup"]);
 					}
 					exsitPath = IniFile.Instance.GetCustomfold().TrimEnd('\\') + "\\" + this.mediaSavedPath.Replace(RalteroFolderManager.SubFolder["Backup"], "").TrimStart('\\').TrimEnd('\\') + "\\" + existName.TrimStart('\\').TrimEnd('\\');
@@ -371,11 +370,11 @@ namespace FenbeRia.CamelLib.Module
 			clientItem.Add("type", media);
 			arrayArray.Add(clientItem);
 			JObject sendData = data;
-			// Reuses the request object as the reply. The first line copies "to" into "from", so
-			// "device" ends up with the old "to" value and the old "from" is lost.
+			// Reuses the request object as the reply: from and to swap, device takes the old from.
+			JToken sender = sendData["from"];
 			sendData["from"] = sendData["to"];
 			sendData["to"] = sendData["device"];
-			sendData["device"] = sendData["from"];
+			sendData["device"] = sender;
 			sendData["array"] = arrayArray;
 			sendData["function"] = "13007";
 
@@ -402,13 +401,13 @@ namespace FenbeRia.CamelLib.Module
 			//saved file
 			String targetPath = mediaSavedPath + "\\" + name;
 			// Contacts and SMS get a timestamp suffix so repeated backups don't overwrite one
-			// another. Everything after the first dot is dropped. For example, "a.b.vcf" becomes
-			// "a_20240101120000.xml".
+			// another. Everything after the first dot of the name is dropped. For example, "a.b.vcf"
+			// becomes "a_20240101120000.xml".
 			if (backup.FileType.Equals("contacts") || backup.FileType.Equals("sms")) {
 				DateTime nowTime = DateTime.Now;
 				String timeString = String.Format ("{0:0000}{1:00}{2:00}{3:00}{4:00}{5:00}",  
 					nowTime.Year, nowTime.Month, nowTime.Day, nowTime.Hour, nowTime.Minute, nowTime.Second);
-				String tmTargetPath = targetPath.Split('.')[0];
+				String tmTargetPath = mediaSavedPath + "\\" + name.Split('.')[0];
 				targetPath = tmTargetPath + "_" + timeString + ".xml";
 			}
 			backup.TargetPath = targetPath;
@@ -420,9 +419,8 @@ namespace FenbeRia.CamelLib.Module
 					if (!IsInsideFolder(mediaSavedPath, targetPath)) {
 						throw new IOException("invalid file name: " + name);
 					}
-					// OpenOrCreate does not truncate, so a shorter file written over an old one
-					// keeps the old tail bytes.
-					fOut = new FileStream(targetPath, FileMode.OpenOrCreate);
+					// Create truncates an old file of the same name.
+					fOut = new FileStream(targetPath, FileMode.Create);
 
 					int bytesRead = 0;
 					int bufLength = buffer.Length;
@@ -461,8 +459,8 @@ namespace FenbeRia.CamelLib.Module
 		}
 
 		/// <summary>
-		/// Uses the last "/"-separated segment of id as the file name. A non-zero err here reports
-		/// no error, so that file stays pending.
+		/// Uses the last "/"-separated segment of id as the file name. A non-zero err reports an
+		/// error for that file.
 		/// </summary>
 		public override void OnFetchResult(String id, int err, long size, Stream stream)
 		{
@@ -488,7 +486,7 @@ namespace FenbeRia.CamelLib.Module
 					if (!IsInsideFolder(mediaSavedPath, targetPath)) {
 						throw new IOException("invalid file name: " + id);
 					}
-					fOut = new FileStream(targetPath, FileMode.OpenOrCreate);
+					fOut = new FileStream(targetPath, FileMode.Create);
 
 					int bytesRead = 0;
 					int bufLength = buffer.Length;
@@ -520,6 +518,8 @@ namespace FenbeRia.CamelLib.Module
 					this.OnError(id, e.Message);
 				}
 
+			} else {
+				this.OnError(id, "On fetch request error");
 			}
 		}
 	}

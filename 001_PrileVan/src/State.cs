@@ -20,7 +20,7 @@ namespace PrileVan {
 
         static State() {
             stateQueue = new Queue<State>();
-            stateSem = new Semaphore(0, 5);
+            stateSem = new Semaphore(0, int.MaxValue);
             stateThread = new Thread(StateThreadProc);
             stateThread.Name = "StateTransitionThread";
         }

@@ -84,13 +84,17 @@ namespace PrileVan
                                 ThreadPool.QueueUserWorkItem((object obj) => {
                                     int interval = 10;
                                     for (int i = 0; i < contents.Count; i++) {
-                                        var content = (JObject)contents[i];
-                                        Logger.Instance.Info(content.ToString());
-                                        DmTransferHistory history = DmTransferHistory.FromReceivedMsg(content);
-                                        history.TransType = TransferType.ReceiveOriented;
-                                        history.RemoteDeviceId = history.OwnerDeviceId;
-                                        history.RemoteNick = user.DecodedName;
-                                        DmTransferManager.Instance.AddDownloadTask(history, false);
+                                        try {
+                                            var content = (JObject)contents[i];
+                                            Logger.Instance.Info(content.ToString());
+                                            DmTransferHistory history = DmTransferHistory.FromReceivedMsg(content);
+                                            history.TransType = TransferType.ReceiveOriented;
+                                            history.RemoteDeviceId = history.OwnerDeviceId;
+                                            history.RemoteNick = user.DecodedName;
+                                            DmTransferManager.Instance.AddDownloadTask(history, false);
+                                        } catch (Exception e) {
+                                            Logger.Instance.Error(e.Message);
+                                        }
                                         if (i % interval == 0) {
                                             DmTransferManager.Instance.NotifyDataSetChanged();
                                         }
@@ -126,7 +130,7 @@ namespace PrileVan
                                 var dmuser = DmUserHandleManager.Instance.FindUserByIpAddress(fromIp);
                                 try {
                                     string platformStr = (string)content["platform"];
-                                    string newPlatformStr = platformStr.Trim(' ').Replace(" ", "");
+                                    string newPlatformStr = platformStr.Trim(' ').Replace(" ", "").Replace("\\", "").Replace("/", "");
                                     dmuser.UserProfile.RalteroPlatform = newPlatformStr;
                                 }
                                 catch (Exception ex) {

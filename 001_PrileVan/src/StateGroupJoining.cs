@@ -82,8 +82,8 @@ namespace PrileVan
         }
 
         /// <summary>
-        /// Fills the user list from a granted reply; an empty list counts as failure, so a grant
-        /// must include at least the host.
+        /// Fills the user list from a granted reply; a list without the host (the sender) counts as
+        /// failure, so a grant must include at least the host.
         /// </summary>
         protected bool HandleAckLoginRespFromHost(DmTcpPacket packet, bool isHotspotGroup)
         {
@@ -115,6 +115,7 @@ namespace PrileVan
                             user.Type = isHotspotGroup ? DmUserHandle.MEMBER_TYPE.HOST_HOTSPOT : DmUserHandle.MEMBER_TYPE.HOST;
                             DmUserHandleManager.Instance.RemoteHost = user;
                             DmUserHandleManager.Instance.AddUser(0, user);
+                            groupJoined = true;
                         }
                         else
                         {
@@ -123,8 +124,6 @@ namespace PrileVan
                             DmUserHandleManager.Instance.AddUser(user);
                         }
                     }
-
-                    groupJoined = true;
                 }
 
                 return groupJoined;

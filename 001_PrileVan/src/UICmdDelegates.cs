@@ -209,6 +209,7 @@ namespace PrileVan
                     var type = (int)curParameters[UICmdParametersKey.Type];
                     var subType = (int)curParameters[UICmdParametersKey.Subtype];
                     NetworkManager.Instance.SendChatMessage(content, type, subType);
+                    result = true;
                 }
             }
             catch (Exception ex)
@@ -216,7 +217,7 @@ namespace PrileVan
                 Logger.Instance.Error(ex.Message);
             }
 
-            // Always returns false, even when the chat message was handed to the network layer.
+            // True once the chat message was handed to the network layer.
             return result;
         }
 

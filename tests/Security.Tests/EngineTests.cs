@@ -211,6 +211,28 @@ namespace Security.Tests
                 Engine.Instance.Transition(StateID.Idle, StateTransitionCause.EngineStop);
                 Thread.Sleep(1000);
                 Assert.Equal(StateID.Idle, Engine.Instance.GetCurrentState());
+
+                // Six states entered while the state thread is still busy with Idle's job.
+                ManualResetEvent busy = new ManualResetEvent(false);
+                ManualResetEvent go = new ManualResetEvent(false);
+                System.ComponentModel.PropertyChangedEventHandler hold = (s, e) => { busy.Set(); go.WaitOne(10000); };
+                Engine.Instance.PropertyChanged += hold;
+                try
+                {
+                    Engine.Instance.Transition(StateID.Failed, StateTransitionCause.CommonError);
+                    Engine.Instance.Transition(StateID.Idle, StateTransitionCause.EngineStop);
+                    Assert.True(busy.WaitOne(10000));
+                    for (int i = 0; i < 3; i++)
+                    {
+                        Engine.Instance.Transition(StateID.Failed, StateTransitionCause.CommonError);
+                        Engine.Instance.Transition(StateID.Idle, StateTransitionCause.EngineStop);
+                    }
+                }
+                finally
+                {
+                    go.Set();
+                    Engine.Instance.PropertyChanged -= hold;
+                }
                 Transition(StateID.PreStarting, StateTransitionCause.EngineStart);
                 WaitFor(StateID.WlanReady);
             }
@@ -328,10 +350,58 @@ namespace Security.Tests
             Assert.Equal(TransferType.ReceiveFile, record.TransType);
             Execute(new UICmdTransfer(record, TransferCmdType.Delete));
             Assert.DoesNotContain(record, DmTransferHistoryManager.Instance.GetAllTransferHistory());
+
+            // Two entries, the first of them no object: the other is still offered.
+            key = "EngineTests" + Guid.NewGuid().ToString("N");
+            offer["path"] = key;
+            invite = new DmFspMsg("INVITE", "127.0.0.1", "127.0.0.5", 2);
+            invite.AddSubject("files");
+            invite.AppendBody(new JObject());
+            invite.AppendBody(offer);
+            invite.MsgHdr["Contents"][0] = 5;
+            Send(c, 7, 0, 81, invite.Packetize(), "127.0.0.1");
+            Assert.Equal("files", Take(shown));
+            for (int i = 0; i < 50 && !DmTransferHistoryManager.Instance.GetAllTransferHistory().Any(h => h.Key == key); i++)
+                Thread.Sleep(100);
+            record = DmTransferHistoryManager.Instance.GetAllTransferHistory().Single(h => h.Key == key);
+            Execute(new UICmdTransfer(record, TransferCmdType.Delete));
         }
 
-        /// <summary>A host at 127.0.0.6 in place of the engine's own TCP server, which holds the port.</summary>
-        private TcpClient Join(bool grant, DmUserHandle host)
+        [Fact]
+        public void ABackupRequestRenamesTheMembersOldBackupFolderInsideTheBackupFolder()
+        {
+            DmUserHandle member = User("127.0.0.5", "0000000000E5");
+            DmTcpPacket response;
+            TcpClient c = Host(member, true, out response);
+            WaitMembers(1);
+            string backup = RalteroFolderManager.SubFolder["Backup"].TrimEnd('\\') + "\\";
+            Directory.CreateDirectory(backup + "user0000000000E5_0000");
+            try
+            {
+                JObject request = new JObject();
+                request.Add("function", 13003);
+                request.Add("platform", "Android/7.0");
+                DmFspMsg message = new DmFspMsg("MESSAGE", "127.0.0.1", "127.0.0.5", 1);
+                message.AppendBody(request);
+                Send(c, 7, 0, 80, message.Packetize(), "127.0.0.1");
+                for (int i = 0; i < 50 && !Directory.Exists(backup + "Android7.0_0000"); i++)
+                    Thread.Sleep(100);
+                Assert.True(Directory.Exists(backup + "Android7.0_0000"));
+                Assert.False(Directory.Exists(backup + "user0000000000E5_0000"));
+            }
+            finally
+            {
+                foreach (string dir in new[] { "user0000000000E5_0000", "Android7.0_0000" })
+                    if (Directory.Exists(backup + dir))
+                        Directory.Delete(backup + dir, true);
+            }
+        }
+
+        /// <summary>
+        /// A host at 127.0.0.6 in place of the engine's own TCP server, which holds the port; its
+        /// answer lists the given user, by default the host itself.
+        /// </summary>
+        private TcpClient Join(bool grant, DmUserHandle host, DmUserHandle listed = null)
         {
             NetworkManager.Instance.StopTcpListening();
             Thread.Sleep(500);
@@ -353,7 +423,7 @@ namespace Security.Tests
                 answer.Add("isOnline", false);
                 answer.Add("reason", grant ? 2 : 5);
                 answer.Add("isGranted", grant);
-                answer.Add("userList", new JArray(host.ConvertToJsonString(false)));
+                answer.Add("userList", new JArray((listed ?? host).ConvertToJsonString(false)));
                 Send(c, grant ? 2 : 1, 5, request.CommandHeader.TransactionId, answer.ToString(), "127.0.0.1");
                 return c;
             }
@@ -400,9 +470,12 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void AJoinTheHostRefusesEndsInFailed()
+        public void AJoinTheHostRefusesOrGrantsWithoutItselfEndsInFailed()
         {
             Join(false, User("127.0.0.6", "0000000000E6"));
+            WaitFor(StateID.Failed);
+
+            Join(true, User("127.0.0.6", "0000000000E6"), User("127.0.0.7", "0000000000E7"));
             WaitFor(StateID.Failed);
         }
     }

@@ -106,24 +106,31 @@ namespace FenbeRia.CamelLib
         }
 
         /// <summary>
-        /// Each overload clears the pending list first, so a new request discards anything left
-        /// from an earlier one, and lists every receiver of the request, under listLock, before
-        /// any of them runs.
+        /// Clears the pending list, so a new request discards anything left from an earlier one,
+        /// and lists every receiver of the request, under listLock, before any of them runs.
         /// </summary>
-        public void HandleBackupRequest(Dictionary<string, string[]> ids)
+        private void ListLeft(IEnumerable<string> types)
         {
             lock (listLock)
             {
                 leftReceiver.Clear();
-                foreach (var kv in ids)
+                foreach (string type in types)
                 {
                     IReceiver r = null;
-                    if (dataReceivers.TryGetValue(kv.Key, out r))
+                    if (dataReceivers.TryGetValue(type, out r))
                     {
                         leftReceiver.Add(r);
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Each overload lists the request's receivers first (ListLeft), then runs them.
+        /// </summary>
+        public void HandleBackupRequest(Dictionary<string, string[]> ids)
+        {
+            ListLeft(ids.Keys);
 
             foreach (var kv in ids)
             {
@@ -142,18 +149,7 @@ namespace FenbeRia.CamelLib
 
         public void HandleBackupRequest(Dictionary<string, BackupConts.PushArrayItem[]> ids)
         {
-            lock (listLock)
-            {
-                leftReceiver.Clear();
-                foreach (var kv in ids)
-                {
-                    IReceiver r = null;
-                    if (dataReceivers.TryGetValue(kv.Key, out r))
-                    {
-                        leftReceiver.Add(r);
-                    }
-                }
-            }
+            ListLeft(ids.Keys);
 
             foreach (var kv in ids)
             {
@@ -172,18 +168,7 @@ namespace FenbeRia.CamelLib
 
         public void HandleBackupRequest(Dictionary<string, BackupConts.PushArrayItem[]> ids, string ip, JObject data)
         {
-            lock (listLock)
-            {
-                leftReceiver.Clear();
-                foreach (var kv in ids)
-                {
-                    IReceiver r = null;
-                    if (dataReceivers.TryGetValue(kv.Key, out r))
-                    {
-                        leftReceiver.Add(r);
-                    }
-                }
-            }
+            ListLeft(ids.Keys);
 
             foreach (var kv in ids)
             {

@@ -100,7 +100,7 @@ namespace FenbeRia.CamelLib
                 {
                     peerPort = (int)9876;
                 }
-                // each request has its own callback object, so its receivers' callbacks use its session
+                // Each request has its own callback object, so its receivers' callbacks use its session.
                 BackupManager handler = new BackupManager();
                 handler.receivers = new ReceiverSession(ip, peerPort, peerName, sid, handler);
 

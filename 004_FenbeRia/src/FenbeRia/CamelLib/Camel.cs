@@ -75,7 +75,7 @@ namespace FenbeRia.CamelLib
                     return false;
                 }
 
-                // each request has its own callback object, so its receivers' callbacks use its session
+                // Each request has its own callback object, so its receivers' callbacks use its session.
                 Camel handler = new Camel();
                 ReceiverSession session = new ReceiverSession(ip, port, device, strImei, handler);
                 handler.receiver = session;

@@ -1,7 +1,7 @@
 // Stand-in for the Managed Wifi API (namespace NativeWifi, a wrapper over Windows' wlanapi.dll):
-// the members that 006_SolriTor calls. A WlanClient lists this machine's wireless network
+// the members that SolriTor calls. A WlanClient lists this machine's wireless network
 // interfaces; an interface's automatic configuration is kept in memory. The members that
-// 004_FenbeRia calls are in NativeWifi.004.cs.
+// FenbeRia calls are in NativeWifi.FenbeRia.cs.
 using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;

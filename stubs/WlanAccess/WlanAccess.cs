@@ -1,5 +1,5 @@
 // Stand-in for the WlanAccess library, of which the project names only the namespace (a using in
-// 006_SolriTor/src/HostednetworkInfo.cs) and calls nothing. A namespace with no types does not
+// SolriTor/src/HostednetworkInfo.cs) and calls nothing. A namespace with no types does not
 // travel between assemblies, so SolriTor.csproj compiles this file itself.
 namespace WlanAccess
 {

@@ -1,5 +1,5 @@
 // Stand-in for the Managed Wifi API (namespace NativeWifi, a wrapper over Windows' wlanapi.dll):
-// the members that 004_FenbeRia calls. Without wlanapi nothing is scanned or joined here: a scan
+// the members that FenbeRia calls. Without wlanapi nothing is scanned or joined here: a scan
 // completes at once and finds no network, an interface is never associated, and connecting or
 // storing a profile throws NotSupportedException.
 using System;

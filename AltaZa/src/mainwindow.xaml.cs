@@ -210,8 +210,8 @@ namespace AltaZa
                         try
                         {
                             string datajson = (string)cmdjson["data"];
-                            Boolean bvisible = System.Convert.ToBoolean(datajson);
-                            if (bvisible)
+                            Boolean btopmost = System.Convert.ToBoolean(datajson);
+                            if (btopmost)
                             {
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                 {

@@ -62,7 +62,7 @@ namespace PrileVan
             var curParameters = (Dictionary<string, object>)parameters;
             var messageAsHost = (bool)curParameters[UICmdParametersKey.TransferMessageAsHost];
             var command = (int)curParameters[UICmdParametersKey.TransferMessageCmd];
-            if (command == 1001)
+            if (command == (int)TransferCmdType.DeleteAll)
             {
                 DmTransferManager.Instance.DeleteAllTask(messageAsHost);
             }
@@ -88,7 +88,7 @@ namespace PrileVan
                 // so a path like "C:\a\b.txt" goes out as "C:/a/b.txt".
                 title = title.Replace("\\", "/");
 
-                if (command == 101)
+                if (command == (int)TransferCmdType.Restart)
                 {
                     DmTransferManager.Instance.StartDownloadTask(history);
                 }
@@ -102,13 +102,13 @@ namespace PrileVan
                     else
                         msg = new DmTransferMessage(1);
 
-                    if (command == 3)
+                    if (command == (int)TransferCmdType.Stop)
                     {
                         DmTransferManager.Instance.StopDownloadTask(history);
                         msg.mMessageId = 3;
                         msg.mParam = 7;
                     }
-                    else if (command == 2)
+                    else if (command == (int)TransferCmdType.Delete)
                     {
                         DmTransferManager.Instance.DeleteTask(history, true);
                         msg.mMessageId = 2;
@@ -167,8 +167,7 @@ namespace PrileVan
         /// <returns></returns>
         public static bool SendDir(object parameters)
         {
-            bool result = false;            
-            return result;
+            return false;
         }
 
 
@@ -179,8 +178,7 @@ namespace PrileVan
         /// <returns></returns>
         public static bool GroupResponse(object parameters)
         {
-            bool result = false;                       
-            return result;
+            return false;
         }
 
         /// <summary>
@@ -225,20 +223,20 @@ namespace PrileVan
         /// Sends each path as its own file entry. An empty array returns false without sending
         /// anything. If any entry cannot be built, nothing is sent at all.
         /// </summary>
-        private static bool SendNormal(string[] path, DmUserHandle handle)
+        private static bool SendNormal(string[] paths, DmUserHandle handle)
         {
             var result = false;
-            if (path.Length == 0)
+            if (paths.Length == 0)
                 return result;
 
             Newtonsoft.Json.Linq.JObject[] fileList = null;
 
             try
             {
-                fileList = new Newtonsoft.Json.Linq.JObject[path.Length];
-                for (int i = 0; i < path.Length; ++i)
+                fileList = new Newtonsoft.Json.Linq.JObject[paths.Length];
+                for (int i = 0; i < paths.Length; ++i)
                 {
-                    var filePath = path[i];
+                    var filePath = paths[i];
                     fileList[i] = DmTransferManager.CreateFileTransferObject(filePath, true);
                     if (fileList[i] == null)
                     {
@@ -278,10 +276,10 @@ namespace PrileVan
         /// Wraps every path into one directory-style transfer object tagged with the category. The
         /// path list is also passed on so the network layer has the members of the batch.
         /// </summary>
-        private static bool SendBatch(string[] path, DmUserHandle handle, string cate)
+        private static bool SendBatch(string[] paths, DmUserHandle handle, string cate)
         {
             var result = false;
-            if (path.Length == 0)
+            if (paths.Length == 0)
                 return false;
 
             Newtonsoft.Json.Linq.JObject[] fileList = null;
@@ -289,7 +287,7 @@ namespace PrileVan
             try
             {
                 fileList = new Newtonsoft.Json.Linq.JObject[1];
-                fileList[0] = DmTransferManager.Instance.CreatDirTransferObject(path, cate);
+                fileList[0] = DmTransferManager.Instance.CreatDirTransferObject(paths, cate);
                 if (fileList[0] == null)
                 {
                     return false;
@@ -297,11 +295,11 @@ namespace PrileVan
               
                 if (handle == null)
                 {
-                    NetworkManager.Instance.SendFilesToRemote(fileList, path);
+                    NetworkManager.Instance.SendFilesToRemote(fileList, paths);
                 }
                 else
                 {
-                    NetworkManager.Instance.SendFilesToTarget(fileList, handle, path);
+                    NetworkManager.Instance.SendFilesToTarget(fileList, handle, paths);
                 }
 
                 result = true;
@@ -349,16 +347,16 @@ namespace PrileVan
 
                     // With three files or fewer, no splitting is done and every path is sent one
                     // by one.
-                    if (paths.Length > 3)
+                    if (paths.Length > BatchTransferStart)
                     {
                         foreach (var path in paths)
                         {
-                            var temp = path;
-                            temp = temp.Replace(System.IO.Path.DirectorySeparatorChar, '/');
+                            var name = path;
+                            name = name.Replace(System.IO.Path.DirectorySeparatorChar, '/');
                             // Keeps only the file name after the last separator, so the category
                             // lookup sees "song.mp3" rather than the full path.
-                            temp = temp.Substring(temp.LastIndexOf('/') + 1);
-                            var cat = DmTransferManager.GetRalteroCategoryByName(temp);
+                            name = name.Substring(name.LastIndexOf('/') + 1);
+                            var cat = DmTransferManager.GetRalteroCategoryByName(name);
                             if (cat == "audio")
                             {
                                 audios.Add(path);

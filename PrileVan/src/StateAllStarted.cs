@@ -64,11 +64,10 @@ namespace PrileVan
         /// </summary>
         public override void Entry(StateTransitionCause cause, object var)
         {
-            StateTransitionCause t = cause;
-            if (t == StateTransitionCause.LanConnected)
+            if (cause == StateTransitionCause.LanConnected)
             {
-                bool exist = WlanManager.Instance.WlanListenerRunning;
-                if (!exist)
+                bool listenerRunning = WlanManager.Instance.WlanListenerRunning;
+                if (!listenerRunning)
                 {
                     Transition(StateID.HotSpotStarted, StateTransitionCause.LanDisconnected);
                 }
@@ -83,8 +82,8 @@ namespace PrileVan
             else
             {
                 base.Entry(cause, var);
-                bool exist = WlanManager.Instance.WlanListenerRunning;
-                if (!exist)
+                bool listenerRunning = WlanManager.Instance.WlanListenerRunning;
+                if (!listenerRunning)
                 {
                     Logger.Instance.Info("wlan not listen");
                     Transition(StateID.HotSpotStarted, StateTransitionCause.LanDisconnected);

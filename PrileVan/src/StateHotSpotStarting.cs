@@ -20,8 +20,6 @@ namespace PrileVan
         /// </summary>
         protected virtual int StartHotspot()
         {
-            int result = 2;
-
             if (Utilities.IsOpponentRunning())
             {
                 return 6;
@@ -29,16 +27,15 @@ namespace PrileVan
 
             Utilities.StartWmiService();
             
-            bool ralteroRunning = Utilities.IsSolriTorRunning();
-            if (!ralteroRunning)
+            bool solriTorRunning = Utilities.IsSolriTorRunning();
+            if (!solriTorRunning)
             {
                if(!Utilities.StartSolriTor()) {
                    return 5;
                }
             }
 
-            result = NetworkManager.Instance.StartHotspot();
-            return result;
+            return NetworkManager.Instance.StartHotspot();
         }
 
         protected override void Worker_DoWork(StateTransitionCause cause, object var)

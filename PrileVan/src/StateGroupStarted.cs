@@ -283,9 +283,7 @@ namespace PrileVan
             json.Add("userMessage", "Client leaving");
             // embed original string into json object directly instead of converting
             json.Add("commandContent", JObject.Parse(content));
-            string packet = json.ToString();
-
-            return packet;
+            return json.ToString();
         }
 
         /// <summary>
@@ -323,7 +321,7 @@ namespace PrileVan
         {
             Logger.Instance.Info("Remove user from group, username: " + userToRemove.DecodedName + ", IP: " + userToRemove.IpAddr);
             DmUserHandleManager.Instance.RemoveUser(userToRemove);
-            BroadcastGroupNotif(userToRemove, 2);
+            BroadcastGroupNotif(userToRemove, (int)DmUserProtocolOperation.OP_REMOVE);
             NetworkManager.Instance.DisconnectSpecificClient(IPAddress.Parse(userToRemove.IpAddr));
         }
 
@@ -409,7 +407,7 @@ namespace PrileVan
                     Logger.Instance.Info(String.Format("Login Confirm: {0}/{1}/{2}", user.DecodedName, user.IpAddr, user.UserProfile.Imei));
                     // Existing members are told before the new user is added, so the newcomer is
                     // not sent its own join notice.
-                    BroadcastGroupNotif(user, 1);
+                    BroadcastGroupNotif(user, (int)DmUserProtocolOperation.OP_ADD);
                     DmUserHandleManager.Instance.AddUser(user);
                 }
             }
@@ -468,8 +466,8 @@ namespace PrileVan
                     defHdr.DataLen = data.Length;
                     defHdr.IpAddr = Utilities.IPGen(IPAddress.Parse(toUser.IpAddr));
 
-                    string ni = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
-                    IPAddress myIp = IPAddress.Parse(ni);
+                    string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
+                    IPAddress myIp = IPAddress.Parse(localIp);
                     DmTcpPacket pkt = new DmTcpPacket(myIp, IPAddress.Parse(toUser.IpAddr), defHdr, msg);
                     NetworkManager.Instance.DoSendCommandToClient(pkt);
                 }
@@ -502,13 +500,13 @@ namespace PrileVan
 
                 byte[] data = Encoding.UTF8.GetBytes(packet);
                 DmPacketHeader defHdr = new DmPacketHeader();
-                defHdr.CmdType = 10;
+                defHdr.CmdType = (byte)DmTcpCmdType.DM_CMD_HANDSHAKE;
                 defHdr.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                 defHdr.DataLen = data.Length;
                 defHdr.IpAddr = Utilities.IPGen(IPAddress.Parse(toUser.IpAddr));
 
-                string ni = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
-                IPAddress myIp = IPAddress.Parse(ni);
+                string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
+                IPAddress myIp = IPAddress.Parse(localIp);
                 DmTcpPacket pkt = new DmTcpPacket(myIp, IPAddress.Parse(toUser.IpAddr), defHdr, packet);
                 Logger.Instance.Debug("1.sendLogoutMsgtoClient");
                 NetworkManager.Instance.DoSendCommandToClient(pkt);
@@ -535,13 +533,13 @@ namespace PrileVan
 
                 byte[] data = Encoding.UTF8.GetBytes(packet);
                 DmPacketHeader defHdr = new DmPacketHeader();
-                defHdr.CmdType = 10;
+                defHdr.CmdType = (byte)DmTcpCmdType.DM_CMD_HANDSHAKE;
                 defHdr.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                 defHdr.DataLen = data.Length;
                 defHdr.IpAddr = Utilities.IPGen(IPAddress.Parse(toUser.IpAddr));
 
-                string ni = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
-                IPAddress myIp = IPAddress.Parse(ni);
+                string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(toUser.IpAddr);
+                IPAddress myIp = IPAddress.Parse(localIp);
                 DmTcpPacket pkt = new DmTcpPacket(myIp, IPAddress.Parse(toUser.IpAddr), defHdr, packet);
                 NetworkManager.Instance.DoSendCommandToClient(pkt);
             }
@@ -567,17 +565,17 @@ namespace PrileVan
                     json.Add("reason", 2);
                     json.Add("isGranted", true);
 
-                    JArray array = new JArray();
-                    array.Add(myUserHandle.ConvertToJsonString(false));
+                    JArray userList = new JArray();
+                    userList.Add(myUserHandle.ConvertToJsonString(false));
                     if (!IniFile.Instance.IsAsymmetricMode())
                     {
                         foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList)
                         {
-                            array.Add(user.ConvertToJsonString(false));
+                            userList.Add(user.ConvertToJsonString(false));
                         }
                     }
 
-                    json.Add("userList", array);
+                    json.Add("userList", userList);
                 }
                 else
                 {
@@ -601,11 +599,11 @@ namespace PrileVan
                 defHdr.CmdType = granted ? (byte)2 : (byte)1;
                 // The reply reuses the request's transaction id so the client can match it.
                 defHdr.TransactionId = incomingReq.CommandHeader.TransactionId;
-                defHdr.LastCmd = 5;
+                defHdr.LastCmd = (byte)DmTcpCmdType.TCP_CMD_LOGIN_REQUEST;
                 defHdr.DataLen = data.Length;
                 defHdr.IpAddr = Utilities.IPGen(incomingReq.SenderIp);
-                string ni = LocalIpManager.Instance.ChooseLocalIpByRemote(incomingReq.SenderIp.ToString());
-                IPAddress myIp = IPAddress.Parse(ni);
+                string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(incomingReq.SenderIp.ToString());
+                IPAddress myIp = IPAddress.Parse(localIp);
                 // The reply is sent from the address the request reached, not from the chosen
                 // local IP.
                 DmTcpPacket pkt = new DmTcpPacket(incomingReq.TargetIp, incomingReq.SenderIp, defHdr, packet);
@@ -629,10 +627,10 @@ namespace PrileVan
             try
             {
                 string senderIp = Utilities.IpDisGen(packet.CommandHeader.IpAddr);
-                string ni = LocalIpManager.Instance.ChooseLocalIpByRemote(senderIp);
-                if (ni != senderIp)
+                string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(senderIp);
+                if (localIp != senderIp)
                 {
-                    Logger.Instance.Debug(String.Format("My ip: {0} doesn't match to ip: {1}", ni, senderIp));
+                    Logger.Instance.Debug(String.Format("My ip: {0} doesn't match to ip: {1}", localIp, senderIp));
                     DmUserHandle senderUser = DmUserHandleManager.Instance.FindUserByIpAddress(senderIp);
                     if (senderUser != null)
                     {
@@ -642,7 +640,7 @@ namespace PrileVan
                         defHdr.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
                         defHdr.DataLen = data.Length;
                         defHdr.IpAddr = Utilities.IPGen(packet.SenderIp);
-                        IPAddress myIp = IPAddress.Parse(ni);
+                        IPAddress myIp = IPAddress.Parse(localIp);
                         DmTcpPacket pkt = new DmTcpPacket(myIp, IPAddress.Parse(senderUser.IpAddr), defHdr, packet.MetaData);
                         NetworkManager.Instance.DoSendCommandToClient(pkt);
                     }

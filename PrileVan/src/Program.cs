@@ -121,7 +121,7 @@ namespace PrileVan
                     break;
                 case "chat":
                     if (arg != null)
-                        Engine.Instance.Execute(new UICmdSendChatMsg(line.Substring(words[0].Length).Trim(), 1, 0));
+                        Engine.Instance.Execute(new UICmdSendChatMsg(line.Substring(words[0].Length).Trim(), DmChatTransferItem.CHAT_TYPE_TEXT, 0));
                     break;
                 case "evict":
                     {

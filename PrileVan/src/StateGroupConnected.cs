@@ -139,13 +139,13 @@ namespace PrileVan
                                 }
                                 ThreadPool.QueueUserWorkItem((object obj) => {
                                     try {
-                                        string old_platform = RalteroFolderManager.SubFolder["Backup"];
+                                        string backupFolder = RalteroFolderManager.SubFolder["Backup"];
                                         string remote_nick = dmuser.DecodedName + "_" + dmuser.UserProfile.Imei.Substring(0, 4);
                                         string remote_platform = dmuser.UserProfile.RalteroPlatform + "_" + dmuser.UserProfile.Imei.Substring(0, 4);
-                                        string old = old_platform.TrimEnd('\\') + "\\" + remote_nick.TrimStart('\\').TrimEnd('\\');
-                                        string newFolder = old_platform.TrimEnd('\\') + "\\" + remote_platform.TrimStart('\\').TrimEnd('\\');
-                                        if (System.IO.Directory.Exists(old)) {
-                                            System.IO.Directory.Move(old, newFolder);
+                                        string oldFolder = backupFolder.TrimEnd('\\') + "\\" + remote_nick.TrimStart('\\').TrimEnd('\\');
+                                        string newFolder = backupFolder.TrimEnd('\\') + "\\" + remote_platform.TrimStart('\\').TrimEnd('\\');
+                                        if (System.IO.Directory.Exists(oldFolder)) {
+                                            System.IO.Directory.Move(oldFolder, newFolder);
                                         }
                                     }
                                     catch (Exception ex) { 
@@ -202,7 +202,7 @@ namespace PrileVan
                 if (msgJson.Property("chat") != null) {
                     var chatItem = new DmChatTransferItem();
                     chatItem = DmChatTransferItem.FromReceivedMsg(msgJson);
-                    if(chatItem.Type == 2 || chatItem.Type == 1) { 
+                    if(chatItem.Type == DmChatTransferItem.CHAT_TYPE_IMG || chatItem.Type == DmChatTransferItem.CHAT_TYPE_TEXT) { 
                         DmChatTransferManager.Instance.AddHistory(chatItem);
                         Engine.Instance.ChatMessageDelegate();
                     }

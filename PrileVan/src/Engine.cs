@@ -351,10 +351,10 @@ namespace PrileVan
         /// <summary>
         /// Update UI
         /// </summary>
-        /// <param name="obj"></param>
-        public void Update(object obj)
+        /// <param name="status"></param>
+        public void Update(object status)
         {
-            ConnectionStatus = (string)obj;
+            ConnectionStatus = (string)status;
         }
 
         /// <summary>

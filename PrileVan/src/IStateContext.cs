@@ -9,7 +9,7 @@ namespace PrileVan
     public interface IStateContext
     {
         void Transition(StateID id, StateTransitionCause reason, object @var = null);
-        void Update(object obj);
+        void Update(object status);
         DmNiEventManager GetNiManager();
     }
 

@@ -153,12 +153,12 @@ namespace PrileVan
                             string metaJson = packet.MetaData;
                             // Parse is not wrapped here, so malformed metadata throws out of
                             // HandleMessage.
-                            JObject obj = JObject.Parse(metaJson);
-                            if (obj == null)
+                            JObject meta = JObject.Parse(metaJson);
+                            if (meta == null)
                             {
                                 Logger.Instance.Error("Message is empty.");
                             }
-                            else if (null != obj.Property("chat"))
+                            else if (null != meta.Property("chat"))
                             {
                                 HandleChatMsg(packet);
                             }
@@ -265,8 +265,8 @@ namespace PrileVan
         {
             try
             {
-                JObject commandContent = JObject.Parse(packet.MetaData);
-                DmUserHandle user = new DmUserHandle((JObject)commandContent["commandContent"]);
+                JObject json = JObject.Parse(packet.MetaData);
+                DmUserHandle user = new DmUserHandle((JObject)json["commandContent"]);
                 if (user != null && user.Equals(DmUserHandleManager.Instance.RemoteHost))
                 {
                     return true;
@@ -287,8 +287,8 @@ namespace PrileVan
         {
             try
             {
-                JObject commandContent = JObject.Parse(packet.MetaData);
-                DmUserHandle user = new DmUserHandle((JObject)commandContent["commandContent"]);
+                JObject json = JObject.Parse(packet.MetaData);
+                DmUserHandle user = new DmUserHandle((JObject)json["commandContent"]);
                 if (user != null && user.Equals(DmUserHandleManager.Instance.RemoteHost))
                 {
                     Logger.Instance.Debug("Host username: " + user.DecodedName + ", IP: " + user.IpAddr + " logged out, the group is dismissed!");

@@ -159,15 +159,15 @@ namespace RalteroAdaptor
                                     }
                                 case st_type.em_notify_sharing:
                                     {
-                                        string e = tmpst.stt_data;
-                                        DateTime et = new DateTime(tmpst.stt_timestamp);
-                                        DateTime st = new DateTime(m_curtimestamp);//timeStamp对应 时间
+                                        string filename = tmpst.stt_data;
+                                        DateTime requesttime = new DateTime(tmpst.stt_timestamp);
+                                        DateTime batchtime = new DateTime(m_curtimestamp);//timeStamp对应 时间
                                         // A path arriving more than 60 s after the current batch
                                         // began starts a new batch. m_curtimestamp starts at 0, so
                                         // the first request always does. Example: with a batch
                                         // begun at t, a path at t+30 s joins it, and a path at
                                         // t+61 s clears the list first.
-                                        if (et - st > new TimeSpan(0, 0, 0, 60))
+                                        if (requesttime - batchtime > new TimeSpan(0, 0, 0, 60))
                                         {
                                             m_curtimestamp = tmpst.stt_timestamp;
                                             lock (m_obj_filenames)
@@ -180,7 +180,7 @@ namespace RalteroAdaptor
                                         {
                                             // Duplicates are not filtered, so the same path sent
                                             // twice is listed twice.
-                                            m_filenames.Add(e);
+                                            m_filenames.Add(filename);
                                         }
                                         //check Raltero is running !
                                         bool IsRunning = CheckIsProcessRunningByProcessName(m_procname_raltero);
@@ -195,11 +195,11 @@ namespace RalteroAdaptor
                                         {
                                             //exe start
                                             string tmppath = RegManager.Instance.GetRalteroInstallPath().TrimEnd('\\');
-                                            string tmpapk = String.Format("\"{0}\\Raltero.exe\" {1}", tmppath, m_communication_sharing);
+                                            string tmpcmdline = String.Format("\"{0}\\Raltero.exe\" {1}", tmppath, m_communication_sharing);
 
                                             StartRaltero(String.Format("{0}\\Raltero.exe", tmppath), m_communication_sharing);
                                             Thread.Sleep(200);
-                                            Logers.Instance.Info(String.Format("Raltero is not Running : start -> {0}", tmpapk));
+                                            Logers.Instance.Info(String.Format("Raltero is not Running : start -> {0}", tmpcmdline));
                                         }
                                         break;
                                     }

@@ -10,7 +10,7 @@ namespace IcsOn {
             loggers.loger.Instance.Info("ics switch start");
             // Only an exact, case-sensitive "Off" as the first argument turns sharing off; any
             // other argument, or none, turns it on.
-            if(e.Args.Length > 0 && e.Args[0].ToString().Equals("Off")) {
+            if(e.Args.Length > 0 && e.Args[0].Equals("Off")) {
                 ICS_OFF();
             } else {
                 ICS_ON();
@@ -26,7 +26,7 @@ namespace IcsOn {
 				NETCONLib.NetSharingManager netSharingManager = new NETCONLib.NetSharingManagerClass();
 
 				// 遍历所有连接
-				NETCONLib.INetSharingEveryConnectionCollection ser = netSharingManager.EnumEveryConnection;
+				NETCONLib.INetSharingEveryConnectionCollection conCollection = netSharingManager.EnumEveryConnection;
 
 				// 本地连接及本地连接是否被共享标记
 				bool isProtectedSet = false, isInternetSet = false;
@@ -35,7 +35,7 @@ namespace IcsOn {
 				NETCONLib.INetSharingConfiguration isc;
 
 				// 遍历所有连接
-				foreach(NETCONLib.INetConnection nc in ser) {
+				foreach(NETCONLib.INetConnection nc in conCollection) {
 					// 获取属性
 					device = netSharingManager.get_NetConnectionProps(nc);
 					loggers.loger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);
@@ -93,12 +93,12 @@ namespace IcsOn {
 				NETCONLib.NetSharingManager netSharingManager = new NETCONLib.NetSharingManagerClass();
 
 				// 遍历所有连接
-				NETCONLib.INetSharingEveryConnectionCollection ser = netSharingManager.EnumEveryConnection;
+				NETCONLib.INetSharingEveryConnectionCollection conCollection = netSharingManager.EnumEveryConnection;
 
 				NETCONLib.INetConnectionProps device;
 				NETCONLib.INetSharingConfiguration isc;
 				// 遍历所有连接
-				foreach(NETCONLib.INetConnection nc in ser) {
+				foreach(NETCONLib.INetConnection nc in conCollection) {
 					// 获取属性
 					device = netSharingManager.get_NetConnectionProps(nc);
 					loggers.loger.Instance.Info("cur net card : " + device.Name + " " + device.DeviceName);

@@ -26,9 +26,9 @@ namespace SolriTor
         public INetworkConnection iNetConn;
         public INetwork          iNetwork;
 
-        public NetConnectionProperty(NetworkAdapter n)
+        public NetConnectionProperty(NetworkAdapter networkAdapter)
         {
-            adapter = n;
+            adapter = networkAdapter;
         }
 
         public string String()
@@ -271,10 +271,10 @@ namespace SolriTor
         }
 
         /// <summary>
-        /// Looks up the adapter by friendly name in the IP Helper list and checks whether zip is
+        /// Looks up the adapter by friendly name in the IP Helper list and checks whether address is
         /// among its IPv4 unicast addresses.
         /// </summary>
-        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string zip)
+        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string address)
         {
             //Find the Raltero Ip OK in HelperApi
             try
@@ -297,7 +297,7 @@ namespace SolriTor
                 foreach (IPAddress one in list)
                 {
                     string ipStr = one.ToString();
-                    if (ipStr == zip)
+                    if (ipStr == address)
                     {
                         return true;
                     }               
@@ -315,7 +315,7 @@ namespace SolriTor
 
         //Success:true 
         //Error:false
-        public static bool GetRalteroIpSuccessByHlpEx(NetworkInterface nwFace, string zip)
+        public static bool GetRalteroIpSuccessByHlpEx(NetworkInterface nwFace, string address)
         {          
             // Up to 3 attempts 1.5 s apart, so a missing address costs about 4.5 s before giving
             // up.
@@ -324,7 +324,7 @@ namespace SolriTor
 
             while (retryTime > 0)
             {
-                if (GetRalteroIpSuccessByHlp(nwFace, zip))
+                if (GetRalteroIpSuccessByHlp(nwFace, address))
                 {
                     success = true;
                     break;

@@ -66,8 +66,8 @@ namespace SolriTor
         private static bool IsAvailableVirtualWifi(NetworkInterface face)
         {
             ManagementClass nc = new ManagementClass("Win32_NetworkAdapter");
-            ManagementObjectCollection moc2 = nc.GetInstances();
-            foreach (ManagementObject objMO in moc2)
+            ManagementObjectCollection adapters = nc.GetInstances();
+            foreach (ManagementObject objMO in adapters)
             {
                 string gid = (string)objMO["GUID"];
                 if (face.Id == gid)
@@ -93,8 +93,8 @@ namespace SolriTor
         private static int GetVirtualWifiStatus(out ManagementObject net)
         {
             ManagementClass nc = new ManagementClass("Win32_NetworkAdapter");
-            ManagementObjectCollection moc2 = nc.GetInstances();
-            foreach (ManagementObject objMO in moc2)
+            ManagementObjectCollection adapters = nc.GetInstances();
+            foreach (ManagementObject objMO in adapters)
             {
                 bool phyAdapter = (bool)objMO["PhysicalAdapter"];
                 string pnpId = (string)objMO["PNPDeviceID"];
@@ -164,12 +164,12 @@ namespace SolriTor
                 // Waits at most 10 seconds. ExitCode throws if the process is still running after
                 // that, and the caller sees the exception.
                 proc.WaitForExit(10000);
-                int ret1 = proc.ExitCode;
+                int exitCode = proc.ExitCode;
                 output = sout.ReadToEnd();
 
                 sout.Close();
                 proc.Close();
-                ret = (ret1 == 0) ? true : false;
+                ret = (exitCode == 0) ? true : false;
             }
 
 
@@ -347,8 +347,8 @@ namespace SolriTor
         public static void StopHostednetworkAsync()
         {
             ThreadStart stHotspot = new ThreadStart(StopHostednetworkNoReturn);
-            Thread wifi = new Thread(stHotspot);
-            wifi.Start();
+            Thread thread = new Thread(stHotspot);
+            thread.Start();
         }
 
 
@@ -420,7 +420,7 @@ namespace SolriTor
         {
             output = "";
             bool ret = false;
-            Logger.Instance.Info(string.Format("Execute: netsh {0}", args == null ? null : args));
+            Logger.Instance.Info(string.Format("Execute: netsh {0}", args));
             ProcessStartInfo psi = new ProcessStartInfo()
             {
                 FileName = "netsh",
@@ -434,12 +434,12 @@ namespace SolriTor
             {
                 StreamReader sout = new StreamReader(proc.StandardOutput.BaseStream, Encoding.Default);
                 proc.WaitForExit(10000); // 等待最多10s
-                int ret1 = proc.ExitCode;
+                int exitCode = proc.ExitCode;
                 output = sout.ReadToEnd();
 
                 sout.Close();
                 proc.Close();
-                ret = (ret1 == 0) ? true : false;
+                ret = (exitCode == 0) ? true : false;
             }
 
 
@@ -547,12 +547,12 @@ namespace SolriTor
         }
 
         /// <summary>
-        /// The initial 2 is returned only if OpenIcs throws. The success line is logged whatever
-        /// OpenIcs returned.
+        /// The initial ICS_OPENING is returned only if OpenIcs throws. The success line is logged
+        /// whatever OpenIcs returned.
         /// </summary>
         public static int OpenICS()
         {
-            int ret = 2;
+            int ret = CmdClient.ICS_OPENING;
             lock (lockIcs)
             {
                 ret = IcsController.Instance.OpenIcs();
@@ -564,7 +564,7 @@ namespace SolriTor
 
         public static int CloseICS()
         {
-            int ret = 3;
+            int ret = CmdClient.ICS_CLOSING;
 
             lock (lockIcs)
             {
@@ -618,24 +618,24 @@ namespace SolriTor
             {
                 try
                 {
-                    bool result = true;
+                    bool clientRunning = true;
                     do
                     {
-                        result = false;
+                        clientRunning = false;
                         Process[] pproc = Process.GetProcessesByName("Raltero");
                         foreach(Process p in pproc)
                         {
                             if (p.MainModule.FileName.Contains("Raltero.exe"))
                             {
-                                result = true;
+                                clientRunning = true;
                                 break;
                             }
                         }
 
-                        if (result)
+                        if (clientRunning)
                             Thread.Sleep(500);
 
-                    } while (result);
+                    } while (clientRunning);
 
                     Process.Start(path);
                 }
@@ -659,18 +659,18 @@ namespace SolriTor
         /// no name matches, an empty adapter record is queried, and any exception counts as not
         /// found.
         /// </summary>
-        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string zip)
+        private static bool GetRalteroIpSuccessByHlp(NetworkInterface ni, string address)
         {
             // 检查成功
             try
             {
-                string str = ni.Name;
-                Logger.Instance.Debug("GetRalteroIpSuccessByHlp() " + str + "," + zip);
+                string name = ni.Name;
+                Logger.Instance.Debug("GetRalteroIpSuccessByHlp() " + name + "," + address);
                 IList<IpHlpApi.IP_ADAPTER_ADDRESSES> adpters = IpHlpApi.GetIPAdapters(IpHlpApi.FAMILY.AF_INET);
                 IpHlpApi.IP_ADAPTER_ADDRESSES adapter = new IpHlpApi.IP_ADAPTER_ADDRESSES();
                 for (int i = 0; i < adpters.Count; ++i)
                 {
-                    if (str == adpters[i].FriendlyName)
+                    if (name == adpters[i].FriendlyName)
                     {
                         adapter = adpters[i];
                     }
@@ -680,7 +680,7 @@ namespace SolriTor
                 foreach (IPAddress ia in addressList)
                 {
                     string ip = ia.ToString();
-                    if (ip == zip)
+                    if (ip == address)
                     {
                         return true;
                     }
@@ -696,7 +696,7 @@ namespace SolriTor
 
         }
 
-        private static bool GetRalteroIPSuccess(NetworkInterface ni, string zip)
+        private static bool GetRalteroIPSuccess(NetworkInterface ni, string address)
         {
             // 检查成功
 
@@ -705,7 +705,7 @@ namespace SolriTor
                 if (uni.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
                     string ip = uni.Address.ToString();
-                    if (ip == zip)
+                    if (ip == address)
                     {
                         return true;
                     }
@@ -741,8 +741,8 @@ namespace SolriTor
             {
                 if (uni.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    string str = uni.Address.ToString();
-                    if (str == ip)
+                    string address = uni.Address.ToString();
+                    if (address == ip)
                     {
                         found = true;
                         break;
@@ -898,8 +898,8 @@ namespace SolriTor
         public static bool isVirtualEthernet(NetworkInterface face)
         {
             ManagementClass nc = new ManagementClass("Win32_NetworkAdapter");
-            ManagementObjectCollection moc2 = nc.GetInstances();
-            foreach (ManagementObject objMO in moc2)
+            ManagementObjectCollection adapters = nc.GetInstances();
+            foreach (ManagementObject objMO in adapters)
             {
                 string gid = (string)objMO["GUID"];
                 string pnpId = (string)objMO["PNPDeviceID"];
@@ -928,8 +928,8 @@ namespace SolriTor
 
             string deviceID = null;
             ManagementClass nc = new ManagementClass("Win32_NetworkAdapter");
-            ManagementObjectCollection moc2 = nc.GetInstances();
-            foreach (ManagementObject objMO in moc2)
+            ManagementObjectCollection adapters = nc.GetInstances();
+            foreach (ManagementObject objMO in adapters)
             {
                 bool phyAdapter = (bool)objMO["PhysicalAdapter"];
                 if (phyAdapter)
@@ -1006,14 +1006,14 @@ namespace SolriTor
         /// </summary>
         private static bool IsShutdownPowerDisabled(RegistryKey key)
         {
-            string[] subkeys = key.GetValueNames();
+            string[] valueNames = key.GetValueNames();
 
             string pnpCapabilities = null;
-            foreach (string subkey in subkeys)
+            foreach (string valueName in valueNames)
             {
-                if (subkey == "PnPCapabilities")
+                if (valueName == "PnPCapabilities")
                 {
-                    pnpCapabilities = subkey;
+                    pnpCapabilities = valueName;
                     break;
                 }
             }

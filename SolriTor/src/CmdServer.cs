@@ -60,9 +60,9 @@ namespace SolriTor
         public void Start()
         {
             Logger.Instance.Info("CmdServer.Start()");
-            string s = (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(CmdServer).Assembly).Location;
-            int index = s.LastIndexOf(Path.DirectorySeparatorChar);
-            string dirPath = s.Substring(0, index);
+            string exePath = (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(CmdServer).Assembly).Location;
+            int index = exePath.LastIndexOf(Path.DirectorySeparatorChar);
+            string dirPath = exePath.Substring(0, index);
             Directory.SetCurrentDirectory(dirPath);
             Logger.Instance.Info(Directory.GetCurrentDirectory());
             powerHandler = new PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
@@ -111,10 +111,10 @@ namespace SolriTor
                 Logger.Instance.Debug("wake up from sleep");
 			    break;
 		    case PowerModes.Suspend:
-                long a = ServiceUtil.CurrentTimeMillis();
-                Logger.Instance.Debug("will sleep " + a);
+                long start = ServiceUtil.CurrentTimeMillis();
+                Logger.Instance.Debug("will sleep " + start);
                 ServiceUtil.CloseICS();
-                long b = ServiceUtil.CurrentTimeMillis();
+                long end = ServiceUtil.CurrentTimeMillis();
                 Logger.Instance.Debug("end sleep handler");
 			    break;
 		    default:
@@ -204,7 +204,7 @@ namespace SolriTor
                 }
                 else
                 {
-                    if (code == 0x13)
+                    if (code == (int)SolreTix.WLAN_HOSTED_NETWORK_REASON.wlan_hosted_network_reason_ap_start_failed)
                     {
                         resultObj.Add(RESULT_KEY, RESULT_ERR_FAILED_TO_START);
                         resultObj.Add(MSG_KEY, "driver failed to start hostednetwork. see solritor.log");
@@ -246,7 +246,7 @@ namespace SolriTor
             {
                 int result = ServiceUtil.OpenICS();
                 resultObj.Add(SUB_CODE, result);
-                if (result == 0)
+                if (result == CmdClient.ICS_OPENED)
                 {
                     resultObj.Add(RESULT_KEY, RESULT_OK);
                     resultObj.Add(MSG_KEY, "OpenICS ok");
@@ -261,7 +261,7 @@ namespace SolriTor
             {
                 int result = ServiceUtil.CloseICS();
                 resultObj.Add(SUB_CODE, result);
-                if (result == 1)
+                if (result == CmdClient.ICS_CLOSED)
                 {
                     resultObj.Add(RESULT_KEY, RESULT_OK);
                     resultObj.Add(MSG_KEY, "CloseICS ok");

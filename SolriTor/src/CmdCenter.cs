@@ -57,8 +57,7 @@ namespace SolriTor
                 {
                     try
                     {
-                        JObject obj = JObject.Parse(readStr);
-                        return obj;
+                        return JObject.Parse(readStr);
                     }
                     catch (Exception)
                     {
@@ -86,42 +85,42 @@ namespace SolriTor
         public static JObject HandleCmd(byte[] buf)
         {
             JObject cmd = CmdCenter.BytesToJObject(buf);
-            JObject index = new JObject();
+            JObject response = new JObject();
             if (cmd == null)
             {
                 loggers.loger.Instance.Debug("get Cmd Error");
-                index.Add(CmdCenter.MSG_KEY, "parse packet error");
-                return index;
+                response.Add(CmdCenter.MSG_KEY, "parse packet error");
+                return response;
             }
 
             JToken value;
             if (!cmd.TryGetValue(CMD_KEY, out value))
             {
-                index.Add(CmdCenter.MSG_KEY, "no CMD");
+                response.Add(CmdCenter.MSG_KEY, "no CMD");
             }
             else
             {
                 int ncmd = (int)value;
                 loggers.loger.Instance.Info("DATA RECEIVED====>" + ncmd);
-                if (ncmd == 1)
+                if (ncmd == CMD_START_HOTSPOT)
                 {
-                    index = HandleStartHotspot(cmd);
+                    response = HandleStartHotspot(cmd);
                 }
-                else if (ncmd == 2)
+                else if (ncmd == CMD_STOP_HOTSPOT)
                 {
-                    index = HandleStopHotspot(cmd);
+                    response = HandleStopHotspot(cmd);
                 }
                 else if (ncmd == CMD_SET_STATIC_IP)
                 {
-                    index = HandleSetStaticIp(cmd);
+                    response = HandleSetStaticIp(cmd);
                 }
                 else if (ncmd == CMD_SET_DYNAMIC_IP)
                 {
-                    index = HandleSetDynamicIp(cmd);
+                    response = HandleSetDynamicIp(cmd);
                 }
                 else if (ncmd == CMD_AUTO_REPAIR)
                 {
-                    index = HandleAutoRepair(cmd);
+                    response = HandleAutoRepair(cmd);
                 }
             }
 
@@ -131,7 +130,7 @@ namespace SolriTor
             }
             else
             {
-                return index;
+                return response;
             }
         }
 
@@ -155,7 +154,7 @@ namespace SolriTor
             else
             {
                 //启动失败，确定是哪种失败的原因
-                if (os_ret == 19)
+                if (os_ret == (int)SolreTix.WLAN_HOSTED_NETWORK_REASON.wlan_hosted_network_reason_ap_start_failed)
                 {
                     result.Add(CmdCenter.RESULT_KEY, CmdCenter.RESULT_ERR_FAILED_TO_START);
                     result.Add(CmdCenter.MSG_KEY, "driver failed to start hosted network. see /log/SolriTor.run");

@@ -62,9 +62,9 @@ namespace SolriTor
         /// Handlers have to be registered before the first event is dispatched, because every
         /// handler attached to the worker runs for each event.
         /// </summary>
-        public void RegHandler(DoWorkEventHandler h)
+        public void RegHandler(DoWorkEventHandler handler)
         {
-            eventHandleThread.DoWork += h;
+            eventHandleThread.DoWork += handler;
         }
 
         private void Enqueue(NetworkEventArgs e)

@@ -12,8 +12,7 @@ namespace SolriTor
         /// </summary>
         private static ServiceController GetIcsService()
         {
-            ServiceController service = ServiceController.GetServices().Where(s => s.ServiceName == "SharedAccess").FirstOrDefault();
-            return service;
+            return ServiceController.GetServices().Where(s => s.ServiceName == "SharedAccess").FirstOrDefault();
         }
 
         /// <summary>
@@ -22,7 +21,7 @@ namespace SolriTor
         /// </summary>
         public static bool StartService()
         {
-            bool flag = true;
+            bool started = true;
             try
             {
                 ServiceController service = GetIcsService();
@@ -35,9 +34,9 @@ namespace SolriTor
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex.Message);
-                flag = false;
+                started = false;
             }
-            return flag;
+            return started;
         }
 
         /// <summary>
@@ -47,7 +46,7 @@ namespace SolriTor
         public static bool StopService()
         {
             Logger.Instance.Debug("***** Stop ics service");
-            bool flag = true;
+            bool stopped = true;
             try
             {
                 ServiceController service = GetIcsService();
@@ -58,15 +57,15 @@ namespace SolriTor
                 }
                 else
                 {
-                    flag = false;
+                    stopped = false;
                 }
             }
             catch (Exception ex)
             {
                 Logger.Instance.Error(ex.Message);
-                flag = false;
+                stopped = false;
             }
-            return flag;
+            return stopped;
         }
 
         /// <summary>

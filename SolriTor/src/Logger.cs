@@ -48,8 +48,8 @@ namespace SolriTor
             level = LogLevel.Error | LogLevel.Warn | LogLevel.Info | LogLevel.Debug;
             string foldername = path;
             // Cuts the path at the last directory separator, e.g. C:\App\SolriTor.exe gives C:\App.
-            int i = foldername.LastIndexOf(Path.DirectorySeparatorChar);
-            foldername = foldername.Substring(0, i);
+            int pos = foldername.LastIndexOf(Path.DirectorySeparatorChar);
+            foldername = foldername.Substring(0, pos);
 
             if (!Directory.Exists(foldername))
                 {
@@ -133,9 +133,9 @@ namespace SolriTor
             if ((this.level & LogLevel.Error) != 0)
                 {
                 // Frame 1 is the method that called this logger method, so its name tags the line.
-                StackFrame file = new StackFrame(1, true);
+                StackFrame frame = new StackFrame(1, true);
                 string logMsg = string.Format("[E]: [{0}] {1}",
-                    file.GetMethod().Name, msg);
+                    frame.GetMethod().Name, msg);
                 this.Flush(logMsg);
                 }
             }
@@ -144,9 +144,9 @@ namespace SolriTor
             {
             if ((this.level & LogLevel.Warn) != 0)
                 {
-                StackFrame file = new StackFrame(1, true);
+                StackFrame frame = new StackFrame(1, true);
                 string logMsg = string.Format("[W]: [{0}] {1}",
-                    file.GetMethod().Name, msg);
+                    frame.GetMethod().Name, msg);
                 this.Flush(logMsg);
                 }
             }
@@ -155,9 +155,9 @@ namespace SolriTor
             {
             if ((this.level & LogLevel.Info) != 0)
                 {
-                StackFrame file = new StackFrame(1, true);
+                StackFrame frame = new StackFrame(1, true);
                 string logMsg = string.Format("[I]: [{0}] {1}",
-                    file.GetMethod().Name, msg);
+                    frame.GetMethod().Name, msg);
                 this.Flush(logMsg);
                 }
             }
@@ -166,9 +166,9 @@ namespace SolriTor
             {
             if ((this.level & LogLevel.Debug) != 0)
                 {
-                StackFrame file = new StackFrame(1, true);
+                StackFrame frame = new StackFrame(1, true);
                 string logMsg = string.Format("[D]: [{0}] {1}",
-                    file.GetMethod().Name, msg);
+                    frame.GetMethod().Name, msg);
                 this.Flush(logMsg);
                 }
             }

@@ -27,11 +27,11 @@ namespace SolriTor
             dllHnd = LoadLibrary(moduleName);
         }
 
-        public Delegate GetFunctionAddress(string functionName, Type t)
+        public Delegate GetFunctionAddress(string functionName, Type delegateType)
         {
             IntPtr addr = GetProcAddress(dllHnd, functionName);
             // A missing export makes addr zero, and GetDelegateForFunctionPointer then throws.
-            return Marshal.GetDelegateForFunctionPointer(addr, t);
+            return Marshal.GetDelegateForFunctionPointer(addr, delegateType);
             
         }
 

@@ -51,11 +51,11 @@ namespace SolriTor
         public bool OpenApp()
         {
             string _path = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-            string _path2 = _path;
+            string _folder = _path;
             // Raltero.exe is expected in the same folder as the running service executable.
-            int loc = _path2.LastIndexOf("\\");
-            _path2 = _path2.Substring(0, loc);
-            string procexepath = _path2 + "\\Raltero.exe";
+            int loc = _folder.LastIndexOf("\\");
+            _folder = _folder.Substring(0, loc);
+            string procexepath = _folder + "\\Raltero.exe";
 
             try
             {
@@ -126,13 +126,13 @@ namespace SolriTor
         /// add rule to firewall rule collection
         /// if rule already exists, just skip it.
         /// </summary>
-        private void AddRule(INetFwRule r)
+        private void AddRule(INetFwRule rule)
         {
             try
             {
                 // Errors are logged and swallowed, so one failed rule does not stop the remaining
                 // ones from being added.
-                firewallPolicy.Rules.Add(r);
+                firewallPolicy.Rules.Add(rule);
             }
             catch (Exception e)
             {
@@ -153,37 +153,37 @@ namespace SolriTor
             {
 
                 // allow in
-                INetFwRule r = (INetFwRule)Activator.CreateInstance(
+                INetFwRule rule = (INetFwRule)Activator.CreateInstance(
                     Type.GetTypeFromProgID("HNetCfg.FWRule"));
-                r.Name = GetRuleName(port, protocol) + "_in";
-                r.Description = "Raltero allow " + port;
-                r.Protocol = (int)protocol;
+                rule.Name = GetRuleName(port, protocol) + "_in";
+                rule.Description = "Raltero allow " + port;
+                rule.Protocol = (int)protocol;
                 // LocalPorts is set for both directions, so the outbound rule matches traffic from
                 // this local port, not to it.
-                r.LocalPorts = port.ToString();
-                r.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-                r.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
-                r.Enabled = true;
-                r.InterfaceTypes = "All";
-                r.Profiles = 0x7FFFFFFF;
+                rule.LocalPorts = port.ToString();
+                rule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+                rule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
+                rule.Enabled = true;
+                rule.InterfaceTypes = "All";
+                rule.Profiles = 0x7FFFFFFF;
 
-                this.AddRule(r);
+                this.AddRule(rule);
 
 
                 // allow out
-                r = (INetFwRule)Activator.CreateInstance(
+                rule = (INetFwRule)Activator.CreateInstance(
                     Type.GetTypeFromProgID("HNetCfg.FWRule"));
-                r.Name = GetRuleName(port, protocol) + "_out";
-                r.Description = "Raltero allow " + port;
-                r.Protocol = (int)protocol;
-                r.LocalPorts = port.ToString();
-                r.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-                r.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT;
-                r.Enabled = true;
-                r.InterfaceTypes = "All";
-                r.Profiles = 0x7FFFFFFF;
+                rule.Name = GetRuleName(port, protocol) + "_out";
+                rule.Description = "Raltero allow " + port;
+                rule.Protocol = (int)protocol;
+                rule.LocalPorts = port.ToString();
+                rule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+                rule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT;
+                rule.Enabled = true;
+                rule.InterfaceTypes = "All";
+                rule.Profiles = 0x7FFFFFFF;
               
-                this.AddRule(r);
+                this.AddRule(rule);
 
                 return true;
             }

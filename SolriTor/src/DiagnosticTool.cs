@@ -99,8 +99,6 @@ namespace SolriTor
         // fix for bug 80
         public static bool InitializeIcsEnvLite()
         {
-            bool ret = true;
-
             // Starts DHCP only when it is not running, leaving any settings already applied in
             // place.
             if (!DhcpService.IsRunning())
@@ -108,7 +106,7 @@ namespace SolriTor
                 DhcpService.StartService(new DhcpConfig());
             }
             
-            return ret;
+            return true;
         }
 
     }

@@ -124,8 +124,6 @@ namespace SolriTor
 
         public static bool BytesToJObject(byte[] buf, out JObject json)
         {
-            JObject obj = new JObject();
-		    MemoryStream ms = new MemoryStream(buf);            
             int magic = BitConverter.ToInt32(buf, 0);
 		    if (magic != PRO_MAGIC)
 		    {                                

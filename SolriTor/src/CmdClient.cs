@@ -150,7 +150,7 @@ namespace SolriTor
 
             bool timeouted = true;
 
-            ThreadPool.QueueUserWorkItem((obj) =>
+            ThreadPool.QueueUserWorkItem((state) =>
             {
                 lock (this)
                 {
@@ -201,7 +201,7 @@ namespace SolriTor
             bool cmdResult = false;
             bool timeouted = true;
 
-            ThreadPool.QueueUserWorkItem((obj) =>
+            ThreadPool.QueueUserWorkItem((state) =>
             {
                 // One exchange at a time on the shared stream, so a late reply to a timed-out
                 // command is read by that command's worker, not by the next one.

@@ -61,7 +61,7 @@ namespace PrileVan
                                 for (int i = 0; i < contents.Count; i++) {
                                     var content = (JObject)contents[i];
                                     DmTransferHistory history = DmTransferHistory.FromReceivedMsg(content);
-                                    history.TransType = TransferType.ReceiveOriented;
+                                    history.TransType = TransferType.ReceiveFile;
                                     history.RemoteDeviceId = history.OwnerDeviceId;
                                     history.RemoteNick = user.DecodedName;
                                     history.TransFileType = 0;
@@ -88,7 +88,7 @@ namespace PrileVan
                                             var content = (JObject)contents[i];
                                             Logger.Instance.Info(content.ToString());
                                             DmTransferHistory history = DmTransferHistory.FromReceivedMsg(content);
-                                            history.TransType = TransferType.ReceiveOriented;
+                                            history.TransType = TransferType.ReceiveFile;
                                             history.RemoteDeviceId = history.OwnerDeviceId;
                                             history.RemoteNick = user.DecodedName;
                                             DmTransferManager.Instance.AddDownloadTask(history, false);

@@ -97,7 +97,7 @@ namespace PrileVan
                     DmTransferMessage msg = null;
                     // The message is built with 0 for a receive-side history and 1 for a send-side
                     // one, so the peer can tell which side raised the action.
-                    if (history.TransType == TransferType.tt_recv)
+                    if (history.TransType == TransferType.ReceiveFile)
                         msg = new DmTransferMessage(0);
                     else
                         msg = new DmTransferMessage(1);
@@ -117,7 +117,7 @@ namespace PrileVan
 
                     // Finished transfers are handled locally only and the peer is never told about
                     // them.
-                    if (history.Status != TransferStatus.Transfered)
+                    if (history.Status != TransferStatus.Success)
                     {
                         msg.mDeviceId = Utilities.GetImei();
                         msg.mKey = history.Key;

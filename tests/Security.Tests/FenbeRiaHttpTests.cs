@@ -99,7 +99,7 @@ namespace Security.Tests
         {
             JObject content = JObject.Parse(offer);
             current = DmTransferHistory.FromReceivedMsg(content);
-            current.TransType = TransferType.ReceiveOriented;
+            current.TransType = TransferType.ReceiveFile;
             current.RemoteDeviceId = current.OwnerDeviceId;
             current.RemoteNick = other.DecodedName;
             current.TransFileType = 0;

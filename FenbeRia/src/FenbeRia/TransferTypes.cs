@@ -2,22 +2,17 @@ namespace FenbeRia
 {
     /// <summary>
     /// Stored as an integer in the history table (int_field3).
-    /// tt_recv, RecvFile and ReceiveOriented are the names other files use for ReceiveFile.
     /// </summary>
     public enum TransferType
     {
         ReceiveFile,
         SendFile,
         DownloadFromInternet,
-        DownloadFromRemoteDevice,
-        tt_recv = ReceiveFile,
-        RecvFile = ReceiveFile,
-        ReceiveOriented = ReceiveFile
+        DownloadFromRemoteDevice
     }
 
     /// <summary>
-    /// Stored as an integer in the history table (int_field1). Transfered is the name the engine
-    /// uses for Success.
+    /// Stored as an integer in the history table (int_field1).
     /// </summary>
     public enum TransferStatus
     {
@@ -32,8 +27,7 @@ namespace FenbeRia
         FatalError,
         DisConnect,
         Delete,
-        Cancel,
-        Transfered = Success
+        Cancel
     }
 
     public enum TransferDirection

@@ -44,7 +44,7 @@ namespace FenbeRia.CamelLib.Module
 			remoteDevice = dev;
 
 			History.Status = TransferStatus.Unknown;
-			History.TransType = TransferType.RecvFile;
+			History.TransType = TransferType.ReceiveFile;
 			// The callers in these files never change this tag.
 			History.Tag = (long)0x00000002;
 

@@ -303,10 +303,10 @@ namespace FenbeRia
                 }
                 transfer.Status = TransferStatus.Success;
 
-                var temp = new ApiClient.TransferApi.TransferItem(transfer.Lkey, transfer.FileName, transfer.TransferBytes, transfer.OwnerDeviceId, Utilities.GetImei(), 0, 0);
-                temp.RecvZid = ApiClient.ApiConfig.Instance.UserId;
-                temp.OwnerZid = "0000";
-                ApiClient.TransferLogManager.Instance.AddTransferItem(temp);
+                var logItem = new ApiClient.TransferApi.TransferItem(transfer.Lkey, transfer.FileName, transfer.TransferBytes, transfer.OwnerDeviceId, Utilities.GetImei(), 0, 0);
+                logItem.RecvZid = ApiClient.ApiConfig.Instance.UserId;
+                logItem.OwnerZid = "0000";
+                ApiClient.TransferLogManager.Instance.AddTransferItem(logItem);
             }
 
             if (transfer.TransFileType == 1 && transfer.Status == TransferStatus.Success)
@@ -553,7 +553,7 @@ namespace FenbeRia
                              
                                 Logger.Instance.Debug(String.Format("****** Now Download : {0} ******", localFile));
                                 mDmBackupItem.FileName = targetFile;
-                                mDmBackupItem.FileSize = (long) header.FileLength;
+                                mDmBackupItem.FileSize = header.FileLength;
                                 String localFileParent = GetParentFolder(localFile);
                                 if (!Directory.Exists(localFileParent))
                                 {
@@ -629,7 +629,7 @@ namespace FenbeRia
                                 {
                                     sw.Seek(offset, SeekOrigin.Begin);
                                 }
-                                WriteFileData((transfer as DmTransferHistory), sw, stream, header.FileLength);
+                                WriteFileData(transfer, sw, stream, header.FileLength);
                                 sw.Close();
                             }
 
@@ -709,8 +709,8 @@ namespace FenbeRia
                 if (transfer.BatCat == "image" || transfer.BatCat == "audio")
                 {
                     string[] files = Directory.GetFiles(uniqloaclFolder);
-                    string fileMime = files[0];
-                    transfer.TargetPath = fileMime;
+                    string firstFile = files[0];
+                    transfer.TargetPath = firstFile;
                     transfer.Key = uniqloaclFolder;
                 }
                 else
@@ -718,10 +718,10 @@ namespace FenbeRia
                     transfer.TargetPath = uniqloaclFolder;
                 }
 
-                var temp = new ApiClient.TransferApi.TransferItem(transfer.Lkey, transfer.FileName, transfer.TransferBytes, transfer.OwnerDeviceId, Utilities.GetImei(), 0, 0);
-                temp.RecvZid = ApiClient.ApiConfig.Instance.UserId;
-                temp.OwnerZid = "0000";
-                ApiClient.TransferLogManager.Instance.AddTransferItem(temp);
+                var logItem = new ApiClient.TransferApi.TransferItem(transfer.Lkey, transfer.FileName, transfer.TransferBytes, transfer.OwnerDeviceId, Utilities.GetImei(), 0, 0);
+                logItem.RecvZid = ApiClient.ApiConfig.Instance.UserId;
+                logItem.OwnerZid = "0000";
+                ApiClient.TransferLogManager.Instance.AddTransferItem(logItem);
 
             }
             DmTransferManager.Instance.UpdateTask(transfer);

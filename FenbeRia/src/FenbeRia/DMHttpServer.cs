@@ -36,8 +36,8 @@ namespace FenbeRia
         private readonly BackgroundWorker httpDownloadWorker = new BackgroundWorker();
         
         private HttpServer.HttpServer server;
-        private FileModule fh;
-        private HttpCamelModule ch;
+        private FileModule fileModule;
+        private HttpCamelModule camelModule;
         
         private DmHttpServer(){
         	
@@ -78,15 +78,15 @@ namespace FenbeRia
 			
 			
 			
-			fh = new HttpFileModule("/","Raltero-Download/web");
-			fh.AddDefaultMimeTypes();
-        	server.Add(fh);
+			fileModule = new HttpFileModule("/","Raltero-Download/web");
+			fileModule.AddDefaultMimeTypes();
+        	server.Add(fileModule);
         	
         	
         	
         	Camel.CreateCamel();
-        	ch = new HttpCamelModule();
-        	server.Add(ch);
+        	camelModule = new HttpCamelModule();
+        	server.Add(camelModule);
         	
         	HttpShowModule showModule = new HttpShowModule("/","Raltero-Download/web");
         	server.Add(showModule);

@@ -20,7 +20,7 @@ namespace FenbeRia
         private readonly BackgroundWorker httpDownloadWorker = new BackgroundWorker();
         //Http Stuff
         HttpServer.HttpServer httpServer;
-        FileModule fh;
+        FileModule fileModule;
 
         //singleton instance of the class
         static readonly HttpDownload instance = new HttpDownload();
@@ -47,9 +47,9 @@ namespace FenbeRia
         private void HttpDownloadWorkerDoWork(object sender, DoWorkEventArgs e)
         {
             httpServer = new HttpServer.HttpServer();
-            fh = new HttpFileModule("/", "");
-            fh.AddDefaultMimeTypes();
-            httpServer.Add(fh);
+            fileModule = new HttpFileModule("/", "");
+            fileModule.AddDefaultMimeTypes();
+            httpServer.Add(fileModule);
 
             try
             {

@@ -27,7 +27,7 @@ namespace FenbeRia
     {
         static String PathPrefix = System.Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         /// <summary>
-        /// The cache lives under LocalApplicationData\PelvaDor\Raltero, and the folders are created
+        /// The cache lives under LocalApplicationData\DewMobile\Raltero, and the folders are created
         /// on demand. The file name is imei_path with '\', '/' and ':' replaced by '_', so the name
         /// stays a single valid file name. Different paths that map to the same name share one
         /// cache file.
@@ -189,9 +189,9 @@ namespace FenbeRia
         /// </summary>
         long CreateItem(string path)
         {
-            DmDirCacheItem dd = new DmDirCacheItem();
-            dd.length = 0;
-            dd.filePath = path;
+            DmDirCacheItem item = new DmDirCacheItem();
+            item.length = 0;
+            item.filePath = path;
             if(Directory.Exists(path))
             {
                 DirectoryInfo info = new DirectoryInfo(path);
@@ -209,16 +209,16 @@ namespace FenbeRia
 
                     size += subSize;
                 }
-                dd.length = size;
-                files.Insert(0, dd);
-                return dd.length;
+                item.length = size;
+                files.Insert(0, item);
+                return item.length;
             }
             else if(File.Exists(path))
             {
                 FileInfo info = new FileInfo(path);
-                dd.length = info.Length;
-                files.Insert(0, dd);
-                return dd.length;
+                item.length = info.Length;
+                files.Insert(0, item);
+                return item.length;
             }
             return 0;
         }
@@ -407,13 +407,13 @@ namespace FenbeRia
             // Reads in chunks of at most 4096 bytes. If the stream ends early the loop stops and
             // the partial JSON goes to Parse, which throws on it.
             byte[] jsonByte = new byte[Math.Min(jsonLength, 4096)];
-            int readed = jsonLength;
-            while(readed > 0) {
-                int cnt = reader.Read(jsonByte, 0, Math.Min(jsonByte.Length, readed));
+            int left = jsonLength;
+            while(left > 0) {
+                int cnt = reader.Read(jsonByte, 0, Math.Min(jsonByte.Length, left));
                 if (cnt <= 0)
                     break;
                 jsonStream.Write(jsonByte, 0, cnt);
-                readed -= cnt;
+                left -= cnt;
             }
 
             string jsonStr = UTF8Encoding.UTF8.GetString(jsonStream.GetBuffer(), 0, (int)jsonStream.Length);

@@ -124,7 +124,7 @@ namespace FenbeRia
         /// <param name="defaultValue">The default value to return if the specified key/value is not found.</param>
         public int GetInt16(string sectionName, string keyName, short defaultValue)
         {
-            int value = this.GetInt32(sectionName, keyName, (int)defaultValue);
+            int value = this.GetInt32(sectionName, keyName, defaultValue);
             // Convert.ToInt16 throws OverflowException for stored values outside -32768..32767.
             return Convert.ToInt16(value);
         }
@@ -410,8 +410,7 @@ namespace FenbeRia
 
         public int GetIniVersion()
         {
-            int version = this.GetInt32("Info", "IniVer", 0);
-            return version;
+            return this.GetInt32("Info", "IniVer", 0);
         }
 
         public void SetIniVersion(int ver)
@@ -443,8 +442,7 @@ namespace FenbeRia
                 // gives "", which decodes to an empty name. Invalid Base64 throws FormatException,
                 // which is caught and returns "".
                 byte[] encbuff = Convert.FromBase64String(base64value);
-                string sname = UTF8Encoding.UTF8.GetString(encbuff);
-                return sname;
+                return UTF8Encoding.UTF8.GetString(encbuff);
             }
             catch (Exception ex)
             {
@@ -589,9 +587,9 @@ namespace FenbeRia
 		public bool IsDevelopMode()
         {
             
-            int isStaticIP = this.GetInt32("Info", "IsDevelopMode", 0);
+            int isDevelopMode = this.GetInt32("Info", "IsDevelopMode", 0);
 
-            if (isStaticIP == 0 )
+            if (isDevelopMode == 0 )
                 return false;
             else
                 return true;
@@ -602,8 +600,8 @@ namespace FenbeRia
         {
             // The value is stored in encrypted form under ApiConfig/KuainaUser2, not as plain
             // text.
-            string e = Utilities.AesEncrypt(str);
-            this.WriteValue("ApiConfig", "KuainaUser2", e);
+            string encrypted = Utilities.AesEncrypt(str);
+            this.WriteValue("ApiConfig", "KuainaUser2", encrypted);
         }
 
         /// <summary>
@@ -616,8 +614,7 @@ namespace FenbeRia
             if (str == "")
                 return "";
             
-            string s1 = Utilities.AesDecrypt(str);
-            return s1;
+            return Utilities.AesDecrypt(str);
         }
 
 

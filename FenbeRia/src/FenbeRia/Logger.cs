@@ -169,8 +169,8 @@ namespace FenbeRia
                 // Frame 1 is the caller of this method, so the log line names the method that
                 // logged.
                 StackFrame frame = new StackFrame(1, true);
-                var msg2 = $"[E]: [{frame.GetMethod().Name}] {msg}";
-                Flush(msg2, true);
+                var entry = $"[E]: [{frame.GetMethod().Name}] {msg}";
+                Flush(entry, true);
             }
         }
 
@@ -179,8 +179,8 @@ namespace FenbeRia
             if ((this.level & LogLevel.Warn) == LogLevel.Warn)
             {
                 StackFrame frame = new StackFrame(1, true);
-                var msg2 = $"[W]: [{frame.GetMethod().Name}] {msg}";
-                Flush(msg2);
+                var entry = $"[W]: [{frame.GetMethod().Name}] {msg}";
+                Flush(entry);
             }
         }
 
@@ -189,8 +189,8 @@ namespace FenbeRia
             if ((this.level & LogLevel.Info) == LogLevel.Info)
             {
                 StackFrame frame = new StackFrame(1, true);
-                var msg2 = $"[I]: [{frame.GetMethod().Name}] {msg}";
-                Flush(msg2);
+                var entry = $"[I]: [{frame.GetMethod().Name}] {msg}";
+                Flush(entry);
             }
         }
 
@@ -199,8 +199,8 @@ namespace FenbeRia
             if ((this.level & LogLevel.Debug) == LogLevel.Debug)
             {
                 StackFrame frame = new StackFrame(1, true);
-                var msg2 = $"[D]: [{frame.GetMethod().Name}] {msg}";
-                Flush(msg2);
+                var entry = $"[D]: [{frame.GetMethod().Name}] {msg}";
+                Flush(entry);
             }
         }
 

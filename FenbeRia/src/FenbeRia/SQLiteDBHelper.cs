@@ -257,9 +257,9 @@ namespace FenbeRia
                     try
                     {
                         int idOrdinal = reader.GetOrdinal("id");
-                        long longValue = reader.GetInt64(idOrdinal);
-                        item.Id = longValue;
-                        return longValue;
+                        long id = reader.GetInt64(idOrdinal);
+                        item.Id = id;
+                        return id;
                     }
                     catch (Exception e)
                     {
@@ -308,8 +308,8 @@ namespace FenbeRia
         public long DeleteTransfer(DmTransferHistory item)
         {
             string deletesql = "delete from history where id=@id";
-            SQLiteParameter[] parmeters2 = { new SQLiteParameter("@id", item.Id) };
-            int n = ExecuteNonQuery(deletesql, parmeters2);
+            SQLiteParameter[] parmeters = { new SQLiteParameter("@id", item.Id) };
+            int n = ExecuteNonQuery(deletesql, parmeters);
             if (n > 0)
             {
                 return item.Id;
@@ -419,7 +419,7 @@ namespace FenbeRia
         public DmTransferHistory ReadTransfer(SQLiteDataReader reader)
         {
             DmTransferHistory item = new DmTransferHistory();
-            int colunmnOrdinal = 0;
+            int lastBackslash = 0;
             // Reading id by position assumes it is the first column, which holds for the history
             // table when it is read with select *.
             item.Id = reader.GetInt64(0);
@@ -453,12 +453,12 @@ namespace FenbeRia
             // string is used.
             if (item.Status != TransferStatus.Success && item.Tag == 0)
             {
-                colunmnOrdinal = item.TargetPath.LastIndexOf("\\");
-                item.FileName = item.TargetPath.Substring(colunmnOrdinal + 1);
+                lastBackslash = item.TargetPath.LastIndexOf("\\");
+                item.FileName = item.TargetPath.Substring(lastBackslash + 1);
             }
             else
             {
-                string path = @item.Key.Replace(Path.DirectorySeparatorChar, '/');
+                string path = item.Key.Replace(Path.DirectorySeparatorChar, '/');
                 item.FileName = path.Substring(path.LastIndexOf('/') + 1);
             }
 
@@ -466,8 +466,8 @@ namespace FenbeRia
             // zero total or a successful status reports 100, which also avoids dividing by zero.
             if (item.TotalBytes > 0 && item.Status != TransferStatus.Success)
             {
-                double d = (double)item.TransferBytes / (double)item.TotalBytes * 100;
-                item.Progress = (Int32)d;
+                double percent = (double)item.TransferBytes / (double)item.TotalBytes * 100;
+                item.Progress = (Int32)percent;
             }
             else
             {

@@ -181,8 +181,8 @@ namespace FenbeRia.HttpUtilities
                 String filepathStr = filepath;
                 try
                 {
-                    string h = @"<!DOCTYPE html><html><head><title>预览</title><meta http-equiv='Content-Type' content='text/html; charset=utf-8'><meta name='viewport' content='width=device-width,user-scalable=no'/><style>body{font-family: 'Arial','proximaSemibold', 'Helvetica' , sans-serif;font-weight: normal;font-size: 18px;line-height: 1.5em;color: #000;margin: 0;padding: 0}#header{width: 100%;height: 42px;line-height: 42px;padding:0 10px;position: relative;text-align: center;background-color: #f4f3f2;margin-bottom: 10px }.file_content{max-width: 100%;max-height: 100%}#fileName{display:block;white-space:nowrap;overflow:auto;-webkit-overflow-scrolling:touch;}#back_img{float: left;margin-right: 10px;margin-top:10px;margin-left: 10px}#content_div{width: 100%;text-align: center;}</style></head><body>";
-                    h += @"<div id='header'><img id='back_img' src='" + backimgurl + @"' onclick='javascript:history.go(-1)'><span id='fileName'>" + filename + @"</span></div><div id='content_div'>";
+                    string head = @"<!DOCTYPE html><html><head><title>预览</title><meta http-equiv='Content-Type' content='text/html; charset=utf-8'><meta name='viewport' content='width=device-width,user-scalable=no'/><style>body{font-family: 'Arial','proximaSemibold', 'Helvetica' , sans-serif;font-weight: normal;font-size: 18px;line-height: 1.5em;color: #000;margin: 0;padding: 0}#header{width: 100%;height: 42px;line-height: 42px;padding:0 10px;position: relative;text-align: center;background-color: #f4f3f2;margin-bottom: 10px }.file_content{max-width: 100%;max-height: 100%}#fileName{display:block;white-space:nowrap;overflow:auto;-webkit-overflow-scrolling:touch;}#back_img{float: left;margin-right: 10px;margin-top:10px;margin-left: 10px}#content_div{width: 100%;text-align: center;}</style></head><body>";
+                    head += @"<div id='header'><img id='back_img' src='" + backimgurl + @"' onclick='javascript:history.go(-1)'><span id='fileName'>" + filename + @"</span></div><div id='content_div'>";
                     string filecontent = "";
                     if (previewtype.Equals("image"))
                     {
@@ -198,11 +198,11 @@ namespace FenbeRia.HttpUtilities
                         filecontent = string.Format(imgstr, dstip, RalteroSecureManager.AESEncrypt(filepathStr + ":pre"));
                     }
                     string endstr = @"</div><script>var language= (navigator.browserLanguage || navigator.language).toLowerCase();if(language=='en-us'){document.title='Preview';};window.addEventListener('orientationchange',function(e){document.getElementById('fileName').style.width=document.documentElement.clientWidth-60;});document.getElementById('fileName').style.width=document.documentElement.clientWidth-60;</script></body></html>";
-                    String htmlStr = h + filecontent + endstr;
+                    String htmlStr = head + filecontent + endstr;
                     // The buffer is replaced by GetBytes. ContentLength must come from the encoded
                     // bytes, not the string length, because Chinese text takes several UTF-8 bytes
                     // per character.
-                    byte[] data = new byte[htmlStr.Length + (int)(500)];
+                    byte[] data = new byte[htmlStr.Length + 500];
                     data = Encoding.UTF8.GetBytes(htmlStr);
                     response.ContentLength = data.Length;
                     response.Status = HttpStatusCode.OK;
@@ -628,7 +628,7 @@ namespace FenbeRia.HttpUtilities
                     // Below the root, the back link targets the parent folder's relative path. For
                     // Share\A\B this gives "\A". At the root, the link is the empty ":d" form,
                     // which lists the root again.
-                    if (!(displaypathback.Equals(@scanfold)))
+                    if (!(displaypathback.Equals(scanfold)))
                     {
                         int lastindex = displaypathback.LastIndexOf('\\');
                         displaypathback = displaypathback.Substring(0, lastindex);
@@ -670,21 +670,21 @@ namespace FenbeRia.HttpUtilities
                     int rightindex = (nowpage * splitnum + splitnum - 1);
                     for (int i = nowpage * splitnum; i <= rightindex; i++)
                     {
-                        RalteroFileWatcherManager.RalteroFileStruct te = new RalteroFileWatcherManager.RalteroFileStruct();
+                        RalteroFileWatcherManager.RalteroFileStruct entry = new RalteroFileWatcherManager.RalteroFileStruct();
                         if (i > diradds.Length - 1)
                         {
                             // Stops once the index runs past the last file, so the last page may
                             // hold fewer than ten entries.
                             if (i - diradds.Length > fileadds.Length - 1) { break; }
-                            te.filepath = fileadds[(i - diradds.Length)].FullName;
-                            te.filetype = "file";
+                            entry.filepath = fileadds[(i - diradds.Length)].FullName;
+                            entry.filetype = "file";
                         }
                         else
                         {
-                            te.filepath = diradds[i].FullName;
-                            te.filetype = "dir";
+                            entry.filepath = diradds[i].FullName;
+                            entry.filetype = "dir";
                         }
-                        dirlist.Add(te);
+                        dirlist.Add(entry);
                     }
                     try
                     {
@@ -710,25 +710,25 @@ namespace FenbeRia.HttpUtilities
                             if (System.IO.Directory.Exists(filestr.filepath))
                             {
                                 DirectoryInfo fold = new DirectoryInfo(filestr.filepath);
-                                string ti = fold.CreationTime.ToShortDateString();
+                                string created = fold.CreationTime.ToShortDateString();
                                 // Folder links carry the encrypted path relative to the scan
                                 // folder, with '/' separators and the ":d" type.
-                                trall = string.Format(trall, fold.Name.ToString(), RalteroSecureManager.AESEncrypt(fold.FullName.Replace(scanfold, "").Replace('\\', '/')), ipdst, ti); content_top += trall;
+                                trall = string.Format(trall, fold.Name.ToString(), RalteroSecureManager.AESEncrypt(fold.FullName.Replace(scanfold, "").Replace('\\', '/')), ipdst, created); content_top += trall;
                             }
                         }
                         else if (filestr.filetype.Equals("file") && System.IO.File.Exists(filestr.filepath))
                         {
                             FileInfo fileadd = new FileInfo(filestr.filepath);
-                            string isimage = @"<li><a href=""<start>{1}:f<end>"">{0}</a></li>";
+                            string rowformat = @"<li><a href=""<start>{1}:f<end>"">{0}</a></li>";
                             // This default markup is replaced in both branches below.
-                            string fileadd1 = string.Format(isimage, fileadd.Name.ToString(), fileadd.FullName.Replace(scanfold, "").Replace('\\', '/'));
+                            string filerow = string.Format(rowformat, fileadd.Name.ToString(), fileadd.FullName.Replace(scanfold, "").Replace('\\', '/'));
                             if (ImageFileManager.Instance.IsImageFile(fileadd.FullName))
                             {
                                 String pixelsrc = string.Format("http://{0}:9876/download/src/pixel.gif", ipdst);
                                 // The thumbnail URL sits in "asrc" with a one-pixel placeholder in
                                 // src. The lazyload script swaps it in once the row scrolls into
                                 // view.
-                                isimage = @"<li class='file_li img_file' ><a href=""<start>{1}:p<end>"" class='file_info_div'><span class='icon_img_span'><img class='icon_img file_img' asrc=""http://{3}:9876/download/src/{2}"" src='" + pixelsrc + @"'></span><span class='file_other_info_span'><lable class='file_name_span'>{0}</lable><br><lable class='file_data_span'>{5} | {4}</lable></span></a><a class='file_download_div' onclick='down()' href=""<start>{1}:f<end>""><img class='download_img' src=""http://{3}:9876/download/src/download.png""></a></li>";
+                                rowformat = @"<li class='file_li img_file' ><a href=""<start>{1}:p<end>"" class='file_info_div'><span class='icon_img_span'><img class='icon_img file_img' asrc=""http://{3}:9876/download/src/{2}"" src='" + pixelsrc + @"'></span><span class='file_other_info_span'><lable class='file_name_span'>{0}</lable><br><lable class='file_data_span'>{5} | {4}</lable></span></a><a class='file_download_div' onclick='down()' href=""<start>{1}:f<end>""><img class='download_img' src=""http://{3}:9876/download/src/download.png""></a></li>";
                                 long fileleng = 0;
                                 String lengthstr = "";
                                 // Sizes below 1024 show in bytes, and larger ones in whole KB
@@ -744,7 +744,7 @@ namespace FenbeRia.HttpUtilities
                                     fileleng = fileadd.Length / 1024;
                                     lengthstr = String.Format(@"{0}KB", fileleng);
                                 }
-                                fileadd1 = string.Format(isimage, fileadd.Name.ToString(),
+                                filerow = string.Format(rowformat, fileadd.Name.ToString(),
                                     RalteroSecureManager.AESEncrypt(fileadd.FullName.Replace(scanfold, "").Replace('\\', '/')),
                                     RalteroSecureManager.AESEncrypt(fileadd.FullName.Replace('\\', '/')),
                                     ipdst,
@@ -758,13 +758,13 @@ namespace FenbeRia.HttpUtilities
                                 string downloadimgsrc = string.Format(@"<img class='download_img' src=""http://{0}:9876/download/src/download.png"">", ipdst);
                                 if (ImageFileManager.Instance.IsTextFile(fileadd.FullName))
                                 {
-                                    isimage = @"<li class='file_li not_img_file'><a href=""<start>{1}:p<end>"" class='file_info_div'><span class='icon_img_span'><img class='icon_img' src=""http://{3}:9876/download/src/filesrc.png""></span><span class='file_other_info_span'><lable class='file_name_span'>{0}</lable><br><lable class='file_data_span'>{5} | {4}</lable></span></a><a class='file_download_div' onclick='down()' href=""<start>{1}:f<end>"">" + downloadimgsrc + "</a></li>";
+                                    rowformat = @"<li class='file_li not_img_file'><a href=""<start>{1}:p<end>"" class='file_info_div'><span class='icon_img_span'><img class='icon_img' src=""http://{3}:9876/download/src/filesrc.png""></span><span class='file_other_info_span'><lable class='file_name_span'>{0}</lable><br><lable class='file_data_span'>{5} | {4}</lable></span></a><a class='file_download_div' onclick='down()' href=""<start>{1}:f<end>"">" + downloadimgsrc + "</a></li>";
                                 }
                                 else
                                 {
                                     // Files that cannot be previewed get no link on the name. Only
                                     // the download button is active.
-                                    isimage = @"<li class='file_li not_img_file'><a class='file_info_div'><span class='icon_img_span'><img class='icon_img' src=""http://{3}:9876/download/src/filesrc.png""></span><span class='file_other_info_span'><lable class='file_name_span'>{0}</lable><br><lable class='file_data_span'>{5} | {4}</lable></span></a><a class='file_download_div' onclick='down()' href=""<start>{1}:f<end>"">" + downloadimgsrc + "</a></li>";
+                                    rowformat = @"<li class='file_li not_img_file'><a class='file_info_div'><span class='icon_img_span'><img class='icon_img' src=""http://{3}:9876/download/src/filesrc.png""></span><span class='file_other_info_span'><lable class='file_name_span'>{0}</lable><br><lable class='file_data_span'>{5} | {4}</lable></span></a><a class='file_download_div' onclick='down()' href=""<start>{1}:f<end>"">" + downloadimgsrc + "</a></li>";
                                 }
                                 long fileleng = 0;
                                 String lengthstr = "";
@@ -778,14 +778,14 @@ namespace FenbeRia.HttpUtilities
                                     fileleng = fileadd.Length / 1024;
                                     lengthstr = String.Format(@"{0}KB", fileleng);
                                 }
-                                fileadd1 = string.Format(isimage, fileadd.Name.ToString(),
+                                filerow = string.Format(rowformat, fileadd.Name.ToString(),
                                     RalteroSecureManager.AESEncrypt(fileadd.FullName.Replace(scanfold, "").Replace('\\', '/')),
                                     fileadd.FullName.Replace('\\', '/'),
                                     ipdst,
                                     fileadd.CreationTime.ToShortDateString(),
                                     lengthstr);
                             }
-                            content_top += fileadd1;
+                            content_top += filerow;
                         }
                     }
 
@@ -825,7 +825,7 @@ namespace FenbeRia.HttpUtilities
 
                     String html =
                         header + bottom + content_top + content_body + nextpage + wxscript;
-                    byte[] data = new byte[html.Length + (int)(500)];
+                    byte[] data = new byte[html.Length + 500];
                     data.Initialize();
                     data = Encoding.UTF8.GetBytes(html);
                     response.ContentLength = data.Length;

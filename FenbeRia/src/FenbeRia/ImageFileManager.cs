@@ -95,8 +95,8 @@ namespace FenbeRia
             }
             catch (System.Exception ex)
             {
-                string errcode = ex.Message;
-                Logger.Instance.Debug(String.Format("****** change error {0} *****", errcode));
+                string errmsg = ex.Message;
+                Logger.Instance.Debug(String.Format("****** change error {0} *****", errmsg));
             }
         }
 

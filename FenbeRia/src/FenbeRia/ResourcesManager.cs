@@ -149,16 +149,16 @@ namespace FenbeRia
 
 			if ((int)type >= 0 && paths.Length > (int)type && filters.Length > (int)type) 
 			{
-				DirectoryInfo d = new DirectoryInfo(paths[(int)type]);
+				DirectoryInfo dir = new DirectoryInfo(paths[(int)type]);
 				
 				List<ResourceItem> list = new List<ResourceItem>();
 				
 				// get directory
-				if (d.Exists) 
+				if (dir.Exists) 
 				{
-                    Console.WriteLine("Resources searching path: {0}", d.FullName);
+                    Console.WriteLine("Resources searching path: {0}", dir.FullName);
 					// filter
-                    foreach (FileInfo filer in d.GetFiles("*", SearchOption.AllDirectories))
+                    foreach (FileInfo filer in dir.GetFiles("*", SearchOption.AllDirectories))
 					{
 						if (filters[(int)type] == "" || Array.IndexOf(filters[(int)type].Split(','), filer.Extension.ToLower()) >= 0) 
 						{

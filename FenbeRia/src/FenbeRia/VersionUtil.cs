@@ -12,8 +12,7 @@ namespace FenbeRia
             // Version 6.1 gives "Windows6.1".
             Version osver = Environment.OSVersion.Version;
             string fmt= "Windows{0}.{1}";
-            string osstring = string.Format(fmt, osver.Major, osver.Minor);
-            return osstring; 
+            return string.Format(fmt, osver.Major, osver.Minor);
         } }
         public static string VersionLang { get; set; }
         public static string Channel { get { return "iampc"; } }

@@ -28,14 +28,14 @@ namespace FenbeRia.HttpUtilities
             listener.Start();
             while (is_active)
             {
-                TcpClient s = listener.AcceptTcpClient();
-                ZPHttpProcessor processor = new ZPHttpProcessor(s, this);
+                TcpClient client = listener.AcceptTcpClient();
+                ZPHttpProcessor processor = new ZPHttpProcessor(client, this);
                 Thread thread = new Thread(new ThreadStart(processor.process));
                 thread.Start();
                 Thread.Sleep(1);
             }
         }
-        public abstract void handleGETRequest(ZPHttpProcessor p);
+        public abstract void handleGETRequest(ZPHttpProcessor processor);
 
     }
 
@@ -74,25 +74,25 @@ namespace FenbeRia.HttpUtilities
                 FileInfo file = new FileInfo(fullname);
                 try
                 {
-                    JObject[] _sendfile = null;
-                    _sendfile = new JObject[1];
-                    for (int i = 0; i < _sendfile.Length; i++)
+                    JObject[] sendfiles = null;
+                    sendfiles = new JObject[1];
+                    for (int i = 0; i < sendfiles.Length; i++)
                     {
-                        JObject o_;
+                        JObject offer;
                         if (fullname.Contains("#") || fullname.Contains("+") || fullname.Contains("%") || fullname.Contains("&"))
                         {
-                            o_ = DmTransferManager.CreateFileTransferObject(fullname, true);
+                            offer = DmTransferManager.CreateFileTransferObject(fullname, true);
                         }
                         else
                         {
-                            o_ = DmTransferManager.CreateFileTransferObject(fullname, true);
+                            offer = DmTransferManager.CreateFileTransferObject(fullname, true);
                         }
-                        if (o_ != null)
+                        if (offer != null)
                         {
-                            _sendfile[i] = o_;
+                            sendfiles[i] = offer;
                         }
                     }
-                    NetworkManager.Instance.SendFilesToTarget(_sendfile,user);
+                    NetworkManager.Instance.SendFilesToTarget(sendfiles,user);
                 }
                 catch (Exception ex)
                 {
@@ -105,14 +105,14 @@ namespace FenbeRia.HttpUtilities
 
         // Each request runs on its own thread and sets the shared path fields; one at a time.
         [MethodImpl(MethodImplOptions.Synchronized)]
-        public override void handleGETRequest(ZPHttpProcessor p)
+        public override void handleGETRequest(ZPHttpProcessor processor)
         {
             m_rootpath = IniFile.Instance.GetScanfold();
             //解析文件绝对路径+-d的形式
-            string IPAddress = (string)p.httpHeaders["Host"];//在outputstream和header都有Host属性，source应该是inputstream
-            string datasource = p.http_url;//2014/01/15/VID_nasr-1.wmv
+            string host = (string)processor.httpHeaders["Host"];//在outputstream和header都有Host属性，source应该是inputstream
+            string datasource = processor.http_url;//2014/01/15/VID_nasr-1.wmv
             
-            datasource = datasource.Replace(IPAddress,"");
+            datasource = datasource.Replace(host,"");
             datasource = datasource.Trim(new char[]{'/'});
             datasource = datasource.Trim(new char[] { ' ' });
             datasource = datasource.Replace('/', '\\');//在文件服务器中的路径
@@ -122,7 +122,7 @@ namespace FenbeRia.HttpUtilities
                  int flagindex = datasource.LastIndexOf('-');
                  string lastfilename = flagindex >= 0 ? datasource.Substring(0, flagindex) : datasource;
                  datafoldname = flagindex >= 0 ? datasource.Substring(flagindex + 1) : "";
-                 IPEndPoint clientInfomation = (IPEndPoint)p.socket.Client.RemoteEndPoint;
+                 IPEndPoint clientInfomation = (IPEndPoint)processor.socket.Client.RemoteEndPoint;
                  string ipaddress = clientInfomation.ToString().Split(':')[0];
                  DmUserHandle user = DmUserHandleManager.Instance.FindUserByIpAddress(ipaddress);
  
@@ -142,14 +142,14 @@ namespace FenbeRia.HttpUtilities
             }
             {
                 // now output http header and html
-                p.writeSuccess();
+                processor.writeSuccess();
                 string headerpath = Directory.GetCurrentDirectory() + "\\res\\header.txt";
                 StreamReader sr = new StreamReader(headerpath, System.Text.Encoding.UTF8);
                 string line;
                 while ((line = sr.ReadLine()) != null)
                 { 
                     Console.WriteLine(line.ToString());
-                    p.outputStream.WriteLine(line.ToString());
+                    processor.outputStream.WriteLine(line.ToString());
                 }
                 
                 if (!IsUnderRoot(m_rootpath + "\\" + m_localpath))
@@ -162,17 +162,17 @@ namespace FenbeRia.HttpUtilities
                 {
                     string element = "<li><a href=\"<start>{1}-d<end>\">{0}</a></li>";
                     string actruleelement = string.Format(element, subdir.Name.ToString(), subdir.FullName.Replace(m_rootpath,"").Replace('\\','/')); 
-                    p.outputStream.WriteLine(actruleelement);
+                    processor.outputStream.WriteLine(actruleelement);
                 }
                 foreach (FileInfo file in dir.GetFiles())
                 {
                     string element = "<li><a href=\"<start>{1}-f<end>\">{0}</a></li>";
                     string actruleelement = string.Format(element, file.Name.ToString(), file.FullName.Replace(m_rootpath,"").Replace('\\','/'));                  
-                    p.outputStream.WriteLine(actruleelement);
+                    processor.outputStream.WriteLine(actruleelement);
                 }
                 string desktophome = "<li><a href=\"{0}\">Main</a></li>";
                 string homeurl = string.Format(desktophome, this.m_hosturl);
-                p.outputStream.WriteLine(homeurl);
+                processor.outputStream.WriteLine(homeurl);
 
                 
                 string tailpath = Directory.GetCurrentDirectory() + "\\res\\tail.txt";
@@ -180,7 +180,7 @@ namespace FenbeRia.HttpUtilities
                 while ((line = tails.ReadLine()) != null)
                 {
                     Console.WriteLine(line.ToString());
-                    p.outputStream.WriteLine(line.ToString());
+                    processor.outputStream.WriteLine(line.ToString());
                 }
                 
             }

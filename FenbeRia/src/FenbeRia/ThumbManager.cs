@@ -44,11 +44,11 @@ namespace FenbeRia
             }
 
 
-            public ThumbLoadTask(DmTransferHistory h, IThumbLoadComplete cb)
+            public ThumbLoadTask(DmTransferHistory history, IThumbLoadComplete cb)
             {
-                this.history = h;
+                this.history = history;
                 this.cb = cb;
-                this.filePath = h.TargetPath;
+                this.filePath = history.TargetPath;
                 this.isTransfer = true;
             }
         }
@@ -229,9 +229,9 @@ namespace FenbeRia
         /// 包括一个UI线程工作：从结果集中找结果；
         /// 还包了一个work线程工作：从任务队列中获取一个待处理的任务，进行DB查找，然后通知UI线程工作
         /// </summary>
-        public void LoadTransferThumbAsync(DmTransferHistory h, IThumbLoadComplete c)
+        public void LoadTransferThumbAsync(DmTransferHistory history, IThumbLoadComplete cb)
         {
-            ThumbLoadTask task = new ThumbLoadTask(h, c);
+            ThumbLoadTask task = new ThumbLoadTask(history, cb);
             if (task.filePath == null) return;
 
             byte[] data = null;
@@ -247,9 +247,9 @@ namespace FenbeRia
             transferThumb.LoadTransferThumb(task);
         }
 
-        public void RemoveTransferThumb(DmTransferHistory h)
+        public void RemoveTransferThumb(DmTransferHistory history)
         {
-            ThumbLoadTask task = new ThumbLoadTask(h, null);
+            ThumbLoadTask task = new ThumbLoadTask(history, null);
             transferThumb.RemoveTransferThumb(task);
         }
 

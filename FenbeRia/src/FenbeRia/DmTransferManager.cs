@@ -333,12 +333,11 @@ namespace FenbeRia
 
                         item.BackupName = item.FileName;
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // Any failure here, such as a null BackupFileType, only clears BackupName.
                         // The task is still added.
                         item.BackupName = "";
-                        string message = e.Message;
                     }
 
 

@@ -597,9 +597,8 @@ namespace FenbeRia.HttpUtilities
                             displaypath = @"";
                         }
                     }
-                    catch (Exception ecc)
+                    catch (Exception)
                     {
-                        String d = ecc.Message;
                         displaypath = @"";
                     }
 

@@ -55,7 +55,7 @@ namespace SolriTor.SimpleDhcp
         {
             // Expires one hour plus one minute after offer or allocation, matching
             // DEFAULT_LEASE_TIME with a minute of grace.
-            if ((now - _pool[idx].start).TotalMilliseconds >= 1000 * 3600 + 60 * 1000)
+            if ((now - _pool[idx].start).TotalMilliseconds >= DhcpConfigure.DEFAULT_RECYCLE_INTERVAL)
                 return true;
             else
                 return false;

@@ -44,7 +44,7 @@ namespace SolriTor.SimpleDhcp
         {
             // Zero-padded to the 64-byte sname field; longer UTF-8 names are cut at 64 bytes, even
             // mid-character.
-            HostName = new byte[64];
+            HostName = new byte[DhcpHeader.SNAME_LENGTH];
             try
             {
                 string host = Dns.GetHostName();

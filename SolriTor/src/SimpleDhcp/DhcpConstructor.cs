@@ -42,7 +42,7 @@ namespace SolriTor.SimpleDhcp
             Forward(hdr.siaddr, 4);
             Forward(hdr.giaddr, 4);
             Forward(hdr.chaddr, 16);
-            Forward(hdr.sname, 64);
+            Forward(hdr.sname, DhcpHeader.SNAME_LENGTH);
             Forward(hdr.file, 128);
         }
 
@@ -60,7 +60,7 @@ namespace SolriTor.SimpleDhcp
             if (options == null || options.Count < 1)
             {
                 // An empty options set still ends with End (255), so the packet stays well formed.
-                Forward(new byte[] { 0xff }, 1);
+                Forward(new byte[] { (byte)OptionType.END }, 1);
                 return;
             }
             bool found = false;
@@ -68,9 +68,9 @@ namespace SolriTor.SimpleDhcp
             {
                 Forward(new byte[] { option.code }, 1);
 
-                if (option.code == 0) // Pad
+                if (option.code == (byte)OptionType.PAD)
                     continue;
-                if (option.code == 255) // End
+                if (option.code == (byte)OptionType.END)
                 {
                     found = true;
                     break;
@@ -82,7 +82,7 @@ namespace SolriTor.SimpleDhcp
 
             // Adds the End marker when the caller left one out.
             if (!found)
-                Forward(new byte[] { 0xff }, 1);
+                Forward(new byte[] { (byte)OptionType.END }, 1);
         }
 
         public byte[] Construct()

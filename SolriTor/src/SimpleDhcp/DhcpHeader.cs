@@ -25,7 +25,7 @@ namespace SolriTor.SimpleDhcp
         public byte[] siaddr = new byte[4];        /* 20: IP address of next server to talk to */
         public byte[] giaddr = new byte[4];        /* 24: DHCP relay agent IP address */
         public byte[] chaddr = new byte[16];       /* 28: Client hardware address */
-        public byte[] sname = new byte[64];        /* 44: Server name */
+        public byte[] sname = new byte[SNAME_LENGTH];        /* 44: Server name */
         public byte[] file = new byte[128];        /* 108: Boot filename */
                                               /* 236: End of structure; */
 

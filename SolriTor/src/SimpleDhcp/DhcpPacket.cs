@@ -39,11 +39,11 @@ namespace SolriTor.SimpleDhcp
         {
             // Option 50 is counted only when it is exactly 4 bytes; anything else reads as not
             // requested.
-            if (true == options.ContainsKey(50))
+            if (true == options.ContainsKey((byte)OptionType.REQUEST_IP_ADDRESS))
             {
-                if (null != options[50].value && 4 == options[50].value.Length)
+                if (null != options[(byte)OptionType.REQUEST_IP_ADDRESS].value && 4 == options[(byte)OptionType.REQUEST_IP_ADDRESS].value.Length)
                 {
-                    return options[50].value;
+                    return options[(byte)OptionType.REQUEST_IP_ADDRESS].value;
                 }
             }
             return null;
@@ -51,11 +51,11 @@ namespace SolriTor.SimpleDhcp
 
         public byte[] ServerId()
         {
-            if (true == options.ContainsKey(54))
+            if (true == options.ContainsKey((byte)OptionType.SERVER_IDENTIFIER))
             {
-                if (null != options[54].value && 4 == options[54].value.Length)
+                if (null != options[(byte)OptionType.SERVER_IDENTIFIER].value && 4 == options[(byte)OptionType.SERVER_IDENTIFIER].value.Length)
                 {
-                    return options[54].value;
+                    return options[(byte)OptionType.SERVER_IDENTIFIER].value;
                 }
             }
             return null;
@@ -66,11 +66,11 @@ namespace SolriTor.SimpleDhcp
         /// </summary>
         public byte MessageType()
         {
-            if (true == options.ContainsKey(53))
+            if (true == options.ContainsKey((byte)OptionType.DHCP_MESSAGE_TYPE))
             {
-                if (null != options[53].value && 0 < options[53].value.Length)
+                if (null != options[(byte)OptionType.DHCP_MESSAGE_TYPE].value && 0 < options[(byte)OptionType.DHCP_MESSAGE_TYPE].value.Length)
                 {
-                    return options[53].value[0];
+                    return options[(byte)OptionType.DHCP_MESSAGE_TYPE].value[0];
                 }
             }
             return 0;
@@ -78,11 +78,11 @@ namespace SolriTor.SimpleDhcp
 
         public byte[] LeaseTime()
         {
-            if (true == options.ContainsKey(51))
+            if (true == options.ContainsKey((byte)OptionType.IP_ADDRESS_LEASE_TIME))
             {
-                if (null != options[51].value && 4 == options[51].value.Length)
+                if (null != options[(byte)OptionType.IP_ADDRESS_LEASE_TIME].value && 4 == options[(byte)OptionType.IP_ADDRESS_LEASE_TIME].value.Length)
                 {
-                    return options[51].value;
+                    return options[(byte)OptionType.IP_ADDRESS_LEASE_TIME].value;
                 }
             }
             return null;
@@ -103,14 +103,14 @@ namespace SolriTor.SimpleDhcp
         public void AddEndOption()
         {
             DhcpOption o = new DhcpOption();
-            o.code = 255;
+            o.code = (byte)OptionType.END;
             AddOption(o);
         }
 
         public void AddMessageType(DhcpMessageType type)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 53;
+            o.code = (byte)OptionType.DHCP_MESSAGE_TYPE;
             o.len = 1;
             o.value = new byte[] { (byte)type };
             AddOption(o);
@@ -122,7 +122,7 @@ namespace SolriTor.SimpleDhcp
         public void AddSubnetMask(byte[] ip)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 1;
+            o.code = (byte)OptionType.SUBNET_MASK;
             o.len = (byte)ip.Length;
             o.value = ip;
             AddOption(o);
@@ -131,7 +131,7 @@ namespace SolriTor.SimpleDhcp
         public void AddDns(byte[] ip)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 6;
+            o.code = (byte)OptionType.DNS;
             o.len = (byte)ip.Length;
             o.value = ip;
             AddOption(o);
@@ -140,7 +140,7 @@ namespace SolriTor.SimpleDhcp
         public void AddServerIdentifier(byte[] ip)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 54;
+            o.code = (byte)OptionType.SERVER_IDENTIFIER;
             o.len = (byte)ip.Length;
             o.value = ip;
             AddOption(o);
@@ -149,7 +149,7 @@ namespace SolriTor.SimpleDhcp
         public void AddLeaseTime(byte[] octets)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 51;
+            o.code = (byte)OptionType.IP_ADDRESS_LEASE_TIME;
             o.len = (byte)octets.Length;
             o.value = octets;
             AddOption(o);
@@ -158,7 +158,7 @@ namespace SolriTor.SimpleDhcp
         public void AddRouter(byte[] octets)
         {
             DhcpOption o = new DhcpOption();
-            o.code = 3;
+            o.code = (byte)OptionType.ROUTER;
             o.len = (byte)octets.Length;
             o.value = octets;
             AddOption(o);

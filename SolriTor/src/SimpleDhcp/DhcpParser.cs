@@ -46,7 +46,7 @@ namespace SolriTor.SimpleDhcp
                 siaddr = Forward(4),
                 giaddr = Forward(4),
                 chaddr = Forward(16),
-                sname = Forward(64),
+                sname = Forward(DhcpHeader.SNAME_LENGTH),
                 file = Forward(128),
             };
         }
@@ -65,12 +65,12 @@ namespace SolriTor.SimpleDhcp
             {
                 DhcpOption o = new DhcpOption();
                 o.code = Forward(1)[0];
-                if (0 == o.code)
+                if ((byte)OptionType.PAD == o.code)
                 {
                     continue;
                 }
 
-                if (255 == o.code)
+                if ((byte)OptionType.END == o.code)
                 {
                     break;
                 }

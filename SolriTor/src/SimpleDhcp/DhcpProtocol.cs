@@ -65,9 +65,9 @@ namespace SolriTor.SimpleDhcp
             }
             else
             {
-                // Resetting to -1 marks "no requested address was usable" for the fallback check
-                // below.
-                idx = -1;
+                // Resetting to INVALID_INDEX marks "no requested address was usable" for the
+                // fallback check below.
+                idx = AddressPool.INVALID_INDEX;
                 foreach (var ip in validRequestedIps)
                 {
                     if (_cache.IsFree(ip[3], haStr))
@@ -79,13 +79,13 @@ namespace SolriTor.SimpleDhcp
 
                 // Exist overwrites idx through its out parameter, so idx is the cached index when
                 // this succeeds.
-                if (idx == -1 && !_cache.Exist(haStr, out idx))
+                if (idx == AddressPool.INVALID_INDEX && !_cache.Exist(haStr, out idx))
                 {
                     idx = _cache.GetFree();
                 }
             }
             
-            if (idx == -1)
+            if (idx == AddressPool.INVALID_INDEX)
             {
                 Logger.Instance.Error("can't offer ip.");
                 return null;
@@ -185,7 +185,7 @@ namespace SolriTor.SimpleDhcp
         {
             var haStr = packet.HardwareAddress();
 
-            int idx = -1;
+            int idx = AddressPool.INVALID_INDEX;
 
             var serverIp = packet.ServerId();
             if (serverIp != null && !BytesEqual(serverIp, Config.Host))
@@ -216,7 +216,7 @@ namespace SolriTor.SimpleDhcp
             }
             else
             {
-                idx = -1;
+                idx = AddressPool.INVALID_INDEX;
                 foreach (var ip in validRequestedIps)
                 {
                     if (_cache.IsFree(ip[3], haStr))
@@ -227,7 +227,7 @@ namespace SolriTor.SimpleDhcp
                 }
             }
          
-            if (idx == -1)
+            if (idx == AddressPool.INVALID_INDEX)
             {
                 Logger.Instance.Info("can't allocated requested ip.");
                 return Nak(packet);
@@ -323,7 +323,7 @@ namespace SolriTor.SimpleDhcp
             }
             else
             {
-                int ni = IPAddress.HostToNetworkOrder(3600);
+                int ni = IPAddress.HostToNetworkOrder((int)DhcpConfigure.DEFAULT_LEASE_TIME);
                 dest.AddLeaseTime(BitConverter.GetBytes(ni));
             }
         }

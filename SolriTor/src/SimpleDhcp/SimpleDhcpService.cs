@@ -115,7 +115,7 @@ namespace SolriTor.SimpleDhcp
             {
                 try
                 {
-                    _udpListener = new UdpClient(new IPEndPoint(_localIp, 67));
+                    _udpListener = new UdpClient(new IPEndPoint(_localIp, Constants.DHCP_SERVER_PORT));
                     Logger.Instance.Info("udpListener created. ");
                     return true;
                 }

@@ -88,26 +88,26 @@ namespace SolriTor.SimpleDhcp
             // Keys are collected first and released afterwards because releasing modifies _cache,
             // which cannot change during the foreach.
             List<string> list = new List<string>();
-            foreach (string i in _cache.Keys)
+            foreach (string key in _cache.Keys)
             {
-                int idx = _cache[i];
+                int idx = _cache[key];
                 Logger.Instance.Info(idx + " current state: " + _pool[idx].state + "[" + _pool[idx].start + "]");
                 if (_pool.IsFree(idx) == true)
                 {
-                    list.Add(i);
+                    list.Add(key);
                     Logger.Instance.Info(idx + " is free");
                 }
                 else if (_pool.IsExpired(idx, now))
                 {
-                    list.Add(i);
+                    list.Add(key);
                     Logger.Instance.Info(idx + " is expired");
                 }
             }
 
             Logger.Instance.Info(list.Count + " ip recycled.");
-            foreach (string i in list)
+            foreach (string key in list)
             {
-                Release(i);
+                Release(key);
             }
         }
        

@@ -18,13 +18,13 @@ namespace SolriTor.SimpleDhcp
             start = DateTime.MinValue;
         }
 
-        public DhcpParms(DhcpParms x)
+        public DhcpParms(DhcpParms other)
         {
-            state = x.state;
+            state = other.state;
             // string.Copy throws on null, so copying a free slot (chaddr null) through the indexer
             // throws ArgumentNullException.
-            chaddr = string.Copy(x.chaddr);
-            start = x.start;
+            chaddr = string.Copy(other.chaddr);
+            start = other.start;
         }
     }
 

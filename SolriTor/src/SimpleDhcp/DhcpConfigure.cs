@@ -87,8 +87,8 @@ namespace SolriTor.SimpleDhcp
                 byte[] bytes = IPAddress.Parse(ip).GetAddressBytes();
                 // Duplicates are compared by bytes, so adding the same DNS server twice keeps one
                 // entry.
-                int ret = _dnsSet.FindIndex(x => DhcpProtocol.BytesEqual(x, bytes));
-                if (ret < 0)
+                int index = _dnsSet.FindIndex(x => DhcpProtocol.BytesEqual(x, bytes));
+                if (index < 0)
                 {
                     _dnsSet.Add(bytes);
                 }

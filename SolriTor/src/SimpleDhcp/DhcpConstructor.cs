@@ -8,11 +8,11 @@ namespace SolriTor.SimpleDhcp
         private DhcpPacket packet;
         private List<byte> data;
 
-        public DhcpConstructor(DhcpPacket p)
+        public DhcpConstructor(DhcpPacket dhcpPacket)
         {
-            if (p == null)
+            if (dhcpPacket == null)
             { throw new ArgumentNullException("input parameter is null."); }
-            packet = p;
+            packet = dhcpPacket;
             data = new List<byte>();
         }
 
@@ -20,9 +20,9 @@ namespace SolriTor.SimpleDhcp
         /// count is ignored; the whole array is appended, so header fields must already be exactly
         /// their wire size.
         /// </summary>
-        protected void Forward(byte[] x, int count)
+        protected void Forward(byte[] bytes, int count)
         {
-            this.data.AddRange(x);
+            this.data.AddRange(bytes);
         }
 
         protected void ConstructHeader(DhcpHeader hdr)

@@ -88,7 +88,7 @@ namespace SolriTor.SimpleDhcp
             return null;
         }
 
-        private void AddOption(DhcpOption o)
+        private void AddOption(DhcpOption option)
         {
             if (null == options)
             {
@@ -97,23 +97,23 @@ namespace SolriTor.SimpleDhcp
 
             // Dictionary.Add throws if that option code is already present, so each Add* may run
             // only once per packet; a second AddDns replaces nothing and fails.
-            options.Add(o.code, o);
+            options.Add(option.code, option);
         }
 
         public void AddEndOption()
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.END;
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.END;
+            AddOption(option);
         }
 
         public void AddMessageType(DhcpMessageType type)
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.DHCP_MESSAGE_TYPE;
-            o.len = 1;
-            o.value = new byte[] { (byte)type };
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.DHCP_MESSAGE_TYPE;
+            option.len = 1;
+            option.value = new byte[] { (byte)type };
+            AddOption(option);
         }
 
         /// <summary>
@@ -121,47 +121,47 @@ namespace SolriTor.SimpleDhcp
         /// </summary>
         public void AddSubnetMask(byte[] ip)
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.SUBNET_MASK;
-            o.len = (byte)ip.Length;
-            o.value = ip;
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.SUBNET_MASK;
+            option.len = (byte)ip.Length;
+            option.value = ip;
+            AddOption(option);
         }
 
         public void AddDns(byte[] ip)
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.DNS;
-            o.len = (byte)ip.Length;
-            o.value = ip;
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.DNS;
+            option.len = (byte)ip.Length;
+            option.value = ip;
+            AddOption(option);
         }
 
         public void AddServerIdentifier(byte[] ip)
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.SERVER_IDENTIFIER;
-            o.len = (byte)ip.Length;
-            o.value = ip;
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.SERVER_IDENTIFIER;
+            option.len = (byte)ip.Length;
+            option.value = ip;
+            AddOption(option);
         }
 
         public void AddLeaseTime(byte[] octets)
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.IP_ADDRESS_LEASE_TIME;
-            o.len = (byte)octets.Length;
-            o.value = octets;
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.IP_ADDRESS_LEASE_TIME;
+            option.len = (byte)octets.Length;
+            option.value = octets;
+            AddOption(option);
         }
 
         public void AddRouter(byte[] octets)
         {
-            DhcpOption o = new DhcpOption();
-            o.code = (byte)OptionType.ROUTER;
-            o.len = (byte)octets.Length;
-            o.value = octets;
-            AddOption(o);
+            DhcpOption option = new DhcpOption();
+            option.code = (byte)OptionType.ROUTER;
+            option.len = (byte)octets.Length;
+            option.value = octets;
+            AddOption(option);
         }
 
         /// <summary>
@@ -171,8 +171,8 @@ namespace SolriTor.SimpleDhcp
         {
             try
             {
-                DhcpParser p = new DhcpParser(buf);
-                return p.Parse();
+                DhcpParser parser = new DhcpParser(buf);
+                return parser.Parse();
             }
             catch
             {
@@ -180,12 +180,12 @@ namespace SolriTor.SimpleDhcp
             }
         }
 
-        public static byte[] Construct(DhcpPacket d)
+        public static byte[] Construct(DhcpPacket packet)
         {
             try
             {
-                DhcpConstructor cons = new DhcpConstructor(d);
-                return cons.Construct();
+                DhcpConstructor constructor = new DhcpConstructor(packet);
+                return constructor.Construct();
             }
             catch
             {

@@ -8,11 +8,11 @@ namespace SolriTor.SimpleDhcp
         private byte[] data;
         private int idx;
 
-        public DhcpParser(byte[] d)
+        public DhcpParser(byte[] buffer)
         {
-            if (d == null)
+            if (buffer == null)
             { throw new NullReferenceException("input parmeter is null."); }
-            data = d;
+            data = buffer;
             idx = 0;
         }
 
@@ -63,25 +63,25 @@ namespace SolriTor.SimpleDhcp
             Dictionary<byte, DhcpOption> ret = new Dictionary<byte, DhcpOption>();
             while (!IsEnd())
             {
-                DhcpOption o = new DhcpOption();
-                o.code = Forward(1)[0];
-                if ((byte)OptionType.PAD == o.code)
+                DhcpOption option = new DhcpOption();
+                option.code = Forward(1)[0];
+                if ((byte)OptionType.PAD == option.code)
                 {
                     continue;
                 }
 
-                if ((byte)OptionType.END == o.code)
+                if ((byte)OptionType.END == option.code)
                 {
                     break;
                 }
 
-                o.len = Forward(1)[0];
+                option.len = Forward(1)[0];
                 // A value that runs past the buffer end comes back as null; the option is still
                 // stored, with a null value.
-                o.value = Forward(o.len);
-                if (false == ret.ContainsKey(o.code))
+                option.value = Forward(option.len);
+                if (false == ret.ContainsKey(option.code))
                 {
-                    ret.Add(o.code, o);
+                    ret.Add(option.code, option);
                 }
             }
 
@@ -93,16 +93,16 @@ namespace SolriTor.SimpleDhcp
             return Forward(4);
         }
 
-        protected bool IsRightMagic(byte[] x)
+        protected bool IsRightMagic(byte[] magic)
         {
-            if (null == x || x.Length != DhcpPacket.MAGIC_COOKIE.Length)
+            if (null == magic || magic.Length != DhcpPacket.MAGIC_COOKIE.Length)
             {
                 return false;
             }
 
             for (int i = 0; i < DhcpPacket.MAGIC_COOKIE.Length; i++)
             {
-                if (x[i] != DhcpPacket.MAGIC_COOKIE[i])
+                if (magic[i] != DhcpPacket.MAGIC_COOKIE[i])
                 {
                     return false;
                 }

@@ -105,10 +105,10 @@ namespace SolriTor.SimpleDhcp
 
         private byte[] GenAddress(int idx)
         {
-            var client1 = new byte[4];
-            Config.Host.CopyTo(client1, 0);
-            client1[3] = (byte)idx;
-            return client1;
+            var address = new byte[4];
+            Config.Host.CopyTo(address, 0);
+            address[3] = (byte)idx;
+            return address;
         }
 
         /// <summary>
@@ -122,9 +122,9 @@ namespace SolriTor.SimpleDhcp
 
             for (int i = 0; i < ip.Length; i++)
             {
-                byte ip1 = (byte)(ip[i] & subnetMask[i]);
-                byte ip2 = (byte)(host[i] & subnetMask[i]);
-                if (ip1 != ip2)
+                byte ipSubnet = (byte)(ip[i] & subnetMask[i]);
+                byte hostSubnet = (byte)(host[i] & subnetMask[i]);
+                if (ipSubnet != hostSubnet)
                 {
                     return false;
                 }
@@ -206,8 +206,8 @@ namespace SolriTor.SimpleDhcp
             {
                 // A cached client must ask for the same last octet it was given. Otherwise its
                 // entry is released and it is told to restart.
-                var av = validRequestedIps.Find(ip => ip[3] == idx);
-                if (av == null)
+                var cachedIp = validRequestedIps.Find(ip => ip[3] == idx);
+                if (cachedIp == null)
                 {
                     Release(packet);
                     Logger.Instance.Info("packet requested ip not equal to cached ip.");
@@ -301,11 +301,11 @@ namespace SolriTor.SimpleDhcp
         /// </summary>
         private void AddDnsOption(DhcpPacket packet)
         {
-            var v = Config.DnsCollection();
-            var bytes = new byte[v.Count * 4];
-            for (int i = 0; i < v.Count; i++)
+            var dnsServers = Config.DnsCollection();
+            var bytes = new byte[dnsServers.Count * 4];
+            for (int i = 0; i < dnsServers.Count; i++)
             {
-                v[i].CopyTo(bytes, i * 4);
+                dnsServers[i].CopyTo(bytes, i * 4);
             }
             packet.AddDns(bytes);
         }
@@ -323,8 +323,8 @@ namespace SolriTor.SimpleDhcp
             }
             else
             {
-                int ni = IPAddress.HostToNetworkOrder((int)DhcpConfigure.DEFAULT_LEASE_TIME);
-                dest.AddLeaseTime(BitConverter.GetBytes(ni));
+                int netLeaseTime = IPAddress.HostToNetworkOrder((int)DhcpConfigure.DEFAULT_LEASE_TIME);
+                dest.AddLeaseTime(BitConverter.GetBytes(netLeaseTime));
             }
         }
 

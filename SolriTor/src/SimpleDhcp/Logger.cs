@@ -90,10 +90,8 @@ namespace SolriTor.SimpleDhcp
                 var dtString = System.DateTime.Now.ToString("HH:mm:ss");
                 var tid = Thread.CurrentThread.ManagedThreadId.ToString();
 
-                var str = String.Format("{0} [{1}] ",
+                s = String.Format("{0} [{1}] ",
                         dtString, tid) + msg;
-
-                s = str;
             }
             catch
             {

@@ -109,15 +109,13 @@ namespace SolriTor
         private List<INetConnection> EnumEveryConnection()
         {
             List<INetConnection> list = new List<INetConnection>();
-            INetConnection conn = null;
             INetSharingEveryConnectionCollection ipcCollection = null;
             try
             {
                 ipcCollection = m_Nsm.EnumEveryConnection;
                 foreach (INetConnection eachConn in ipcCollection)
                 {
-                    conn = eachConn;
-                    list.Add(conn);
+                    list.Add(eachConn);
                 }
             }
             catch (Exception comEx)

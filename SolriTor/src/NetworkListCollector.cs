@@ -24,7 +24,7 @@ namespace SolriTor
                 {
                     try
                     {
-                        _instance = new global::SolriTor.NetworkListCollector();
+                        _instance = new NetworkListCollector();
                     }
                     catch (Exception e)
                     {

@@ -18,8 +18,7 @@ namespace SolriTor
                 return Guid.Empty;
             try
             {
-                Guid id = new Guid(s);
-                return id;
+                return new Guid(s);
             }
             catch
             {

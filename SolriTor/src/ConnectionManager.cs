@@ -159,15 +159,15 @@ namespace SolriTor
             }
             
             Refresh();
-            foreach (NetConnectionProperty connProp_Nrf in _connsList)
+            foreach (NetConnectionProperty refreshedProp in _connsList)
             {
                 // Interface ids are compared case-insensitively because they are GUID strings
                 // whose case may differ. An adapter with no network interface matches nothing.
-                if (connProp.adapter.nwInterface != null && connProp_Nrf.adapter.nwInterface != null &&
-                    connProp.adapter.nwInterface.Id.Equals(connProp_Nrf.
+                if (connProp.adapter.nwInterface != null && refreshedProp.adapter.nwInterface != null &&
+                    connProp.adapter.nwInterface.Id.Equals(refreshedProp.
                     adapter.nwInterface.Id, StringComparison.OrdinalIgnoreCase))
                 {
-                    connProp = connProp_Nrf;
+                    connProp = refreshedProp;
                     Logger.Instance.Info("Refresh NetConnectionProperty: " + connProp.adapter.nwInterface.Id);
                     return;
                 }
@@ -300,15 +300,15 @@ namespace SolriTor
     {
         private List<NetConnectionProperty> m_List;
         private List<Guid> m_publicAdapters;  // adapters can be used as public ICS adapter.
-        public ConnectionSelector(List<NetConnectionProperty> l, List<Guid> publicAdapters)
+        public ConnectionSelector(List<NetConnectionProperty> list, List<Guid> publicAdapters)
         {
-            if (l == null || publicAdapters == null)
+            if (list == null || publicAdapters == null)
             {
                 // Both lists are required because every match method walks them without null
                 // checks.
                 throw new ArgumentNullException();
             }
-            this.m_List = l;
+            this.m_List = list;
             this.m_publicAdapters = publicAdapters;
         }
 

@@ -578,7 +578,7 @@ namespace SolriTor
         //开启公用和私有的ICS Lite
         private bool IcsLite(NetConnectionProperty ncPublic, NetConnectionProperty ncPrivate)
         {
-            bool bTaskRetral = false;
+            bool bRepaired = false;
             if (null == ncPublic || null == ncPrivate)
             {
                 Logger.Instance.Warn("IcsLite PUBLIC/PRIVATE IS NULL,ICS FAILED");
@@ -597,11 +597,11 @@ namespace SolriTor
 
             try
             { 
-                bTaskRetral = IcsConnections(ncPublic, ncPrivate);
+                bRepaired = IcsConnections(ncPublic, ncPrivate);
             }
             catch (Exception ex)
             {
-                bTaskRetral = false;
+                bRepaired = false;
                 Logger.Instance.Error(ex.ToString());
             }
             finally
@@ -613,7 +613,7 @@ namespace SolriTor
                     VirtualWiFi.SetStaticIP(ncPrivate.adapter.nwInterface, PRIVATE_IP_ADDRESS);
                 }
             }
-            if (!bTaskRetral)
+            if (!bRepaired)
             {
                 IncrementTryCnt();
 
@@ -631,7 +631,7 @@ namespace SolriTor
                 ClearTryCnt();
                 IcsState = CmdClient.ICS_OPENED;
             }
-            return bTaskRetral;
+            return bRepaired;
         }
 
         //开始网络事件监控
@@ -945,7 +945,7 @@ namespace SolriTor
         //私有线程 处理网络事件以避免嵌套调用 并同步处理统一线程中处理
         private void MessageDispatcher(object sender, DoWorkEventArgs e)
         {       
-            NetworkEventArgs mockEvent;
+            NetworkEventArgs nextEvent;
             int emptyCount = 0;
             while (true)
             {
@@ -980,13 +980,13 @@ namespace SolriTor
                     }
 
                     //Dequeue
-                    if (Dequeue(out mockEvent))
+                    if (Dequeue(out nextEvent))
                     {
                         //Dispatch
                         bEventRunning = true;
                         // The flag lets WaitEventDone poll for idle. It is a plain field with no
                         // synchronization, so the result is only best effort.
-                        NetworkEventSync(null, new DoWorkEventArgs(mockEvent));
+                        NetworkEventSync(null, new DoWorkEventArgs(nextEvent));
                         bEventRunning = false;
                     }
                 }

@@ -6,9 +6,9 @@ namespace SolriTor
     class IpManager
     {
         ManagementObject _mo;
-        IpManager(ManagementObject o)
+        IpManager(ManagementObject mo)
         {
-            _mo = o;
+            _mo = mo;
         }
         /// <summary>
         /// Returns null when the guid does not match any adapter configuration or matches one with
@@ -17,9 +17,9 @@ namespace SolriTor
         public static IpManager Create(String guid)
         {
             Guid id = GuidWrapper.Parse(guid);
-            ManagementObject o = SearchEnabled(id);
-            if (o != null)
-                return new IpManager(o);
+            ManagementObject mo = SearchEnabled(id);
+            if (mo != null)
+                return new IpManager(mo);
 
             return null;
         }

@@ -133,11 +133,11 @@ namespace SolriTor
         /// </summary>
         static bool MatchPNPDeviceID(ManagementObject mo, object x)
         {
-            String p1 = PNPDeviceID(mo);
-            String p2 = (String)x;
-            if (p1 == null)
+            String pnpId = PNPDeviceID(mo);
+            String wantedPnpId = (String)x;
+            if (pnpId == null)
                 return false;
-            return p1.Contains(p2);
+            return pnpId.Contains(wantedPnpId);
         }
 
         /// <summary>
@@ -146,15 +146,15 @@ namespace SolriTor
         /// </summary>
         static bool MatchGuid(ManagementObject mo, object x)
         {
-            String p1 = (String)mo["GUID"];
-            String p2 = (String)x;
-            if (p1 == null)
+            String guidString = (String)mo["GUID"];
+            String wantedGuidString = (String)x;
+            if (guidString == null)
                 return false;
             try
             {
-                Guid gd1 = new Guid(p1);
-                Guid gd2 = new Guid(p2);
-                return gd1.Equals(gd2);
+                Guid deviceGuid = new Guid(guidString);
+                Guid wantedGuid = new Guid(wantedGuidString);
+                return deviceGuid.Equals(wantedGuid);
             }
             catch
             {
@@ -170,10 +170,10 @@ namespace SolriTor
         {
             try
             {
-                var d = (Boolean)mo["PhysicalAdapter"];
+                var isPhysical = (Boolean)mo["PhysicalAdapter"];
                 if (DeviceEnabled(mo))
                     return false;
-                if (!d)
+                if (!isPhysical)
                     return false;
                 return true;
             }
@@ -187,8 +187,8 @@ namespace SolriTor
         {
             try
             {
-                var d = (Boolean)mo["PhysicalAdapter"];
-                if (!d)
+                var isPhysical = (Boolean)mo["PhysicalAdapter"];
+                if (!isPhysical)
                     return false;
                 return true;
             }
@@ -204,9 +204,9 @@ namespace SolriTor
         /// </summary>
         static bool DeviceEnabled(ManagementObject mo)
         {
-            UInt32 d = (UInt32)mo["ConfigManagerErrorCode"];
+            UInt32 errorCode = (UInt32)mo["ConfigManagerErrorCode"];
 
-            if (d != 0)
+            if (errorCode != 0)
                 return false;
             return true;
         }
@@ -375,8 +375,7 @@ namespace SolriTor
 
         public static ManagementObject GetVirtualWifiMo()
         {
-            ManagementObject mo = GetDeviceManagementObject(MatchVirtualWifi, null);
-            return mo;
+            return GetDeviceManagementObject(MatchVirtualWifi, null);
         }
 
         /// <summary>
@@ -400,11 +399,11 @@ namespace SolriTor
         {
             List<ManagementObject> mos = GetDeviceManagementObjects(MatchPhysicalAdapter, null);
             List<Guid> ids = new List<Guid>();
-            String s = "";
+            String idstring = "";
             foreach (ManagementObject m in mos)
             {
-                s = (String)m["GUID"];
-                ids.Add(GuidWrapper.Parse(s));
+                idstring = (String)m["GUID"];
+                ids.Add(GuidWrapper.Parse(idstring));
             }
             ids.TrimExcess();
             return ids;

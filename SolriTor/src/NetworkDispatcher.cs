@@ -26,13 +26,13 @@ namespace SolriTor
         /// <summary>
         /// A handler is required, so every event raised here has at least one subscriber.
         /// </summary>
-        public NetworkDispatcher(EventHandler<NetworkEventArgs> h)
+        public NetworkDispatcher(EventHandler<NetworkEventArgs> handler)
         {
-            if (h == null)
+            if (handler == null)
             {
                 throw new ArgumentNullException();
             }
-            NetworkEventHandler += h;
+            NetworkEventHandler += handler;
         }
 
         private void NewEvent(NetworkEventArgs e)

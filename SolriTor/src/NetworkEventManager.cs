@@ -66,10 +66,10 @@ namespace SolriTor
         {
             // CoInitializeSecurity may only succeed once per process, so it runs in the static
             // singleton constructor; a failure is logged and construction continues.
-            int ii = CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, RPC_C_AUTHN_LEVEL_DEFAULT, RPC_C_IMP_LEVEL_IMPERSONATE, IntPtr.Zero, EOAC_NONE, IntPtr.Zero);
-            if (ii != 0)
+            int hr = CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, RPC_C_AUTHN_LEVEL_DEFAULT, RPC_C_IMP_LEVEL_IMPERSONATE, IntPtr.Zero, EOAC_NONE, IntPtr.Zero);
+            if (hr != 0)
             {
-                Logger.Instance.Error("CoInitializeSecurity failed : " + string.Format("0x{0:x}", ii));
+                Logger.Instance.Error("CoInitializeSecurity failed : " + string.Format("0x{0:x}", hr));
             }
 
 

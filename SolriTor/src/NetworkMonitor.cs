@@ -49,9 +49,9 @@ namespace SolriTor
         /// Must be called before StartMonitor, because the sink is only advised if it is set at
         /// that moment.
         /// </summary>
-        public void RegEventHandler(NETWORKLIST.INetworkEvents e)
+        public void RegEventHandler(NETWORKLIST.INetworkEvents handler)
         {
-            _EventHandler = e;
+            _EventHandler = handler;
         }
 
 
@@ -69,7 +69,7 @@ namespace SolriTor
         /// </summary>
         public bool StartMonitor()
         {
-            bool flag = true;
+            bool bSuccess = true;
             Logger.Instance.Info("====>START MONITOR");
             try
             {
@@ -86,9 +86,9 @@ namespace SolriTor
             {
                 Logger.Instance.Info(e.ToString());
                 Logger.Instance.Info("====>START MONITOR FAIL");
-                flag = false;
+                bSuccess = false;
             }
-            return flag;
+            return bSuccess;
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace SolriTor
         /// </summary>
         public Boolean StopMonitor()
         {
-            bool flag = true;
+            bool bSuccess = true;
             Logger.Instance.Info("====>STOP MONITOR");
             try
             {
@@ -108,9 +108,9 @@ namespace SolriTor
             {
                 Logger.Instance.Info(e.ToString());
                 Logger.Instance.Info("====>STOP MONITOR FAIL");
-                flag = false;
+                bSuccess = false;
             }
-            return flag;
+            return bSuccess;
         }
 
     }

@@ -36,11 +36,11 @@ namespace SolreTix{
                 
                 // The first argument is the requested client API version, 2. The negotiated
                 // version is not checked afterwards.
-                UInt32 r = WlanApi.WlanOpenHandle(Convert.ToUInt32(2), IntPtr.Zero,
+                UInt32 ret = WlanApi.WlanOpenHandle(2, IntPtr.Zero,
                     out pdwNegotiatedVersion, ref _wlanHandle);
-                if (r != 0)
+                if (ret != 0)
                 {
-                    Logger.Instance.Error("WlanOpenHandle failed: " + r + "--");
+                    Logger.Instance.Error("WlanOpenHandle failed: " + ret + "--");
                     _wlanHandle = IntPtr.Zero;
                     return false;
                 }
@@ -62,10 +62,10 @@ namespace SolreTix{
             }
             try
             {
-                UInt32 r = WlanApi.WlanCloseHandle(_wlanHandle, IntPtr.Zero);
-                if (r != 0)
+                UInt32 ret = WlanApi.WlanCloseHandle(_wlanHandle, IntPtr.Zero);
+                if (ret != 0)
                 {
-                    Logger.Instance.Error("WlanOpenHandle failed: " + r + "--");
+                    Logger.Instance.Error("WlanOpenHandle failed: " + ret + "--");
                     return false;
                 }
                 return true;
@@ -82,10 +82,10 @@ namespace SolreTix{
        
         protected bool InitSetting() {
             WLAN_HOSTED_NETWORK_REASON failReason;
-            UInt32 r = WlanApi.WlanHostedNetworkInitSettings(_wlanHandle, out failReason, IntPtr.Zero);
-            if (r != 0)
+            UInt32 ret = WlanApi.WlanHostedNetworkInitSettings(_wlanHandle, out failReason, IntPtr.Zero);
+            if (ret != 0)
             {
-                Logger.Instance.Error("WlanHostedNetworkInitSettings failed: " + r + "--" + failReason);
+                Logger.Instance.Error("WlanHostedNetworkInitSettings failed: " + ret + "--" + failReason);
                 return false;
             }
             return true;
@@ -98,13 +98,13 @@ namespace SolreTix{
             // Encodes with the system default code page, so the byte count can differ from the
             // character count for non-ASCII names. Anything past 32 bytes is cut off.
             byte[] ssidArray = System.Text.Encoding.Default.GetBytes(ssid);
-            int keyLen = (ssidArray.Length > 32) ? 32 : ssidArray.Length;
+            int ssidLen = (ssidArray.Length > DOT11_SSID.DOT11_SSID_MAX_LENGTH) ? DOT11_SSID.DOT11_SSID_MAX_LENGTH : ssidArray.Length;
             DOT11_SSID ssidSt = new DOT11_SSID();
-            ssidSt.uSSIDLength = (uint )keyLen;
+            ssidSt.uSSIDLength = (uint )ssidLen;
             // The array must be exactly 32 bytes to match the ByValArray SizeConst on DOT11_SSID;
             // a shorter array would fail to marshal.
-            ssidSt.ucSSID = new byte[32];
-            Buffer.BlockCopy(ssidArray, 0, ssidSt.ucSSID, 0, keyLen); //源起始偏移零、目标起始偏移零、复制长度
+            ssidSt.ucSSID = new byte[DOT11_SSID.DOT11_SSID_MAX_LENGTH];
+            Buffer.BlockCopy(ssidArray, 0, ssidSt.ucSSID, 0, ssidLen); //源起始偏移零、目标起始偏移零、复制长度
             return ssidSt;
         }
 
@@ -117,16 +117,16 @@ namespace SolreTix{
             int iValue = 1;
             IntPtr propPtr = Marshal.AllocHGlobal(length); //分配非托管内存
             Marshal.WriteInt32(propPtr, iValue);    //将iValue值写入propPtr指向的非托管内存中
-            UInt32 r = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle,
+            UInt32 ret = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle,
                 WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_enable, 
                 Convert.ToUInt32(length), 
                 propPtr, out failReason, IntPtr.Zero);
             // The buffer is freed before the result is checked, so it is released on both the
             // success and the failure path.
             Marshal.FreeHGlobal(propPtr);//释放非托管内存
-            if (r != 0)
+            if (ret != 0)
             {
-                Logger.Instance.Error("WlanHostedNetworkInitSettings SetEnabled failed: " + r + "--" + failReason);
+                Logger.Instance.Error("WlanHostedNetworkInitSettings SetEnabled failed: " + ret + "--" + failReason);
                 return false;
             }
             return true;
@@ -144,15 +144,15 @@ namespace SolreTix{
             // Marshal.SizeOf covers the full 32-byte SSID array plus both uint fields, whatever
             // the real SSID length is.
             int length = Marshal.SizeOf(netSt);    //返回netSt相应的非托管内存块大小
-            IntPtr proper = Marshal.AllocHGlobal(length); //分配非托管内存
+            IntPtr propPtr = Marshal.AllocHGlobal(length); //分配非托管内存
             // fDeleteOld is true while the block is fresh from AllocHGlobal.
-            Marshal.StructureToPtr(netSt, proper, true); //将netSt结构复制到分配的非托管内存块中
-            UInt32 r = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle,
-                WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, Convert.ToUInt32(length), proper, out failReason, IntPtr.Zero);
-            Marshal.FreeHGlobal(proper);//释放非托管内存
-            if (r != 0)
+            Marshal.StructureToPtr(netSt, propPtr, true); //将netSt结构复制到分配的非托管内存块中
+            UInt32 ret = WlanApi.WlanHostedNetworkSetProperty(_wlanHandle,
+                WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, Convert.ToUInt32(length), propPtr, out failReason, IntPtr.Zero);
+            Marshal.FreeHGlobal(propPtr);//释放非托管内存
+            if (ret != 0)
             {
-                Logger.Instance.Error("WlanHostedNetworkInitSettings setting failed: " + r + "--" + failReason);
+                Logger.Instance.Error("WlanHostedNetworkInitSettings setting failed: " + ret + "--" + failReason);
                 return false;
             }
             return true;
@@ -162,19 +162,19 @@ namespace SolreTix{
         /// 虚拟wifi密码
         protected bool SetPin(string pass) {
             WLAN_HOSTED_NETWORK_REASON failReason;
-            StringBuilder pinPtr = new StringBuilder(pass);
+            StringBuilder pin = new StringBuilder(pass);
             // The terminating NUL is added by hand so that the length passed below includes it.
             // For example, "12345678" gives a key length of 9.
-            pinPtr.Append('\0');
-            UInt32 keyLenth = Convert.ToUInt32(Encoding.ASCII.GetByteCount(pinPtr.ToString()));
+            pin.Append('\0');
+            UInt32 keyLenth = Convert.ToUInt32(Encoding.ASCII.GetByteCount(pin.ToString()));
 
             // The two true arguments make this a passphrase and make it persistent.
-            UInt32 r = WlanApi.WlanHostedNetworkSetSecondaryKey(_wlanHandle, keyLenth,
-                Convert.ToString(pinPtr), true,
+            UInt32 ret = WlanApi.WlanHostedNetworkSetSecondaryKey(_wlanHandle, keyLenth,
+                Convert.ToString(pin), true,
                  true, out failReason, IntPtr.Zero);
-            if (r != 0)
+            if (ret != 0)
             {
-                Logger.Instance.Error("WlanHostedNetworkSetSecondaryKey failed: " + r + "--" + failReason);
+                Logger.Instance.Error("WlanHostedNetworkSetSecondaryKey failed: " + ret + "--" + failReason);
                 return false;
             }
             return true;
@@ -184,10 +184,10 @@ namespace SolreTix{
         /// @return: 0或WLAN_HOSTED_NETWORK_REASON
         protected int StartHostedNetwork() {
             WLAN_HOSTED_NETWORK_REASON failReason;
-            UInt32 r = WlanApi.WlanHostedNetworkForceStart(_wlanHandle, out failReason, IntPtr.Zero);
-            if (r != 0)
+            UInt32 ret = WlanApi.WlanHostedNetworkForceStart(_wlanHandle, out failReason, IntPtr.Zero);
+            if (ret != 0)
             {
-                Logger.Instance.Error("WlanHostedNetworkForceStart failed: " + r + "--" + failReason);
+                Logger.Instance.Error("WlanHostedNetworkForceStart failed: " + ret + "--" + failReason);
                 return Convert.ToInt32(failReason);
             }
             Logger.Instance.Info("SolreTix StartHostedNetwork() SUCCESSED");
@@ -206,11 +206,11 @@ namespace SolreTix{
            
             //关闭虚拟wifi
             WLAN_HOSTED_NETWORK_REASON failReason;
-            UInt32 r = WlanApi.WlanHostedNetworkForceStop(
+            UInt32 ret = WlanApi.WlanHostedNetworkForceStop(
                 this._wlanHandle,out failReason, IntPtr.Zero);
-            if (r != 0)
+            if (ret != 0)
             {
-                Logger.Instance.Error("WlanHostedNetworkForceStop failed: " + r + "--" + failReason);
+                Logger.Instance.Error("WlanHostedNetworkForceStop failed: " + ret + "--" + failReason);
                 return false;
             }
             Logger.Instance.Info("SolreTix StopHostedNetwork SUCCESSED");
@@ -269,18 +269,18 @@ namespace SolreTix{
                     return new WlanStatus(status);
                 }
                 IntPtr statusRef = IntPtr.Zero;
-                UInt32 r = WlanApi.WlanHostedNetworkQueryStatus(_wlanHandle, out statusRef, IntPtr.Zero);
+                UInt32 ret = WlanApi.WlanHostedNetworkQueryStatus(_wlanHandle, out statusRef, IntPtr.Zero);
 
-                // The pointer is read before r is checked, so a failed query reaches
+                // The pointer is read before ret is checked, so a failed query reaches
                 // PtrToStructure with whatever statusRef holds, and the catch block handles the
                 // result.
                 status = (WLAN_HOSTED_NETWORK_STATUS)Marshal.PtrToStructure(
                     statusRef, typeof(WLAN_HOSTED_NETWORK_STATUS));
                 WlanApi.WlanFreeMemory(statusRef);
 
-                if (r != 0)
+                if (ret != 0)
                 {
-                    Logger.Instance.Error("WlanHostedNetworkQueryStatus failed: " + r);
+                    Logger.Instance.Error("WlanHostedNetworkQueryStatus failed: " + ret);
                 }
             }
             catch(Exception e) {
@@ -296,29 +296,29 @@ namespace SolreTix{
         }
             
         public WlanProperty QueryProperty() {
-            WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS status = new WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS();
+            WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS settings = new WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS();
             try
             {
                 if (!OpenHandle())
                 {
-                    return new WlanProperty(status);
+                    return new WlanProperty(settings);
                 }
-                UInt32 ispPtr = 0;
-                IntPtr statusRef = IntPtr.Zero;
+                UInt32 dataSize = 0;
+                IntPtr settingsRef = IntPtr.Zero;
                 WLAN_OPCODE_VALUE_TYPE vtype;
-                UInt32 r = WlanApi.WlanHostedNetworkQueryProperty(_wlanHandle,
+                UInt32 ret = WlanApi.WlanHostedNetworkQueryProperty(_wlanHandle,
                     WLAN_HOSTED_NETWORK_OPCODE.wlan_hosted_network_opcode_connection_settings, 
-                    out ispPtr, out statusRef, out vtype, IntPtr.Zero);
+                    out dataSize, out settingsRef, out vtype, IntPtr.Zero);
 
                 // Same order as QueryStatus: the structure is read before the return code is
                 // checked.
-                status = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(
-                    statusRef, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
-                WlanApi.WlanFreeMemory(statusRef);
+                settings = (WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS)Marshal.PtrToStructure(
+                    settingsRef, typeof(WLAN_HOSTED_NETWORK_CONNECTION_SETTINGS));
+                WlanApi.WlanFreeMemory(settingsRef);
 
-                if (r != 0)
+                if (ret != 0)
                 {
-                    Console.WriteLine("WlanHostedNetworkForceStart failed: " + r + "--");
+                    Console.WriteLine("WlanHostedNetworkForceStart failed: " + ret + "--");
                 }
             }
             catch(Exception e) {
@@ -328,7 +328,7 @@ namespace SolreTix{
             {
                 CloseHandle();
             }
-            return new WlanProperty(status);    
+            return new WlanProperty(settings);    
         }
 
     }

@@ -18,14 +18,14 @@ namespace DravoTix
 		public static AuthEventHandleDelegate ServerEventHandler = null;
 		public static AuthEventHandleDelegate ClientEventHandler = null;
 		
-		public void RegServerEventHandler(AuthEventHandleDelegate h)
+		public void RegServerEventHandler(AuthEventHandleDelegate handler)
 		{
-			ServerEventHandler = h;
+			ServerEventHandler = handler;
 		}
 		
-		public void RegClientEventHandler(AuthEventHandleDelegate h)
+		public void RegClientEventHandler(AuthEventHandleDelegate handler)
 		{
-			ClientEventHandler = h;
+			ClientEventHandler = handler;
 		}
 
 		public String HostId()

@@ -26,7 +26,7 @@ namespace DravoTix
 			string remote_ha1 = Remote_HA1(profile);
 			string remote_ha2 = Remote_HA2(profile);
 			string remote_raw = RemoteRawSingature(remote_ha1, remote_ha2, profile);
-			string signature = Encrypt (remote_raw);
+			string signature = Digest (remote_raw);
 
 	        FenbeRia.Logger.Instance.Debug("Verify remote: ");
 	        FenbeRia.Logger.Instance.Debug("ha2: " + remote_ha2);
@@ -84,7 +84,7 @@ namespace DravoTix
 
 			key += profile.pin;
 			
-			return Encrypt (key);
+			return Digest (key);
 		}
 
 		public string Remote_HA1(SessionProfile profile)
@@ -101,17 +101,17 @@ namespace DravoTix
 			}
 			key += profile.pin;
 
-			return Encrypt (key);
+			return Digest (key);
 		}
 		
 		public string Remote_HA2(SessionProfile profile)
 		{
-			return Encrypt(profile.local.id);
+			return Digest(profile.local.id);
 		}
 
 		public string HA2(SessionProfile profile)
 		{
-			return Encrypt(profile.remote.id);
+			return Digest(profile.remote.id);
 		}
 
 		public string GenSignature(SessionProfile profile)
@@ -125,7 +125,7 @@ namespace DravoTix
             FenbeRia.Logger.Instance.Debug("remote rand: " + profile.remote.rand);
             FenbeRia.Logger.Instance.Debug("local rand: " + profile.local.rand);
 			
-			return Encrypt (raw);
+			return Digest (raw);
 		}
 
 		public AuthMsgData CreateCertificationData(SessionProfile profile)
@@ -203,15 +203,14 @@ namespace DravoTix
 		}
 		
 		// null, not a digest, when hashing fails
-		private string Encrypt(string s)
+		private string Digest(string s)
 		{
 			string raw_md5=null;
 			try {
-				MD5 check = new MD5CryptoServiceProvider(); 
+				MD5 md5 = new MD5CryptoServiceProvider(); 
 				byte[] Message = Encoding.UTF8.GetBytes(s);  
-				byte[] Result = check.ComputeHash(Message);
+				byte[] Result = md5.ComputeHash(Message);
 				
-				string str = Convert.ToString(Result);
 				raw_md5 = Convert.ToBase64String(Result);
 			} catch (Exception e) {
 				FenbeRia.Logger.Instance.Info(e.ToString());

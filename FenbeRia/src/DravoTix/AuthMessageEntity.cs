@@ -8,17 +8,17 @@ namespace DravoTix
 		public AuthErrorCode code;
 		public string 		sid;
 
-		public AuthEventArgs(string _id, AuthErrorCode c)
+		public AuthEventArgs(string _id, AuthErrorCode _code)
 		{
 			this.id = _id;
-			this.code = c;
+			this.code = _code;
 			this.sid = "";
 		}
 
-		public AuthEventArgs(string _id, AuthErrorCode c, string _sid)
+		public AuthEventArgs(string _id, AuthErrorCode _code, string _sid)
 		{
 			this.id = _id;
-			this.code = c;
+			this.code = _code;
 			this.sid = _sid;
 		}
 	}
@@ -28,9 +28,9 @@ namespace DravoTix
 	{
 		public int code;
 		
-		public AuthMsgContronl(int y)
+		public AuthMsgContronl(int code)
 		{
-			code = y;
+			this.code = code;
 		}
 	}
 

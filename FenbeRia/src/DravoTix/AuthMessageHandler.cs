@@ -41,26 +41,26 @@ namespace DravoTix
 
 		private static AuthMsgHeader CreateHeader(string to, string from, RequestType request, string sid)
 		{
-			AuthMsgHeader h = new AuthMsgHeader();
+			AuthMsgHeader header = new AuthMsgHeader();
 
-			h.to = to;
-			h.from = from;
-			h.verion = PROTOCOL_VERSION;
-			h.request = (int)request;
-			h.sid = sid;
+			header.to = to;
+			header.from = from;
+			header.verion = PROTOCOL_VERSION;
+			header.request = (int)request;
+			header.sid = sid;
 
-			return h;
+			return header;
 		}
 
-		private static AuthMsgHeader CreateHeaderExchangePeer(AuthMsgHeader h)
+		private static AuthMsgHeader CreateHeaderExchangePeer(AuthMsgHeader header)
 		{
-			AuthMsgHeader nh;
+			AuthMsgHeader swapped;
 
-			nh = h;
-			nh.to = h.from;
-			nh.from = h.to;
+			swapped = header;
+			swapped.to = header.from;
+			swapped.from = header.to;
 
-			return nh;
+			return swapped;
 		}
 
 		private static AuthMessage CreateResponseMessage(AuthErrorCode code, AuthMessage request)

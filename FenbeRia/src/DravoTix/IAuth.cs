@@ -6,8 +6,8 @@ namespace DravoTix
 	// what AuthServiceProvider hands out: the public face of AuthCenter
 	public interface IAuth
 	{
-		void RegServerEventHandler(AuthEventHandleDelegate h);
-		void RegClientEventHandler(AuthEventHandleDelegate h);
+		void RegServerEventHandler(AuthEventHandleDelegate handler);
+		void RegClientEventHandler(AuthEventHandleDelegate handler);
 		void Process(Address from, AuthMessage request);
 		bool IsBindedServer(string id);
 		bool IsAuthorized(string id, string sid);
@@ -38,8 +38,8 @@ namespace DravoTix
 	{
 		User Get(string id);
 		User[] GetAll();
-		bool Insert(User r);
-		bool Update(User r);
+		bool Insert(User user);
+		bool Update(User user);
 		bool Delete(string id);
 	}
 

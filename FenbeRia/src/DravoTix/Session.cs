@@ -50,21 +50,21 @@ namespace DravoTix
 		{
 			_profile.pin = pin;
 		}
-		public void SetSid(string s)
+		public void SetSid(string sid)
 		{
-			_profile.sid = s;
+			_profile.sid = sid;
 		}
 		public void SetRemoteAddr(Address addr)
 		{
 			_profile.remote.addr = addr;
 		}
-		public void SetRemoteRand(string s)
+		public void SetRemoteRand(string rand)
 		{
-			_profile.remote.rand = s;
+			_profile.remote.rand = rand;
 		}
-		public void SetLocalRand(string s)
+		public void SetLocalRand(string rand)
 		{
-			_profile.local.rand = s;
+			_profile.local.rand = rand;
 		}
 		public string HostId()
 		{

@@ -16,10 +16,10 @@ namespace DravoTix
 		/// Add
 		/// </summary>
 		/// <param name="id">session id</param>
-		/// <param name="s">session</param>
-		public void Add(string id, Session s)
+		/// <param name="session">session</param>
+		public void Add(string id, Session session)
 		{
-			if (id == null || s == null)
+			if (id == null || session == null)
 			{
 				FenbeRia.Logger.Instance.Error("SessionManager add error: null value");
 				return;
@@ -31,7 +31,7 @@ namespace DravoTix
 				// is not disposed here.
 				if (!IsExist(id))
 				{
-					_sessions.Add(id, s);
+					_sessions.Add(id, session);
 				}
 				else
 				{
@@ -121,27 +121,27 @@ namespace DravoTix
 		}
 		public Session Get(string id)
 		{
-			Session s = null;
+			Session session = null;
 			lock (this)
 			{
 				if (IsExist(id))
 				{
-					s = _sessions[id];
+					session = _sessions[id];
 				}
 			}
-			return s;
+			return session;
 		}
 		public Session Get(string id, string sid)
 		{
-			Session s = null;
+			Session session = null;
 			lock (this)
 			{
 				if (IsExist(id, sid))
 				{
-					s = _sessions[id];
+					session = _sessions[id];
 				}
 			}
-			return s;
+			return session;
 		}
 	}
 }

@@ -38,71 +38,63 @@ namespace DravoTix {
             // ID is UNIQUE, so a second Insert with an existing ID fails even when the type
             // differs.
             String sql = "CREATE TABLE {0} ({1} TEXT NOT NULL UNIQUE,{2} INT,{3} TEXT)";
-            String create_table = string.Format(sql, TABLE_NAME,
+            return string.Format(sql, TABLE_NAME,
                                                  CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE, CERT_USER_TABLE.COL_PIN);
-            return create_table;
         }
 
         protected String InsertStr() {
             String sql = "INSERT INTO {0} ({1},{2},{3}) VALUES(@{1},@{2},@{3})";
-            String create_table = string.Format(sql, TABLE_NAME,
+            return string.Format(sql, TABLE_NAME,
                                                  CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE, CERT_USER_TABLE.COL_PIN);
-            return create_table;
         }
 
         protected String QueryStr() {
             String sql = "SELECT * FROM {0} WHERE {1} = @{1}";
-            String queryStr = string.Format(sql, TABLE_NAME,
+            return string.Format(sql, TABLE_NAME,
                                             CERT_USER_TABLE.COL_ID);
-            return queryStr;
         }
 
         protected String GetAllStr() {
             String sql = "SELECT * FROM {0}";
-            String queryStr = string.Format(sql, TABLE_NAME);
-            return queryStr;
+            return string.Format(sql, TABLE_NAME);
         }
 
         protected String UpdateStr() {
             // Only the PIN changes; ID and type together pick the row, so a row stored under
             // another type is not touched.
             String sql = "UPDATE {0} SET {1} = @{1} WHERE {2} = @{2} and {3} = @{3}";
-            String updateStr = string.Format(sql, TABLE_NAME, CERT_USER_TABLE.COL_PIN, CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE);
-            return updateStr;
+            return string.Format(sql, TABLE_NAME, CERT_USER_TABLE.COL_PIN, CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE);
         }
 
         protected String QueryCountStrWithType() {
             String sql = "SELECT COUNT(*) FROM {0} WHERE {1} = @{1} and {2} = @{2}";
-            String queryStr = string.Format(sql, TABLE_NAME,
+            return string.Format(sql, TABLE_NAME,
                                             CERT_USER_TABLE.COL_ID, CERT_USER_TABLE.COL_TYPE);
-            return queryStr;
         }
 
         protected String QueryCountStr() {
             String sql = "SELECT COUNT(*) FROM {0} WHERE {1} = @{1}";
-            String queryStr = string.Format(sql, TABLE_NAME,
+            return string.Format(sql, TABLE_NAME,
                                             CERT_USER_TABLE.COL_ID);
-            return queryStr;
         }
 
         protected String DeleteStr() {
             String sql = "DELETE FROM {0} WHERE {1} = @{1}";
-            String queryStr = string.Format(sql, TABLE_NAME, CERT_USER_TABLE.COL_ID);
-            return queryStr;
+            return string.Format(sql, TABLE_NAME, CERT_USER_TABLE.COL_ID);
         }
 
         /// <summary>
         /// True only when exactly one row was written. A duplicate ID yields false or the database
         /// layer's failure, not a second row.
         /// </summary>
-        public bool Insert(User r) {
+        public bool Insert(User user) {
             String sql = this.InsertStr();
             SQLiteParameter[] parameters = new SQLiteParameter[3];
             int result = 0;
 
-            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, r.id);
-            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)r.type);
-            parameters[2] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_PIN, r.pin);
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, user.id);
+            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)user.type);
+            parameters[2] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_PIN, user.pin);
 
             result = UserDb.Instance.ExecuteNonQuery(sql, parameters);
 
@@ -122,29 +114,29 @@ namespace DravoTix {
             SQLiteParameter[] parameters = new SQLiteParameter[1];
             parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, id);
 
-            List<User> ccu = UserDb.Instance.QueryCertUser(sql, parameters);
-            return ccu.ToArray();
+            List<User> users = UserDb.Instance.QueryCertUser(sql, parameters);
+            return users.ToArray();
         }
 
         public User[] GetAll() {
             String sql = this.GetAllStr();
 
-            List<User> ccu = UserDb.Instance.QueryCertUser(sql, null);
-            return ccu.ToArray();
+            List<User> users = UserDb.Instance.QueryCertUser(sql, null);
+            return users.ToArray();
         }
 
         /// <summary>
         /// False when no row matches both ID and type, for example when only the type differs.
         /// </summary>
-        public bool Update(User r) {
+        public bool Update(User user) {
             String sql = this.UpdateStr();
             SQLiteParameter[] parameters = new SQLiteParameter[3];
 
             int result = 0;
 
-            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_PIN, r.pin);
-            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, r.id);
-            parameters[2] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)r.type);
+            parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_PIN, user.pin);
+            parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, user.id);
+            parameters[2] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)user.type);
             result = UserDb.Instance.ExecuteNonQuery(sql, parameters);
 
             if(result == 1) {
@@ -165,7 +157,7 @@ namespace DravoTix {
             parameters[1] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_TYPE, (int)type);
 
             count = UserDb.Instance.ExecuteScalarToInt(sql, parameters);
-            return count > 0? true: false;
+            return count > 0;
         }
 
         public bool IsExist(string id) {
@@ -175,7 +167,7 @@ namespace DravoTix {
             parameters[0] = new SQLiteParameter("@" + CERT_USER_TABLE.COL_ID, id);
 
             count = UserDb.Instance.ExecuteScalarToInt(sql, parameters);
-            return count > 0? true: false;
+            return count > 0;
         }
 
         /// <summary>
@@ -199,17 +191,17 @@ namespace DravoTix {
         /// Insert, which the UNIQUE ID column rejects, so the call returns false.
         /// </summary>
         public Boolean Add(string id, UserType type, string pin) {
-            User r = new User();
-            r.id = id;
-            r.pin = pin;
-            r.type = type;
+            User user = new User();
+            user.id = id;
+            user.pin = pin;
+            user.type = type;
             // The result is discarded; the check is repeated on the next line.
-            this.IsExist(r.id, r.type);
+            this.IsExist(user.id, user.type);
 
-            if(this.IsExist(r.id, r.type)) {
-                return this.Update(r);
+            if(this.IsExist(user.id, user.type)) {
+                return this.Update(user);
             } else {
-                return this.Insert(r);
+                return this.Insert(user);
             }
         }
 
@@ -218,11 +210,11 @@ namespace DravoTix {
         /// logged.
         /// </summary>
         public User Get(string id) {
-            User[] ur_arr = this.GetUser(id);
+            User[] users = this.GetUser(id);
 
-            if(ur_arr.Length == 1) {
-                return ur_arr[0];
-            } else if(ur_arr.Length > 1) {
+            if(users.Length == 1) {
+                return users[0];
+            } else if(users.Length > 1) {
                 FenbeRia.Logger.Instance.Error("more than one record with one id: " + id);
                 return null;
             } else {

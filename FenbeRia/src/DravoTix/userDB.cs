@@ -43,16 +43,16 @@ namespace DravoTix
 		protected static bool CreateDir(string fullFilePath)
 		{
 			char[] sep = { '\\' };
-			string[] temp = null;
+			string[] segments = null;
 			string strPath = "";
 			try
 			{
-				temp = fullFilePath.Split(sep);
+				segments = fullFilePath.Split(sep);
 				// Every path segment except the last, the file name, is created in turn; the path
 				// is split on backslashes only.
-				for (int i = 0; i < temp.Length - 1; i++)
+				for (int i = 0; i < segments.Length - 1; i++)
 				{
-					strPath += temp[i];
+					strPath += segments[i];
 					if (!System.IO.Directory.Exists(strPath))
 					{
 						FenbeRia.Logger.Instance.Info(strPath + " not exists");
@@ -97,8 +97,7 @@ namespace DravoTix
 		}
 		protected string QueryTableCount()
 		{
-			string sql = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' and name = @name";
-			return sql;
+			return "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' and name = @name";
 		}
 		public bool IsTableExist(string name)
 		{
@@ -118,11 +117,11 @@ namespace DravoTix
 		/// <returns></returns>
 		public int ExecuteScalarToInt(string strCmd, SQLiteParameter[] paras)
 		{
-			object obj = ExecuteScalar(strCmd, paras);
+			object scalar = ExecuteScalar(strCmd, paras);
 			try
 			{
 				// A null result converts to 0, so a missing row and an error give the same value.
-				return System.Convert.ToInt32(obj);
+				return System.Convert.ToInt32(scalar);
 			}
 			catch (Exception e)
 			{

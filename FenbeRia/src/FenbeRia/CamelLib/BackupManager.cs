@@ -45,7 +45,7 @@ namespace FenbeRia.CamelLib
         {
             Address adr;
             adr.ip = ip;
-            adr.port = 31637;
+            adr.port = NetworkManager.TCP_PORT;
 
             try
             {
@@ -98,7 +98,7 @@ namespace FenbeRia.CamelLib
                 }
                 if (peerPort == 0)
                 {
-                    peerPort = (int)9876;
+                    peerPort = DmFspMsg.DM_FHS_LISTENING_PORT;
                 }
                 // Each request has its own callback object, so its receivers' callbacks use its session.
                 BackupManager handler = new BackupManager();
@@ -114,16 +114,16 @@ namespace FenbeRia.CamelLib
                 var array = (JArray)data["array"];
                 for (int i = 0; i < array.Count; i++)
                 {
-                    var j = (JObject)array.ElementAt(i);
-                    var type = (string)j["type"];
-                    var ids = (JArray)j["ids"];
+                    var entry = (JObject)array.ElementAt(i);
+                    var type = (string)entry["type"];
+                    var ids = (JArray)entry["ids"];
                     BackupConts.PushArrayItem[] list = new BackupConts.PushArrayItem[ids.Count];
                     for (int x = 0; x < ids.Count; x++)
                     {
-                        var id = (JObject)ids[x];
+                        var idEntry = (JObject)ids[x];
                         BackupConts.PushArrayItem item;
-                        item.name = (string)id["name"];
-                        item.id = (string)id["id"];
+                        item.name = (string)idEntry["name"];
+                        item.id = (string)idEntry["id"];
                         list[x] = item;
                     }
                     arrays.Add(type, list);
@@ -141,20 +141,20 @@ namespace FenbeRia.CamelLib
             }
         }
 
-        public void OnRecvError(IReceiver m, string id, string msg)
+        public void OnRecvError(IReceiver receiver, string id, string msg)
         {
-            Logger.Instance.Error(string.Format("{0} request {1} error. {2}", m.Type, id, msg));
+            Logger.Instance.Error(string.Format("{0} request {1} error. {2}", receiver.Type, id, msg));
         }
 
-        public void OnRecvProgress(IReceiver m, string id, int percent, string msg)
+        public void OnRecvProgress(IReceiver receiver, string id, int percent, string msg)
         {
-            Logger.Instance.Info(string.Format("{0} request {1} {2} {3}", m.Type, id, percent, msg));
+            Logger.Instance.Info(string.Format("{0} request {1} {2} {3}", receiver.Type, id, percent, msg));
         }
 
-        public void OnRecvComplete(IReceiver m, string[] errFiles)
+        public void OnRecvComplete(IReceiver receiver, string[] errFiles)
         {
-            Logger.Instance.Info(string.Format("{0} request complete", m.Type));
-            receivers.RemoveLeft(m, errFiles);
+            Logger.Instance.Info(string.Format("{0} request complete", receiver.Type));
+            receivers.RemoveLeft(receiver, errFiles);
 
             if (receivers.LeftReceiverCount() == 0)
             {
@@ -170,23 +170,23 @@ namespace FenbeRia.CamelLib
             }
         }
 
-        public void FetchData(IReceiver m, BackupConts.PushArrayItem item)
+        public void FetchData(IReceiver receiver, BackupConts.PushArrayItem item)
         {
             FetchDataTask task = new FetchDataTask();
             task.id = item.id;
             task.name = item.name;
-            task.r = m;
+            task.receiver = receiver;
             ThreadPool.QueueUserWorkItem(DoFetchRequest, task);
         }
 
-        public void FetchData(IReceiver m, string id)
+        public void FetchData(IReceiver receiver, string id)
         {
 
         }
 
         class FetchDataTask
         {
-            public IReceiver r;
+            public IReceiver receiver;
             public string id;
             public string name;
         }
@@ -208,8 +208,8 @@ namespace FenbeRia.CamelLib
             }
             NetworkManager.Instance.SendBackupMessage(task.body, toSend, 0);
 
-            string flag = IniFile.Instance.GetCustomfoldFlag();
-            if (flag.ToLower().Equals("y"))
+            string customFolderFlag = IniFile.Instance.GetCustomfoldFlag();
+            if (customFolderFlag.ToLower().Equals("y"))
             {
                 //每台手机都创建一个文件夹，否则区别多手机备份的文件
                 var name = toSend.DecodedName + "_" + string.Concat(((string)task.body["device"]).Take(4));
@@ -227,7 +227,7 @@ namespace FenbeRia.CamelLib
             Logger.Instance.Info("Backup File download start");
             FetchDataTask task = (FetchDataTask)param;
             string format = "http://{0}:{4}/media/db/file/{1}/{2}/{3}";
-            string uri = string.Format(format, receivers.SrcIp, task.r.Type, task.id, task.name, receivers.SrcPort);
+            string uri = string.Format(format, receivers.SrcIp, task.receiver.Type, task.id, task.name, receivers.SrcPort);
             Logger.Instance.Info("http request: " + uri);
 
             Uri u = new Uri(uri);
@@ -250,7 +250,7 @@ namespace FenbeRia.CamelLib
                         code = 0;
                         length = response.ContentLength;
                         stream = response.GetResponseStream();
-                        task.r.OnFetchResult(task.name, task.id, code, length, stream);
+                        task.receiver.OnFetchResult(task.name, task.id, code, length, stream);
 
                         //一次成功。跳出while
 
@@ -265,7 +265,7 @@ namespace FenbeRia.CamelLib
                     {
                         code = -1;
                         Logger.Instance.Info("backup get files failed");
-                        task.r.OnFetchResult(task.name, task.id, code, length, stream);
+                        task.receiver.OnFetchResult(task.name, task.id, code, length, stream);
                         break;
                     }
                     else//重试
@@ -323,9 +323,8 @@ namespace FenbeRia.CamelLib
                 NetworkManager.Instance.SendBackupMessage(newJson, peer_device, 0);
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
                 result = false;
             }
             return result;
@@ -403,9 +402,8 @@ namespace FenbeRia.CamelLib
                 }
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
                 result = false;
             }
             return result;

@@ -19,7 +19,7 @@ namespace FenbeRia.CamelLib
 
         private class FetchDataTask
         {
-            public Module.IReceiver r;
+            public Module.IReceiver receiver;
             public string ip;
             public int port;
             public string id;
@@ -33,7 +33,7 @@ namespace FenbeRia.CamelLib
             public string body;
         }
 
-        private ReceiverSession receiver = null;
+        private ReceiverSession session = null;
         private List<ICamelCallback> callback = new List<ICamelCallback>();
         private static Camel inst;
         public static void CreateCamel()
@@ -68,7 +68,7 @@ namespace FenbeRia.CamelLib
                     port = (int)packet["port"];
                 }
 
-                if (port == 0) port = 9876; 
+                if (port == 0) port = DmFspMsg.DM_FHS_LISTENING_PORT; 
 
                 if (!BackupAuth.Instance.certifyCenter.IsAuthorized(device, sid)){
                     Logger.Instance.Error("this device is not authorized");
@@ -78,7 +78,7 @@ namespace FenbeRia.CamelLib
                 // Each request has its own callback object, so its receivers' callbacks use its session.
                 Camel handler = new Camel();
                 ReceiverSession session = new ReceiverSession(ip, port, device, strImei, handler);
-                handler.receiver = session;
+                handler.session = session;
                 ICamelCallback[] callbacks = getCallback();
                 foreach(ICamelCallback c in callbacks){
                     c.BackupRequestReceived(ip, device, null);
@@ -87,9 +87,9 @@ namespace FenbeRia.CamelLib
                 Dictionary<string, string[]> request = new Dictionary<string, string[]>();
                 JArray array = (JArray)packet["array"];
                 for(int i = 0; i < array.Count; i++){
-                    JObject d = (JObject)array.ElementAt(i);
-                    string type = (string)d["type"];
-                    JArray ids = (JArray)d["ids"];
+                    JObject entry = (JObject)array.ElementAt(i);
+                    string type = (string)entry["type"];
+                    JArray ids = (JArray)entry["ids"];
                     string[] idArr = new string[ids.Count];
                     for(int j = 0; j < ids.Count; j++){
                         idArr[j] = (string)ids[j];
@@ -104,42 +104,42 @@ namespace FenbeRia.CamelLib
             }
         }
 
-        public void OnRecvError(Module.IReceiver m, string id, string msg)
+        public void OnRecvError(Module.IReceiver receiver, string id, string msg)
         {
-            Logger.Instance.Error(string.Format("{0} request {1} error. {2}", m.Type, id, msg));
+            Logger.Instance.Error(string.Format("{0} request {1} error. {2}", receiver.Type, id, msg));
         }
 
-        public void OnRecvProgress(Module.IReceiver m, string id, int percent, string msg)
+        public void OnRecvProgress(Module.IReceiver receiver, string id, int percent, string msg)
         {
-            Logger.Instance.Info(string.Format("{0} request {1} {2} {3}", m.Type, id, percent, msg));
+            Logger.Instance.Info(string.Format("{0} request {1} {2} {3}", receiver.Type, id, percent, msg));
         }
 
-        public void OnRecvComplete(Module.IReceiver m, string[] errFiles)
+        public void OnRecvComplete(Module.IReceiver receiver, string[] errFiles)
         {
-            Logger.Instance.Info(string.Format("{0} request complete", m.Type));
-            receiver.RemoveLeft(m, errFiles);
-            if (receiver.LeftReceiverCount() == 0)
+            Logger.Instance.Info(string.Format("{0} request complete", receiver.Type));
+            session.RemoveLeft(receiver, errFiles);
+            if (session.LeftReceiverCount() == 0)
             {
                 PostDataTask task = new PostDataTask();
                 task.body = "complete";
                 task.url = "backup";
-                task.ip = receiver.SrcIp;
-                task.port = receiver.SrcPort;
+                task.ip = session.SrcIp;
+                task.port = session.SrcPort;
                 ThreadPool.QueueUserWorkItem(DoPostItem, task); 
             }
         }
 
-        public void FetchData(Module.IReceiver m, string id)
+        public void FetchData(Module.IReceiver receiver, string id)
         {
             FetchDataTask task = new FetchDataTask();
-            task.r = m;
-            task.ip = receiver.SrcIp;
-            task.port = receiver.SrcPort;
+            task.receiver = receiver;
+            task.ip = session.SrcIp;
+            task.port = session.SrcPort;
             task.id = id;
             ThreadPool.QueueUserWorkItem(DoHttpRequest, task); 
         }
 
-        public void FetchData(Module.IReceiver m, BackupConts.PushArrayItem item)
+        public void FetchData(Module.IReceiver receiver, BackupConts.PushArrayItem item)
         {
 
         }
@@ -150,15 +150,15 @@ namespace FenbeRia.CamelLib
             Uri uri = null;
             byte[] encbuff = System.Text.Encoding.UTF8.GetBytes(task.id);  
             string encodedText = System.Convert.ToBase64String(encbuff); 
-            string requestURL_1 = "http://{0}:{1}/camel/{2}/{3}"; 
-            string requestURL = string.Format(requestURL_1, task.ip, task.port, task.r.Type, encodedText);
+            string urlFormat = "http://{0}:{1}/camel/{2}/{3}"; 
+            string requestURL = string.Format(urlFormat, task.ip, task.port, task.receiver.Type, encodedText);
             Logger.Instance.Info("http request: " + requestURL);
             uri = new Uri(requestURL);
             Stream resp_stream = null;
             try
             {
-                int hrc = 0;
-                long count = 0;
+                int resultCode = 0;
+                long length = 0;
                 System.Net.HttpWebRequest req = (System.Net.HttpWebRequest)System.Net.HttpWebRequest.Create(uri);
                 req.Timeout = 30*1000;
                 req.UserAgent = "id=" + Utilities.GetImei() + " tl= ";
@@ -166,17 +166,17 @@ namespace FenbeRia.CamelLib
                 Logger.Instance.Debug("req.GetResponse() return");
                 
                 if (hresp.StatusCode == System.Net.HttpStatusCode.OK) {
-                    hrc = 0;
-                    count = hresp.ContentLength;
+                    resultCode = 0;
+                    length = hresp.ContentLength;
                     resp_stream = hresp.GetResponseStream();
                 } else {
-                    hrc = -1;
+                    resultCode = -1;
                 }
-                task.r.OnFetchResult(task.id, hrc, count, resp_stream);
+                task.receiver.OnFetchResult(task.id, resultCode, length, resp_stream);
             }
             catch (Exception e)
             {
-                task.r.OnFetchResult(task.id, -2, 0, null);
+                task.receiver.OnFetchResult(task.id, -2, 0, null);
                 Logger.Instance.Error(e.Message);
                 Logger.Instance.Error(e.StackTrace);
             }
@@ -191,8 +191,8 @@ namespace FenbeRia.CamelLib
         {
             PostDataTask task = (PostDataTask)param;
             Uri uri = null;
-            string requestURL_1 = "http://{0}:{1}/camel/post/{2}"; 
-            string requestURL = string.Format(requestURL_1, task.ip, task.port, task.url);
+            string urlFormat = "http://{0}:{1}/camel/post/{2}"; 
+            string requestURL = string.Format(urlFormat, task.ip, task.port, task.url);
             Logger.Instance.Info("http post: " + requestURL);
             uri = new Uri(requestURL);
             Stream resp_stream = null;
@@ -211,7 +211,6 @@ namespace FenbeRia.CamelLib
                 Logger.Instance.Debug("req.GetResponse() return");
 
                 if (hresp.StatusCode == System.Net.HttpStatusCode.OK) {
-                    long count = hresp.ContentLength;
                     resp_stream = hresp.GetResponseStream();
                 }
             }

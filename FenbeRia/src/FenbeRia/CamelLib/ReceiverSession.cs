@@ -76,22 +76,22 @@ namespace FenbeRia.CamelLib
         private List<IReceiver> leftReceiver = new List<IReceiver>();
         private object listLock = new object();
 
-        public void AddLeft(IReceiver r)
+        public void AddLeft(IReceiver receiver)
         {
             lock (listLock)
             {
-                leftReceiver.Add(r);
+                leftReceiver.Add(receiver);
             }
         }
 
         /// <summary>
         /// errIds is not used here; removal only drops the receiver from the pending list.
         /// </summary>
-        public void RemoveLeft(IReceiver r, string[] errIds)
+        public void RemoveLeft(IReceiver receiver, string[] errIds)
         {
             lock (listLock)
             {
-                leftReceiver.Remove(r);
+                leftReceiver.Remove(receiver);
             }
         }
 
@@ -116,10 +116,10 @@ namespace FenbeRia.CamelLib
                 leftReceiver.Clear();
                 foreach (string type in types)
                 {
-                    IReceiver r = null;
-                    if (dataReceivers.TryGetValue(type, out r))
+                    IReceiver receiver = null;
+                    if (dataReceivers.TryGetValue(type, out receiver))
                     {
-                        leftReceiver.Add(r);
+                        leftReceiver.Add(receiver);
                     }
                 }
             }
@@ -134,11 +134,11 @@ namespace FenbeRia.CamelLib
 
             foreach (var kv in ids)
             {
-                IReceiver r = null;
-                if (dataReceivers.TryGetValue(kv.Key, out r))
+                IReceiver receiver = null;
+                if (dataReceivers.TryGetValue(kv.Key, out receiver))
                 {
                     Logger.Instance.Info(String.Format("{0}.HandleBackupRequest({1})", kv.Key, kv.Value));
-                    r.HandleBackupRequest(kv.Value);
+                    receiver.HandleBackupRequest(kv.Value);
                 }
                 else
                 {
@@ -153,11 +153,11 @@ namespace FenbeRia.CamelLib
 
             foreach (var kv in ids)
             {
-                IReceiver r = null;
-                if (dataReceivers.TryGetValue(kv.Key, out r))
+                IReceiver receiver = null;
+                if (dataReceivers.TryGetValue(kv.Key, out receiver))
                 {
                     Logger.Instance.Info(String.Format("{0}.HandleBackupRequest({1})", kv.Key, kv.Value));
-                    r.HandleBackupRequest(kv.Value);
+                    receiver.HandleBackupRequest(kv.Value);
                 }
                 else
                 {
@@ -172,11 +172,11 @@ namespace FenbeRia.CamelLib
 
             foreach (var kv in ids)
             {
-                IReceiver r = null;
-                if (dataReceivers.TryGetValue(kv.Key, out r))
+                IReceiver receiver = null;
+                if (dataReceivers.TryGetValue(kv.Key, out receiver))
                 {
                     Logger.Instance.Info(String.Format("{0}.HandleBackupRequest({1})", kv.Key, kv.Value));
-                    r.HandleBackupRequest(kv.Value, ip, data);
+                    receiver.HandleBackupRequest(kv.Value, ip, data);
                 }
                 else
                 {

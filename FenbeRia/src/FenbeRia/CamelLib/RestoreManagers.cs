@@ -36,7 +36,7 @@ namespace FenbeRia.CamelLib
             string myrootname = user.DecodedName + "_" + user.UserProfile.Imei.Substring(0, 4);
             JArray jlist = new JArray();
             DirectoryInfo root = new DirectoryInfo(this.GetBackupPath());
-            DirectoryInfo[] dStyles = root.GetDirectories();
+            DirectoryInfo[] deviceDirs = root.GetDirectories();
 
             //serialize last_backup_time
             JObject jbackuptime = new JObject();
@@ -52,16 +52,16 @@ namespace FenbeRia.CamelLib
 
             // flagmyroot is reset for each device, so times are collected only from the user's own
             // folder.
-            foreach (var d in dStyles)
+            foreach (var deviceDir in deviceDirs)
             {
                 JObject jdevicefile = new JObject();
 
-                DirectoryInfo[] subdirs = d.GetDirectories();
+                DirectoryInfo[] subdirs = deviceDir.GetDirectories();
 
-                jdevicefile.Add("devicename", d.Name);
+                jdevicefile.Add("devicename", deviceDir.Name);
 
                 flagmyroot = false;
-                if (d.Name.Equals(myrootname))
+                if (deviceDir.Name.Equals(myrootname))
                 {
                     flagmyroot = true;
                     jbackuptime["isnull"] = 1;  
@@ -74,14 +74,14 @@ namespace FenbeRia.CamelLib
 
                     FileInfo[] subfiles = subdir.GetFiles();
 
-                    string fjson = "";
+                    string fileNames = "";
 
                     foreach (var subfile in subfiles)
                     {
                         // File names are joined with a trailing ';', for example "a.vcf;b.vcf;",
                         // and an empty folder gives "".
-                        fjson += subfile.Name;
-                        fjson += ";";
+                        fileNames += subfile.Name;
+                        fileNames += ";";
 
                         if (flagmyroot == true)
                         {
@@ -103,7 +103,7 @@ namespace FenbeRia.CamelLib
                     // 's'.
                     if (subdir.Name.Equals("contacts"))
                     {
-                        jdevicefile.Add("contacts", fjson);
+                        jdevicefile.Add("contacts", fileNames);
                         if (flagmyroot == true)
                         {
                             jbackuptime["last_backup_time_contact"] = last_backup_time;
@@ -111,7 +111,7 @@ namespace FenbeRia.CamelLib
                     }
                     else if (subdir.Name.Equals("sms"))
                     {
-                        jdevicefile.Add("sms", fjson);
+                        jdevicefile.Add("sms", fileNames);
                         if (flagmyroot == true)
                         {
                             jbackuptime["last_backup_time_sms"] = last_backup_time;
@@ -119,7 +119,7 @@ namespace FenbeRia.CamelLib
                     }
                     else if (subdir.Name.Equals("photo"))
                     {
-                        jdevicefile.Add("photo", fjson);
+                        jdevicefile.Add("photo", fileNames);
                         if (flagmyroot == true)
                         {
                             jbackuptime["last_backup_time_photo"] = last_backup_time;
@@ -127,7 +127,7 @@ namespace FenbeRia.CamelLib
                     }
                     else if (subdir.Name.Equals("app"))
                     {
-                        jdevicefile.Add("app", fjson);
+                        jdevicefile.Add("app", fileNames);
                         if (flagmyroot == true)
                         {
                             jbackuptime["last_backup_time_app"] = last_backup_time;
@@ -135,7 +135,7 @@ namespace FenbeRia.CamelLib
                     }
                     else if (subdir.Name.Equals("video"))
                     {
-                        jdevicefile.Add("video", fjson);
+                        jdevicefile.Add("video", fileNames);
                         if (flagmyroot == true)
                         {
                             jbackuptime["last_backup_time_video"] = last_backup_time;

@@ -46,7 +46,7 @@ namespace FenbeRia.CamelLib.Module
 			History.Status = TransferStatus.Unknown;
 			History.TransType = TransferType.ReceiveFile;
 			// The callers in these files never change this tag.
-			History.Tag = (long)0x00000002;
+			History.Tag = 0x00000002;
 
 			// Assumes the device is already known by its IMEI; a null result throws here.
 			DmUserHandle userhandle = DmUserHandleManager.Instance.FindUserByImei(dev);
@@ -236,10 +236,10 @@ namespace FenbeRia.CamelLib.Module
 		{
 			// FileNum must be set before any OnProgress call, because the percentage divides by
 			// it.
-			this.FileNum = (long) ids.Length;
+			this.FileNum = ids.Length;
 
 			this.History.TargetPath = this.mediaSavedPath;
-			this.History.TotalBytes = (long)FileNum;
+			this.History.TotalBytes = FileNum;
 			String media = this.GetMediaType();
 			// A media type outside this list leaves FileName and Key unset.
 			switch (media) {
@@ -292,10 +292,10 @@ namespace FenbeRia.CamelLib.Module
 				Logger.Instance.Error("Backup complete to a empty user,do not send it");
 				return;
 			}
-			this.FileNum = (long)ids.Length;
+			this.FileNum = ids.Length;
 
 			this.History.TargetPath = this.mediaSavedPath;
-			this.History.TotalBytes = (long)FileNum;
+			this.History.TotalBytes = FileNum;
 			String media = this.GetMediaType();
 			switch (media) {
 				case "photo":

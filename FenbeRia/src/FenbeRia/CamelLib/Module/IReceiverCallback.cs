@@ -5,10 +5,10 @@ namespace FenbeRia.CamelLib.Module  {
 	/// What a receiver reports to its owner (Camel or BackupManager) and asks it to fetch.
 	/// </summary>
 	public interface IReceiverCallback {
-		void OnRecvError(IReceiver m, String id, String msg);
-		void OnRecvProgress(IReceiver m, String id, int percent, String msg);
-		void OnRecvComplete(IReceiver m, String[] errFiles);
-		void FetchData(IReceiver m, String id);
-		void FetchData(IReceiver m, BackupConts.PushArrayItem item);
+		void OnRecvError(IReceiver receiver, String id, String msg);
+		void OnRecvProgress(IReceiver receiver, String id, int percent, String msg);
+		void OnRecvComplete(IReceiver receiver, String[] errFiles);
+		void FetchData(IReceiver receiver, String id);
+		void FetchData(IReceiver receiver, BackupConts.PushArrayItem item);
 	}
 }

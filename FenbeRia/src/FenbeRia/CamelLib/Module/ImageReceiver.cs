@@ -21,8 +21,7 @@ namespace FenbeRia.CamelLib.Module  {
 					Directory.CreateDirectory(savedFolder);
 				}
 				catch (Exception e) {
-					String reEx = e.Message;
-					Logger.Instance.Error(string.Format("Dir Create failed!! {0}", reEx));
+					Logger.Instance.Error(string.Format("Dir Create failed!! {0}", e.Message));
 					return "";
 				}
 			}

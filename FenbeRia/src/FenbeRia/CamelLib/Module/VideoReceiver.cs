@@ -19,8 +19,7 @@ namespace FenbeRia.CamelLib.Module {
 				try {
 					Directory.CreateDirectory(savedFolder);
 				} catch (Exception e) {
-					String reEx = e.Message;
-					Logger.Instance.Error(string.Format("Dir Create failed!! {0}", reEx));
+					Logger.Instance.Error(string.Format("Dir Create failed!! {0}", e.Message));
 					return "";
 				}
 			}

@@ -95,9 +95,9 @@ namespace FenbeRia.ApiClient
                 http.Timeout = TIMEOUT_MS;
                 http.ContentType = "application/json";
                 byte[] body = Encoding.UTF8.GetBytes(req.Body != null ? req.Body.ToString() : "{}");
-                using (Stream s = http.GetRequestStream())
+                using (Stream stream = http.GetRequestStream())
                 {
-                    s.Write(body, 0, body.Length);
+                    stream.Write(body, 0, body.Length);
                 }
                 using (HttpWebResponse answer = (HttpWebResponse)http.GetResponse())
                 using (StreamReader reader = new StreamReader(answer.GetResponseStream()))

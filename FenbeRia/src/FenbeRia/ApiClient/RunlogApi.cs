@@ -20,7 +20,7 @@ namespace FenbeRia.ApiClient
             json.Add("channel", VersionUtil.Channel);
             json.Add("location", "");
             json.Add("memo", "");
-            json.Add("productId", 101);
+            json.Add("productId", ApiConfig.PRODUCT_ID);
             // Local-time ticks in 100-nanosecond units, read separately from time, so the two
             // values can differ slightly.
             json.Add("rstime", DateTime.Now.Ticks);
@@ -29,10 +29,10 @@ namespace FenbeRia.ApiClient
 
         public static bool RunlogReport(ref ApiResponse res)
         {
-            JObject jobject = new JObject();
-            SetDefaultValue(ref jobject, 6, Utilities.GetImei());
-            ApiRequest apiRequest = new ApiRequest(2, ApiConfig.SCHEME, ApiConfig.USER_SERVER, RUNLOG_URL);
-            apiRequest.SetBody(jobject);
+            JObject json = new JObject();
+            SetDefaultValue(ref json, 6, Utilities.GetImei());
+            ApiRequest apiRequest = new ApiRequest(ApiConfig.POST, ApiConfig.SCHEME, ApiConfig.USER_SERVER, RUNLOG_URL);
+            apiRequest.SetBody(json);
             return ApiBase.DoRequest(apiRequest, ref res);
         }
 

@@ -32,17 +32,16 @@ namespace FenbeRia.ApiClient
 
             public void AddTransferItem(TransferItem item)
             {
-                JToken jrTRASNS, jrTRANS;
+                JToken transToken;
                 // The "trans" array is created lazily on the first item, so a log with no items
                 // has no "trans" key at all; EndTransferLog relies on that to skip it.
-                if(!json.TryGetValue("trans", out jrTRASNS))
+                if(!json.TryGetValue("trans", out transToken))
                 {
                     JArray arrayTRANS = new JArray();
                     json.Add("trans", arrayTRANS);
-                    jrTRASNS = arrayTRANS;
+                    transToken = arrayTRANS;
                 }
-                jrTRANS = jrTRASNS;
-                ((JArray)jrTRANS).Add(item.Json);
+                ((JArray)transToken).Add(item.Json);
             }
         }
 

@@ -36,8 +36,7 @@ namespace FenbeRia.ApiClient
             SetDefaultValue(ref json, 6, Utilities.GetImei());
             ApiRequest req = new ApiRequest(ApiConfig.POST, ApiConfig.SCHEME, ApiConfig.USER_SERVER, USER_URL);
             req.SetBody(json);
-            bool handled = ApiBase.DoRequest(req, ref res);
-            return handled;
+            return ApiBase.DoRequest(req, ref res);
         }
 
         /// <summary>
@@ -53,8 +52,7 @@ namespace FenbeRia.ApiClient
             ApiRequest req = new ApiRequest(ApiConfig.PUT, ApiConfig.SCHEME, ApiConfig.USER_SERVER, USER_URL + "/" + uid);
             req.SetBody(json);
             ApiResponse res = new ApiResponse();
-            bool handled = ApiBase.DoRequest(req, ref res);
-            return handled;
+            return ApiBase.DoRequest(req, ref res);
         }
     }
 }

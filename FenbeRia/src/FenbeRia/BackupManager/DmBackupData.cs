@@ -226,7 +226,6 @@ namespace FenbeRia.BackupManager
 
         public long InsertBackupItem(DmBackupItem item)
         {
-            string COMM_BACKUP = INSERT_BACKUP;
             SQLiteParameter[] paras = new SQLiteParameter[]{
                        new SQLiteParameter("@text_field1",item.RemoteDeviceId),
                        new SQLiteParameter("@text_field2",item.FileName),
@@ -238,7 +237,7 @@ namespace FenbeRia.BackupManager
                 };
             try
             {
-                int iCount = ExecuteNonQuery(COMM_BACKUP, paras);
+                int iCount = ExecuteNonQuery(INSERT_BACKUP, paras);
                 if (iCount <= 0)
                 {
                     Logger.Instance.Error("Insert backup item failed");

@@ -22,7 +22,7 @@ namespace FenbeRia.Utils
             {
                 RegistryKey lm = Registry.LocalMachine;
                 // Null when the key is absent.
-                RegistryKey registry = lm.OpenSubKey(string.Format("Software\\Raltero\\Settings"));
+                RegistryKey registry = lm.OpenSubKey("Software\\Raltero\\Settings");
                 if (registry != null)
                 {
                     string regField = "InstallLanguage";

@@ -203,12 +203,12 @@ namespace DravoTix
 		}
 		
 		// null, not a digest, when hashing fails
-		private string Digest(string s)
+		private string Digest(string text)
 		{
 			string raw_md5=null;
 			try {
 				MD5 md5 = new MD5CryptoServiceProvider(); 
-				byte[] Message = Encoding.UTF8.GetBytes(s);  
+				byte[] Message = Encoding.UTF8.GetBytes(text);  
 				byte[] Result = md5.ComputeHash(Message);
 				
 				raw_md5 = Convert.ToBase64String(Result);

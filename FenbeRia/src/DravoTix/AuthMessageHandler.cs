@@ -169,7 +169,7 @@ namespace DravoTix
 		{
 			try
 			{
-				JObject obj = new JObject(
+				return new JObject(
 				    new JProperty (FUNCTION, FUNCTION_AUTH),
 				    new JProperty ("VERSION", msg.header.verion),
 				    new JProperty ("TO", msg.header.to),
@@ -179,8 +179,6 @@ namespace DravoTix
 				    new JProperty ("CODE", msg.control.code),
 				    new JProperty ("RAND", msg.data.rand),
 				    new JProperty ("SIGNATURE", msg.data.signature));
-				    
-				    return obj;
 			}
 			catch (Exception ex)
 			{

@@ -50,7 +50,7 @@ namespace FenbeRia.CamelLib
             try
             {
                 var certMsg = this.GetCertMsgFromBody(data);
-                ThreadPool.QueueUserWorkItem(obj =>
+                ThreadPool.QueueUserWorkItem(state =>
                 {
                     certifyCenter.Process(adr, certMsg);
                 });
@@ -230,8 +230,8 @@ namespace FenbeRia.CamelLib
             string uri = string.Format(format, receivers.SrcIp, task.receiver.Type, task.id, task.name, receivers.SrcPort);
             Logger.Instance.Info("http request: " + uri);
 
-            Uri u = new Uri(uri);
-            DmHttpClient.LeaveDotsAndSlashesEscaped(u);
+            Uri requestUri = new Uri(uri);
+            DmHttpClient.LeaveDotsAndSlashesEscaped(requestUri);
             int retries = MaxRetryTime;
             Stream stream = null;
             int code = 0;
@@ -240,7 +240,7 @@ namespace FenbeRia.CamelLib
             {
                 try
                 {
-                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(u);
+                    HttpWebRequest request = (HttpWebRequest)WebRequest.Create(requestUri);
                     request.Timeout = 1000 * 30;
                     request.UserAgent = "id=" + Utilities.GetImei() + " tl= ";
                     HttpWebResponse response = (HttpWebResponse)request.GetResponse();

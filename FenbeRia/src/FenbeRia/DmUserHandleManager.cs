@@ -122,7 +122,7 @@ namespace FenbeRia
         {
             DmUserHandle me = new DmUserHandle();
             me.IpAddr = LocalIpManager.Instance.ChooseLocalIpByRemote(remoteIp);
-            me.HttpPort = 9876; // DmHttpServer's port
+            me.HttpPort = DmFspMsg.DM_FHS_LISTENING_PORT; // DmHttpServer's port
             me.UserProfile.Imei = Utilities.GetImei();
             me.UserProfile.Name = IniFile.Instance.GetLocalDeviceName();
             me.UserProfile.RalteroOSType = VersionUtil.OsType;

@@ -755,7 +755,7 @@ namespace FenbeRia
             ssidInfo.staticIpSubnet = shiftDigit & 0XFF;
             ssidInfo.port = shiftDigit >> 8;
 
-            ssidInfo.shortMac = decodes[ssid[2]].ToString("X2");
+            ssidInfo.shortMac = decodes[ssid[DM_SSID_MAC_POSITION_2X]].ToString("X2");
             if (ssidInfo.shortMac.Length % 2 != 0)
             {
                 ssidInfo.shortMac = "0" + ssidInfo.shortMac;
@@ -847,7 +847,7 @@ namespace FenbeRia
                 if (SUPPORTED_2X[i].Equals(leadCode, StringComparison.CurrentCultureIgnoreCase))
                 {
                     char chksum = CalcChecksum(ssid.Substring(2));
-                    if (chksum == ssid[1])
+                    if (chksum == ssid[DM_SSID_CHECKSUM_POSITION_2X])
                     {
                         int flags = decodes[(int)ssid[DM_SSID_FLAG_POSITION_2X]];
                         SsidInfo ssidInfo2X = new SsidInfo();
@@ -1288,7 +1288,7 @@ namespace FenbeRia
         {
 			try 
 			{
-				if (e.DmTcpPacket.CommandHeader.CmdType == 5)
+				if (e.DmTcpPacket.CommandHeader.CmdType == (byte)DmTcpCmdType.TCP_CMD_LOGIN_REQUEST)
 				{
                     Logger.Instance.Debug("Login command received");
                     System.Collections.Generic.IList<IpHlpApi.IP_ADAPTER_ADDRESSES> adapters = IpHlpApi.GetIPAdapters(IpHlpApi.FAMILY.AF_INET);
@@ -1305,7 +1305,7 @@ namespace FenbeRia
 
 					this.OnLoginRequestReceived(new LoginRequestReceivedEventArgs(e.DmTcpPacket));
 				}
-                else if (e.DmTcpPacket.CommandHeader.CmdType == 10)
+                else if (e.DmTcpPacket.CommandHeader.CmdType == (byte)DmTcpCmdType.DM_CMD_HANDSHAKE)
 				{
 					string metaData = e.DmTcpPacket.MetaData;
 					JObject rootObj = JObject.Parse(metaData);
@@ -1353,7 +1353,7 @@ namespace FenbeRia
 				}
                 else if (e.DmTcpPacket.CommandHeader.CmdType == 2)
 				{
-					if (e.DmTcpPacket.CommandHeader.LastCmd == 5)
+					if (e.DmTcpPacket.CommandHeader.LastCmd == (byte)DmTcpCmdType.TCP_CMD_LOGIN_REQUEST)
 					{
                         this.OnLoginResponseReceived(new FenbeRia.LoginResponseEventArgs(true, e.DmTcpPacket));
                         DmWlanUserManager.Instance.GrpIp = e.DmTcpPacket.SenderIp.ToString();
@@ -1361,7 +1361,7 @@ namespace FenbeRia
 				}
                 else if (e.DmTcpPacket.CommandHeader.CmdType == 1)
 				{
-					if (e.DmTcpPacket.CommandHeader.LastCmd == 5)
+					if (e.DmTcpPacket.CommandHeader.LastCmd == (byte)DmTcpCmdType.TCP_CMD_LOGIN_REQUEST)
 					{
 						this.OnLoginResponseReceived(new FenbeRia.LoginResponseEventArgs(false, e.DmTcpPacket));
 					}
@@ -1630,7 +1630,7 @@ namespace FenbeRia
             System.Net.IPAddress iptemp = System.Net.IPAddress.Parse(localIp);
 			
 			DmPacketHeader header = new DmPacketHeader();
-            header.CmdType = 10;//the cmd type is communication command
+            header.CmdType = (byte)DmTcpCmdType.DM_CMD_HANDSHAKE;//the cmd type is communication command
             header.TransactionId = DmTransctionIdManager.Instance.GetNextTransactionId();
 
             Newtonsoft.Json.Linq.JObject json = new Newtonsoft.Json.Linq.JObject();

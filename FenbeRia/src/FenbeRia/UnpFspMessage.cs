@@ -584,13 +584,13 @@ namespace FenbeRia
             // -1 for it.
             switch (oper)
             {
-                case 1:
+                case (int)DmUserProtocolOperation.OP_ADD:
                     method = methodAdd;
                     break;
-                case 2:
+                case (int)DmUserProtocolOperation.OP_REMOVE:
                     method = methodDelete;
                     break;
-                case 3:
+                case (int)DmUserProtocolOperation.OP_CHANGE:
                     method = methodUpdate;
                     break;
             }
@@ -632,15 +632,15 @@ namespace FenbeRia
 
             if (methodAdd.Equals(method))
             {
-                retVal = 1;
+                retVal = (int)DmUserProtocolOperation.OP_ADD;
             }
             else if (methodDelete.Equals(method))
             {
-                retVal = 2;
+                retVal = (int)DmUserProtocolOperation.OP_REMOVE;
             }
             else if (methodUpdate.Equals(method))
             {
-                retVal = 3;
+                retVal = (int)DmUserProtocolOperation.OP_CHANGE;
             }
 
             return retVal;

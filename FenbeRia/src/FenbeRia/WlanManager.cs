@@ -420,7 +420,7 @@ namespace FenbeRia
                 byte[] magicBytes = BitConverter.GetBytes(magic);
                 Array.Reverse(magicBytes);
                 magic = BitConverter.ToInt32(magicBytes, 0);
-                if (magic == 864624660)
+                if (magic == DmCtrlPacket.MAGIC)
                 {
                     DmCtrlPacket pkt = DmCtrlPacket.Parse(receiveBytes);
                     if (pkt != null)

@@ -316,8 +316,7 @@ namespace FenbeRia
                     try
                     {
                         socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                        bool isWXP = Utilities.IsWindowsXp;
-                        if (!isWXP)
+                        if (!Utilities.IsWindowsXp)
                         {
                             ConnectState myConnectState = new ConnectState();
                             myConnectState.waitEvent = new ManualResetEvent(true);

@@ -96,17 +96,14 @@ namespace FenbeRia
                         string ssid = VirtualWifi.GetStringForSSID(network.dot11Ssid);
                         if (SSIDTranslator.IsSsidAcceptable(ssid))
                         {
-                            string shortStr = ssid;
-                            tmpNetworks[shortStr] = network;
+                            tmpNetworks[ssid] = network;
                         }
                     }
                     // exchange
-                    Dictionary<string, Wlan.WlanAvailableNetwork>.KeyCollection keys;
                     lock (lockee)
                     {
                         hotSpots.Clear();
-                        keys = tmpNetworks.Keys;
-                        foreach (string key in keys)
+                        foreach (string key in tmpNetworks.Keys)
                         {
                             hotSpots[key] = tmpNetworks[key];
                         }

@@ -397,8 +397,7 @@ namespace FenbeRia
 
                             String ssid = VirtualWifi.GetStringForSSID(hotspot.dot11Ssid);
 
-                            string normalizedSsid = ssid;
-                            tmp[normalizedSsid] = hotspot;
+                            tmp[ssid] = hotspot;
                         }
                         
 
@@ -849,7 +848,7 @@ namespace FenbeRia
                     char chksum = CalcChecksum(ssid.Substring(2));
                     if (chksum == ssid[DM_SSID_CHECKSUM_POSITION_2X])
                     {
-                        int flags = decodes[(int)ssid[DM_SSID_FLAG_POSITION_2X]];
+                        int flags = decodes[ssid[DM_SSID_FLAG_POSITION_2X]];
                         SsidInfo ssidInfo2X = new SsidInfo();
                         ssidInfo2X.version = 2;
                         ssidInfo2X.osType = SUPPORTED_OS_2X[i];

@@ -49,8 +49,7 @@ namespace FenbeRia
                 string ssid = GenerateHotspotSSID();
                 string password = IniFile.Instance.GetHotspotPwd();
                 loger.Instance.Info(String.Format("Starting Wifi hotspot: id-[{0}]", ssid));
-                int result = VirtualWifi.StartHostednetwork(ssid, password);
-                return result;
+                return VirtualWifi.StartHostednetwork(ssid, password);
             }
             catch (Exception e)
             {

@@ -358,11 +358,9 @@ namespace FenbeRia
             // JSON. With name FSP, version 0.1 and To "B" this starts
             // "Protocol:FSP/0.1;Destination:B;{". Parse reads the destination up to the first ';'
             // after "Destination:", so a To value containing ';' is cut short on the other side.
-            String retVal = envelopeProtocol + ":" + protocolName+ "/" + protocolVersion + ";" 
+            return envelopeProtocol + ":" + protocolName+ "/" + protocolVersion + ";" 
                 + envelopeDestination + ":"
                 + GetTo() + ";" + msgHdr.ToString(Formatting.None);
-
-            return retVal;
         }
 
         public void SetMethod(String method)

@@ -215,8 +215,7 @@ namespace FenbeRia
                             string strSsid = GetStringForSSID(network.dot11Ssid);
                             // Networks whose SSID is not accepted by SSIDTranslator are dropped
                             // from the result.
-                            bool isValidAcceptable = SSIDTranslator.IsSsidAcceptable(strSsid);
-                            if (isValidAcceptable)
+                            if (SSIDTranslator.IsSsidAcceptable(strSsid))
                             {
                                 validnetworks.Add(network);
                             }
@@ -469,7 +468,6 @@ namespace FenbeRia
             {
                 return false;
             }
-            bool ok = false;
             NetworkInterface[] faces = NetworkInterface.GetAllNetworkInterfaces();
 
             NetworkInterface adapter = null;
@@ -515,8 +513,7 @@ namespace FenbeRia
                     CmdClient client = CmdClient.Instance;
                     // The address change is made by the background service, addressed by the
                     // adapter's connection name.
-                    ok = client.SetStaticIp(ip, adapter.Name);
-                    return ok;
+                    return client.SetStaticIp(ip, adapter.Name);
                 }
             }
 
@@ -528,7 +525,6 @@ namespace FenbeRia
         public static bool SetDynamicIpToWlan()
         {
             Logger.Instance.Debug("set wlan dynamic ip");
-            bool ok = false;
             NetworkInterface[] faces = NetworkInterface.GetAllNetworkInterfaces();
 
             NetworkInterface adapter = null;
@@ -550,7 +546,7 @@ namespace FenbeRia
                 // The request is sent without waiting for a result, so the return value does not
                 // reflect whether DHCP was applied.
                 client.SetDynamicIpNoResult(adapter.Name);
-                return ok;
+                return false;
             }
 
         }

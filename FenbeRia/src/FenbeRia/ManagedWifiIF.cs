@@ -21,7 +21,7 @@ namespace FenbeRia
     /// </summary>
     internal class UdpState
     {
-        public UdpClient u;
-        public IPEndPoint e;
+        public UdpClient client;
+        public IPEndPoint endPoint;
     }
 }

@@ -1044,18 +1044,18 @@ namespace FenbeRia
         {
 			try
 			{
-				bool tmp;
+				bool icsOn;
 				if (new_state == 0 || new_state == 2)
 				{
-					tmp = true;
+					icsOn = true;
 				}
 				else
 				{
-					tmp = false;
+					icsOn = false;
 				}
 				
 				this.IcsState = new_state;
-				this.icsSwitch = tmp;
+				this.icsSwitch = icsOn;
 				this.NotifyPropertyChanged("IcsSwitch");
             }
 			catch (Exception ex)
@@ -1477,7 +1477,7 @@ namespace FenbeRia
             bool isHost = DmUserHandleManager.Instance.IsMeHost();
 			
 			string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
-            System.Net.IPAddress iptemp = System.Net.IPAddress.Parse(localIp);
+            System.Net.IPAddress localAddress = System.Net.IPAddress.Parse(localIp);
 
             String msgBodyString = msgBody.Packetize();
             Logger.Instance.Debug(msgBodyString);
@@ -1493,13 +1493,13 @@ namespace FenbeRia
             if (isHost)
             {
                 // as a host, we must use tcp client hosted on this machine.
-                DmTcpPacket pkt = new DmTcpPacket(iptemp, System.Net.IPAddress.Parse(target.IpAddr), header, msgBodyString);
+                DmTcpPacket pkt = new DmTcpPacket(localAddress, System.Net.IPAddress.Parse(target.IpAddr), header, msgBodyString);
                 this.SendCommandToTarget(pkt); 
             }
             else
             {
                 // as a client, we must have a chance to use our tcp client connected to remote.
-                DmTcpPacket pkt = new DmTcpPacket(iptemp, this.TcpServerIp, header, msgBodyString);
+                DmTcpPacket pkt = new DmTcpPacket(localAddress, this.TcpServerIp, header, msgBodyString);
                 this.tcpClient.SendCommand(pkt);
             }
         }
@@ -1511,8 +1511,8 @@ namespace FenbeRia
         /// </summary>
         public void SendBackupMessage(Newtonsoft.Json.Linq.JObject content, DmUserHandle target, int type)
         {
-            string iptemp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
-            System.Net.IPAddress ip = System.Net.IPAddress.Parse(iptemp);
+            string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
+            System.Net.IPAddress ip = System.Net.IPAddress.Parse(localIp);
             DmFspMsg msgBody = null;
             if (type == 0)
             {
@@ -1532,8 +1532,8 @@ namespace FenbeRia
 		/// </summary>
 		public void SendFilesToTarget(Newtonsoft.Json.Linq.JObject[] contents, DmUserHandle target, string[] files = null)
 		{
-            string iptemp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
-            System.Net.IPAddress ip = System.Net.IPAddress.Parse(iptemp);
+            string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
+            System.Net.IPAddress ip = System.Net.IPAddress.Parse(localIp);
             DmFspMsg msgBody = new DmFspMsg("INVITE", target.IpAddr, ip.ToString(), ++seqNo);
             msgBody.AddSubject("files");
             for (int i = 0; i < contents.Count(); i++)
@@ -1554,19 +1554,19 @@ namespace FenbeRia
                         if (batchCate == null || batchCate == "")
                         {
                             //this is for one folder.
-                            DmDirCacheFile dd = new DmDirCacheFile();
-                            dd.WriteFile(target.UserProfile.Imei, path, null);
-                            node["size"] = dd.dirSize;
+                            DmDirCacheFile dirCache = new DmDirCacheFile();
+                            dirCache.WriteFile(target.UserProfile.Imei, path, null);
+                            node["size"] = dirCache.dirSize;
                         }
                         else
                         {
                             //first folder of multi-folders, this is for batch of folders.
-                            DmDirCacheFile dd = new DmDirCacheFile();
+                            DmDirCacheFile dirCache = new DmDirCacheFile();
                             string title = (string)node["title"];
                             if (files != null)
                             {
-                                dd.WriteBatchFile(target.UserProfile.Imei, files, title);
-                                node["size"] = dd.dirSize;
+                                dirCache.WriteBatchFile(target.UserProfile.Imei, files, title);
+                                node["size"] = dirCache.dirSize;
                             }
                         }
                     }
@@ -1602,8 +1602,8 @@ namespace FenbeRia
         /// </summary>
         public void SendTransferMessage(Newtonsoft.Json.Linq.JObject content, bool isHost, DmUserHandle target)
         {
-			string iptemp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
-            System.Net.IPAddress ip = System.Net.IPAddress.Parse(iptemp);
+			string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
+            System.Net.IPAddress ip = System.Net.IPAddress.Parse(localIp);
             DmFspMsg msgBody = new DmFspMsg("MESSAGE", target.IpAddr, ip.ToString(), ++seqNo);
             msgBody.AddSubject("oneway-object");
             msgBody.AppendBody(content);            
@@ -1626,7 +1626,7 @@ namespace FenbeRia
             bool isHost = DmUserHandleManager.Instance.IsMeHost();
 
             string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(target.IpAddr);
-            System.Net.IPAddress iptemp = System.Net.IPAddress.Parse(localIp);
+            System.Net.IPAddress localAddress = System.Net.IPAddress.Parse(localIp);
 			
 			DmPacketHeader header = new DmPacketHeader();
             header.CmdType = (byte)DmTcpCmdType.DM_CMD_HANDSHAKE;//the cmd type is communication command
@@ -1649,13 +1649,13 @@ namespace FenbeRia
             if (isHost)
             {
                 // as a host, we must use tcp client hosted on this machine.
-                DmTcpPacket pkt = new DmTcpPacket(iptemp, System.Net.IPAddress.Parse(target.IpAddr), header, msgBodyString);
+                DmTcpPacket pkt = new DmTcpPacket(localAddress, System.Net.IPAddress.Parse(target.IpAddr), header, msgBodyString);
                 this.SendCommandToTarget(pkt);
             }
             else
             {
                 // as a client, we must have a chance to use our tcp client connected to remote.
-                DmTcpPacket pkt = new DmTcpPacket(iptemp, this.TcpServerIp, header, msgBodyString);
+                DmTcpPacket pkt = new DmTcpPacket(localAddress, this.TcpServerIp, header, msgBodyString);
                 this.tcpClient.SendCommand(pkt);
             }
         }
@@ -1673,7 +1673,7 @@ namespace FenbeRia
             {
                 if (!user.IpAddr.Equals(senderIp))
                 {
-                    string iptemp = LocalIpManager.Instance.ChooseLocalIpByRemote(user.IpAddr);
+                    string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(user.IpAddr);
 
                     byte[] data = Encoding.UTF8.GetBytes(content);
                     DmPacketHeader header = new DmPacketHeader();
@@ -1683,8 +1683,8 @@ namespace FenbeRia
 
                     header.IpAddr = Utilities.IPGen(System.Net.IPAddress.Parse(user.IpAddr));
 
-                    System.Net.IPAddress iptemp2 = System.Net.IPAddress.Parse(iptemp);
-                    DmTcpPacket pkt = new DmTcpPacket(iptemp2, System.Net.IPAddress.Parse(user.IpAddr), header, content);
+                    System.Net.IPAddress localAddress = System.Net.IPAddress.Parse(localIp);
+                    DmTcpPacket pkt = new DmTcpPacket(localAddress, System.Net.IPAddress.Parse(user.IpAddr), header, content);
                     this.SendCommandToTarget(pkt);
                 }
             }
@@ -1706,7 +1706,7 @@ namespace FenbeRia
             
             foreach (DmUserHandle user in DmUserHandleManager.Instance.RemoteUserList)
             {
-				string iptemp = LocalIpManager.Instance.ChooseLocalIpByRemote(user.IpAddr);
+				string localIp = LocalIpManager.Instance.ChooseLocalIpByRemote(user.IpAddr);
                 JObject rootObj = new JObject();
                 if (type == 1)
                 {
@@ -1715,7 +1715,7 @@ namespace FenbeRia
                 }
                 else if (type == 2)
                 {
-                    string json = DmTransferManager.CreateChatPhotoObject(content, iptemp, user.HttpPort.ToString()).ToString();
+                    string json = DmTransferManager.CreateChatPhotoObject(content, localIp, user.HttpPort.ToString()).ToString();
                     rootObj.Add("content", json);
                     chatRecord.Content = json;
                     chatRecord.ThumbUrl = content;
@@ -1741,8 +1741,8 @@ namespace FenbeRia
 
                 header.IpAddr = Utilities.IPGen(System.Net.IPAddress.Parse(user.IpAddr));
 
-                System.Net.IPAddress iptemp2 = System.Net.IPAddress.Parse(iptemp);
-                DmTcpPacket pkt = new DmTcpPacket(iptemp2, System.Net.IPAddress.Parse(user.IpAddr), header, rootObj.ToString());
+                System.Net.IPAddress localAddress = System.Net.IPAddress.Parse(localIp);
+                DmTcpPacket pkt = new DmTcpPacket(localAddress, System.Net.IPAddress.Parse(user.IpAddr), header, rootObj.ToString());
 				bool isHost = DmUserHandleManager.Instance.IsMeHost();
                 if (isHost) {
                     this.SendCommandToTarget(pkt);

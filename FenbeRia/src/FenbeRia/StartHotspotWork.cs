@@ -23,14 +23,14 @@ namespace FenbeRia
             }
             string hotspotSsid = SSIDTranslator.GenerateSsid(deviceName, isAscii, true);
             string standardPassword = StartHotspotWork.GeneratePasswordFromSsid(hotspotSsid);
-            string licensedPassword = IniFile.Instance.GetHotspotPwd();
-            if (licensedPassword == null || licensedPassword == "")
+            string savedPassword = IniFile.Instance.GetHotspotPwd();
+            if (savedPassword == null || savedPassword == "")
             {
-                licensedPassword = standardPassword;
-                IniFile.Instance.SetHotspotPwd(licensedPassword);
+                savedPassword = standardPassword;
+                IniFile.Instance.SetHotspotPwd(savedPassword);
             }
             bool useStandard = true;
-            if (licensedPassword != standardPassword)
+            if (savedPassword != standardPassword)
             {
                 useStandard = false;
             }

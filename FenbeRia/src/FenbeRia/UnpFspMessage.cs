@@ -517,12 +517,12 @@ namespace FenbeRia
                 // A "" owner gives a URL with no host part.
                 if (content[FILES_COLUMN_OWNER] == null)
                 {
-                    string flawyOwner = Utilities.GetImei();
-                    if(flawyOwner== null)
+                    string imei = Utilities.GetImei();
+                    if(imei== null)
                     {
-                        flawyOwner = "";
+                        imei = "";
                     }
-                        content.Add(FILES_COLUMN_OWNER, flawyOwner);
+                        content.Add(FILES_COLUMN_OWNER, imei);
                 }
 
                 owner = (string)content[FILES_COLUMN_OWNER];

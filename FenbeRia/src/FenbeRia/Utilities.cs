@@ -37,8 +37,8 @@ namespace FenbeRia
         /// </summary>
         public static int IPGen(IPAddress ip)
         {
-            byte[] b = ip.GetAddressBytes();
-            return (b[0] << 24) | (b[1] << 16) | (b[2] << 8) | b[3];
+            byte[] bytes = ip.GetAddressBytes();
+            return (bytes[0] << 24) | (bytes[1] << 16) | (bytes[2] << 8) | bytes[3];
         }
 
         /// <summary>

@@ -102,12 +102,12 @@ namespace FenbeRia
         /// </summary>
         public static int StopHostednetwork()
         {
-            int startret = 2;
+            int stopret = 2;
             CmdClient client = null;
             try
             {
                 client = CmdClient.Instance;
-                startret = client.StopHotspot();
+                stopret = client.StopHotspot();
             }
             catch (Exception ex)
             {
@@ -120,7 +120,7 @@ namespace FenbeRia
                 HostedInfo.Reset();
             }
 
-            return startret;
+            return stopret;
         }
 
         /// <summary>
@@ -551,14 +551,14 @@ namespace FenbeRia
 
         }
 
-        private static bool GetRalteroIPSucess(NetworkInterface ni, string zip)
+        private static bool GetRalteroIPSucess(NetworkInterface ni, string expectedIp)
         {
             foreach (UnicastIPAddressInformation unicast in ni.GetIPProperties().UnicastAddresses)
             {
                 if (unicast.Address.AddressFamily == AddressFamily.InterNetwork)
                 {
                     string ip = unicast.Address.ToString();
-                    if (ip == zip)
+                    if (ip == expectedIp)
                     {
                         return true;
                     }

@@ -381,8 +381,8 @@ namespace FenbeRia
 		{
             if (ip != null)
             {
-                Match m = Regex.Match(ip, IP_REGEX);
-                if (m.Success)
+                Match match = Regex.Match(ip, IP_REGEX);
+                if (match.Success)
                 {
                     try
                     {

@@ -122,8 +122,7 @@ namespace FenbeRia
             byte[] ssidByteArray = Encoding.Default.GetBytes(ssid);
             int sumOfBytes = 0;
             foreach (byte b in ssidByteArray) {
-                byte tmp = (byte)(b & 0xff);
-                sumOfBytes += tmp;
+                sumOfBytes += b;
             }
             if (sumOfBytes < 0) {
                 sumOfBytes = -sumOfBytes;

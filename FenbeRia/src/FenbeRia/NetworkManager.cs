@@ -541,16 +541,16 @@ namespace FenbeRia
                 isAscii = false;
             }
             string ssid = SSIDTranslator.GenerateSsid(hostName, isAscii, true);
-            string tempPasswd = GeneratePasswordFromSsid(ssid);
+            string defaultPwd = GeneratePasswordFromSsid(ssid);
 
             String hotspotPwd = IniFile.Instance.GetHotspotPwd();
             if (hotspotPwd == null || hotspotPwd == "")
             {
-                hotspotPwd = tempPasswd;
+                hotspotPwd = defaultPwd;
                 IniFile.Instance.SetHotspotPwd(hotspotPwd);
             }
             bool useDefaultPwd = true;
-            if (hotspotPwd != tempPasswd)
+            if (hotspotPwd != defaultPwd)
             {
                 useDefaultPwd = false;
             }
